@@ -126,7 +126,7 @@ namespace ValheimAICompanion
             if (mode == DogMode.Home && zdo != null && zdo.GetVec3(KennelKey, Vector3.zero) != Vector3.zero) mode = DogMode.Kennel;
             if (owner == null || zdo == null || _view == null || !_view.IsOwner()
                 || _wolf == null || _ai == null || owner.GetPlayerID() != OwnerId || mode < DogMode.Follow
-                || mode > DogMode.Kennel || LifeState != DogLifeState.Alive)
+                || mode > DogMode.Fish || LifeState != DogLifeState.Alive)
                 return false;
 
             if (mode == DogMode.Kennel && zdo.GetVec3(KennelKey, Vector3.zero) == Vector3.zero) return false;
@@ -362,7 +362,7 @@ namespace ValheimAICompanion
                 return false;
             // The ship is released before SetMode, so the follow order is not applied to a
             // passenger.
-            if (_passenger != null) _passenger.Release();
+            if (_passenger != null) _passenger.Release(null, false);
             zdo.Set(BoardKey, false);
             FinishSerpentRetrieval();
             _unloadRequested = false;
@@ -457,7 +457,7 @@ namespace ValheimAICompanion
                 return true;
             }
             _seaLastLoot = Time.time;
-            if (IsAboard) _passenger.Release();
+            if (IsAboard) _passenger.Release(null, false);
             if (_seaMarker == null)
             {
                 _seaMarker = new GameObject("Hati sea loot target");
@@ -635,7 +635,7 @@ namespace ValheimAICompanion
             ResetRest();
             zdo.Set(LifeKey, (int)DogLifeState.WaitingDawn);
             zdo.Set(ReturnDayKey, returnDay);
-            if (_passenger != null) _passenger.Release();
+            if (_passenger != null) _passenger.Release(null, false);
             // The hidden body waits at home, and the down point follows it there.
             transform.position = home;
             zdo.SetPosition(home);
@@ -1467,7 +1467,7 @@ namespace ValheimAICompanion
             HoldDowned();
             if (_passenger == null) return;
             // A peer that loses ownership lets go of the ship instead of simulating the passenger.
-            if (_view == null || !_view.IsValid() || !_view.IsOwner()) _passenger.Release();
+            if (_view == null || !_view.IsValid() || !_view.IsOwner()) _passenger.Release(null, false);
             else _passenger.FixedUpdate();
         }
 
@@ -1490,7 +1490,7 @@ namespace ValheimAICompanion
                 UnityEngine.Object.Destroy(_commandMarker);
                 _commandMarker = null;
             }
-            if (_passenger != null) _passenger.Release();
+            if (_passenger != null) _passenger.Release(null, false);
         }
 
         private void OnDestroy()

@@ -481,7 +481,7 @@ namespace ValheimAICompanion
                     if (dog.GetVec3("aifriend.dog.kennel", Vector3.zero) == Vector3.zero &&
                         dog.GetVec3("aifriend.dog.home", Vector3.zero) == Vector3.zero)
                     { report("Дом ещё не отмечен. Встань у базы и выбери «Дом здесь»."); yield break; }
-                    mode = dog.GetVec3("aifriend.dog.kennel", Vector3.zero) != Vector3.zero ? DogMode.Home : DogMode.Kennel; break;
+                    mode = dog.GetVec3("aifriend.dog.kennel", Vector3.zero) != Vector3.zero ? DogMode.Kennel : DogMode.Home; break;
                 case 5: mode = DogMode.Away; break;
                 case 6: mode = DogMode.Gather; break;
                 case 7: mode = DogMode.Follow; break;

@@ -37,7 +37,7 @@ namespace ValheimAICompanion
                 zdo.Set("aifriend.dog.boardRequested", false);
             // Milliseconds, the unit huntUntil is stored in.
             long now = (long)(ZNet.instance.GetTimeSeconds() * 1000.0);
-            if (!dog.IsFollowing || dog.LifeState != CompanionDog.Alive
+            if (!dog.IsFollowing || dog.LifeState != DogLifeState.Alive
                 || now < zdo.GetLong("aifriend.dog.huntUntil", 0L)) return false;
             Ship ship = CompanionShipPassenger.GetOwnerShip(owner);
             if (ship == null)

@@ -28,7 +28,7 @@ namespace ValheimAICompanion
                 active = DogHabit.None;
             }
             if (now < next) return DogHabit.None;
-            active = night ? DogHabit.NightVigil : nextDayIsListen ? DogHabit.GroundListen : DogHabit.Sniff;
+            active = night ? DogHabit.MoonHowl : nextDayIsListen ? DogHabit.Listen : DogHabit.Sniff;
             // Daytime habits alternate between sniffing and ground listening.
             if (!night) nextDayIsListen = !nextDayIsListen;
             activeUntil = now + (active == DogHabit.Sniff ? 1.5d : 3.0d);

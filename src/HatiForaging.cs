@@ -28,7 +28,7 @@ namespace ValheimAICompanion
             HatiMount mount = dog.GetComponent<HatiMount>();
             bool mission = owner != null && !owner.IsDead() && !owner.IsTeleporting() && !owner.InCutscene()
                 && !owner.InInterior() && view != null && view.IsValid() && view.IsOwner()
-                && dog.LifeState == LifeState.Alive && !dog.IsAboard
+                && dog.LifeState == DogLifeState.Alive && !dog.IsAboard
                 && (mount == null || (!mount.IsRidden && !mount.WaitingOutside))
                 && enemy == null && !ai.HaveTarget() && !retreat && !groundLoot
                 && dog.Backpack != null && dog.Backpack.IsReadable && !dog.Backpack.IsFull
@@ -49,7 +49,7 @@ namespace ValheimAICompanion
                 && !activeOwner.InCutscene() && !activeOwner.InInterior() && !dog.IsAboard
                 && (mount == null || (!mount.IsRidden && !mount.WaitingOutside))
                 && CompanionShipPassenger.GetOwnerShip(activeOwner) == null && fish != null && dog.Mode == DogMode.Fish
-                && dog.LifeState == LifeState.Alive && view != null && view.IsValid() && view.IsOwner()
+                && dog.LifeState == DogLifeState.Alive && view != null && view.IsValid() && view.IsOwner()
                 && !ai.HaveTarget() && Time.time - lastTick < 0.75f
                 ? Mathf.Max(normal, DiveDepth) : normal;
         }
@@ -169,7 +169,7 @@ namespace ValheimAICompanion
             if (fish == null || marker == null || ai.GetFollowTarget() != marker || Time.time - lastTick >= 0.75f
                 || dog.Mode != DogMode.Fish || activeOwner == null || !EligibleFish(fish, activeOwner)
                 || activeOwner.IsDead() || activeOwner.IsTeleporting() || activeOwner.InCutscene()
-                || activeOwner.InInterior() || dog.LifeState != LifeState.Alive || dog.IsAboard
+                || activeOwner.InInterior() || dog.LifeState != DogLifeState.Alive || dog.IsAboard
                 || ai.HaveTarget() || view == null || !view.IsValid() || !view.IsOwner()) return false;
             HatiMount mount = dog.GetComponent<HatiMount>();
             if ((mount != null && (mount.IsRidden || mount.WaitingOutside))

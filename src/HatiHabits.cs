@@ -51,7 +51,7 @@ namespace ValheimAICompanion
 
             EnvMan environment=EnvMan.instance;
             bool night=environment!=null&&EnvMan.IsNight();
-            bool busy=zdo.GetBool("aifriend.dog.waitOutside",false)||dog.LifeState!=LifeState.Alive||wolf.IsDead()||
+            bool busy=zdo.GetBool("aifriend.dog.waitOutside",false)||dog.LifeState!=DogLifeState.Alive||wolf.IsDead()||
                 dog.IsAboard||ai.HaveRider()||wolf.IsSwimming()||wolf.InWater()||wolf.InAttack()||
                 ai.HaveTarget()||wolf.GetHealthPercentage()<0.30f||zdo.GetInt("aifriend.dog.restPose",0)==2||
                 HatiPreferences.Value(zdo,"aifriend.dog.speech",0)!=0||wolf.GetMoveDir().sqrMagnitude>0.01f||
@@ -136,7 +136,7 @@ namespace ValheimAICompanion
             Player localPlayer=Player.m_localPlayer;
             // Speaks only on the owner's local client. Speech setting 2 mutes everything; any
             // other nonzero value still lets event lines through.
-            if(dog.LifeState!=LifeState.Alive||wolf.IsDead()||ZNet.instance==null||localPlayer==null||
+            if(dog.LifeState!=DogLifeState.Alive||wolf.IsDead()||ZNet.instance==null||localPlayer==null||
                 localPlayer.InInterior()||localPlayer.GetPlayerID()!=dog.OwnerId||Plugin.Instance==null||
                 HatiPreferences.Value(zdo,"aifriend.dog.speech",0)==2||
                 (!zdo.GetBool(EventKey,false)&&HatiPreferences.Value(zdo,"aifriend.dog.speech",0)!=0)) return;

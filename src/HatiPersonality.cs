@@ -73,7 +73,7 @@ namespace ValheimAICompanion
             HatiMount mount = GetComponent<HatiMount>();
             // Any of these drops the current activity. A mode other than Free is tolerated only
             // while yielding.
-            if (owner == null || owner.IsDead() || owner.IsTeleporting() || owner.InCutscene() || owner.InInterior() || dog.LifeState != DogLifeState.Alive || (dog.Mode != DogMode.Free && !yielding) || dog.IsAboard || wolf.IsDead() || wolf.InWater() || owner.InWater() || (mount != null && (mount.IsRidden || mount.WaitingOutside))) Cancel();
+            if (owner == null || owner.IsDead() || owner.IsTeleporting() || owner.InCutscene() || owner.InInterior() || dog.LifeState != DogLifeState.Alive || (dog.Mode != DogMode.Follow && !yielding) || dog.IsAboard || wolf.IsDead() || wolf.InWater() || owner.InWater() || (mount != null && (mount.IsRidden || mount.WaitingOutside))) Cancel();
         }
 
         internal bool TryActivity(Player owner, Character enemy, bool busy)
@@ -172,7 +172,7 @@ namespace ValheimAICompanion
             // Yielding fires when the owner walks at the wolf. The owner must be within 3 m
             // horizontally (9 = 3²), within 1.5 m in height, and heading within about 57° of it
             // (dot 0.55).
-            bool mode = dog.Mode == DogMode.Free || HatiPointWaiting.IsPointMode(dog.Mode);
+            bool mode = dog.Mode == DogMode.Follow || HatiPointWaiting.IsPointMode(dog.Mode);
             if (!allowed || !mode || dog.LifeState != DogLifeState.Alive) { if (yielding) CancelActivity(); return false; }
             // A yield lasts at most 4 s and ends early once the owner is more than 6 m away.
             if (yielding) { if (Time.time >= yieldUntil || Vector3.Distance(owner.transform.position, transform.position) > 6f) { CancelActivity(); return false; } return Approach(false); }
@@ -225,7 +225,7 @@ namespace ValheimAICompanion
             ai.StopMoving(); wolf.SetMoveDir(Vector3.zero); wolf.SetRun(false);
             if (arrivedAt < 0f) arrivedAt = Time.time;
             // At a rest spot: standing for 60 s, sitting until 180 s, then lying.
-            SetPose(!rest ? DogRestPose.Standing : Time.time - arrivedAt < 60f ? DogRestPose.Standing : Time.time - arrivedAt < 180f ? DogRestPose.Sitting : DogRestPose.Lying);
+            SetPose(!rest ? DogRestPose.Standing : Time.time - arrivedAt < 60f ? DogRestPose.Standing : Time.time - arrivedAt < 180f ? DogRestPose.Sitting : DogRestPose.Sleeping);
             return true;
         }
         private void SetPose(DogRestPose pose) { HatiRestPresentation p = GetComponent<HatiRestPresentation>(); if (p != null) p.SetPose(pose); }
@@ -298,7 +298,7 @@ namespace ValheimAICompanion
         /// </summary>
         internal bool HoldIdle()
         {
-            if (!Authority() || !Holding || dog.LifeState != DogLifeState.Alive || (dog.Mode != DogMode.Free && !yielding) ||
+            if (!Authority() || !Holding || dog.LifeState != DogLifeState.Alive || (dog.Mode != DogMode.Follow && !yielding) ||
                 dog.IsAboard || ai.HaveTarget() || ai.GetFollowTarget() != null || wolf.InAttack() || wolf.InWater()) return false;
             ai.StopMoving(); wolf.SetMoveDir(Vector3.zero); wolf.SetRun(false); return true;
         }

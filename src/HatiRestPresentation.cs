@@ -85,18 +85,18 @@ namespace ValheimAICompanion
             Discover();
             bool alive = dog.LifeState == DogLifeState.Alive;
             // A dog that isn't alive always shows Down, whatever pose is stored.
-            int pose = alive ? zdo.GetInt(PoseKey, 0) : (int)DogRestPose.Down;
+            int pose = alive ? zdo.GetInt(PoseKey, 0) : (int)DogRestPose.Sleeping;
             HatiMount mount = GetComponent<HatiMount>();
             // Hati defends himself even while sitting; keep that presentation authoritative.
             if (alive && (mount != null && mount.IsRidden || wolf.InAttack() || wolf.IsSwimming()))
-                pose = (int)DogRestPose.Stand;
+                pose = (int)DogRestPose.Standing;
             if (discovered) rig.Tick(pose, Time.deltaTime);
             bool downed = dog.LifeState == DogLifeState.Downed;
             if (downed) FindDeathIcon();
             bool showDeathIcon = downed && skull != null;
             // The text marker stands in for the skull when no death sprite was found, and shows
             // Zzz while lying down.
-            bool showHover = downed && !showDeathIcon || alive && pose == (int)DogRestPose.Down;
+            bool showHover = downed && !showDeathIcon || alive && pose == (int)DogRestPose.Sleeping;
             // The marker bobs ±0.08 around 0.35 above the top point.
             Vector3 iconPoint = wolf.GetTopPoint() +
                 Vector3.up * (.35f + Mathf.Sin(Time.time * 1.5f) * .08f);
