@@ -1,4 +1,3 @@
-using PlayerProfile = global::PlayerProfile;
 using UnityEngine;
 
 namespace ValheimAICompanion

@@ -22,7 +22,7 @@ namespace ValheimAICompanion
     public sealed class Plugin : BaseUnityPlugin
     {
         /// <summary>
-        /// The same GUID names the Harmony instance, so UnpatchSelf in OnDestroy removes only the
+        /// The same GUID names the Harmony instance, so UnpatchAll(ModGuid) in OnDestroy removes only the
         /// patches made under it.
         /// </summary>
         public const string ModGuid = "com.aifriend.valheimaicompanion";
@@ -88,7 +88,7 @@ namespace ValheimAICompanion
         {
             CreatureManager.OnVanillaCreaturesAvailable -= RegisterCompanion;
             ItemManager.OnVanillaItemsAvailable -= HatiMount.RegisterItem;
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(ModGuid);
             // Cleared only while it still points here, so a newer plugin instance keeps its
             // reference.
             if (Instance == this) Instance = null;
