@@ -138,12 +138,10 @@ namespace Jotunn.Managers
     public partial class CommandManager
     {
         public static readonly CommandManager Instance = new CommandManager();
-        internal readonly List<ConsoleCommand> commands = new List<ConsoleCommand>();
 
+        // The game's console runs it as "name args..."; a later command of the same name replaces it.
         public void AddConsoleCommand(ConsoleCommand cmd)
         {
-            commands.RemoveAll(c => c.Name == cmd.Name);
-            commands.Add(cmd);
             Terminal.AddCommand(cmd.Name, cmd.Help, (args, context) => cmd.Run(args, context));
         }
     }

@@ -84,6 +84,7 @@ namespace UnityEngine
             else if (!(obj is Component)) obj.destroyed = true;
         }
 
+        public static string Census() { var d = new Dictionary<string,int>(); foreach (var go in objects) foreach (var c in go.components) { string k = c.GetType().Name + (go.activeInHierarchy ? "" : "(inactive)"); d[k] = d.TryGetValue(k, out int n) ? n + 1 : 1; } return objects.Count + " objects: " + string.Join(", ", d.OrderByDescending(k => k.Value).Take(25).Select(k => k.Key + "=" + k.Value)); }
         public static Dictionary<string, System.Diagnostics.Stopwatch> prof = new Dictionary<string, System.Diagnostics.Stopwatch>();
         static void Each(string message, Func<MonoBehaviour, bool> when = null)
         {
