@@ -391,7 +391,7 @@ namespace ValheimAICompanion
     [HarmonyLib.HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
     internal static class HatiRiddenAIPatch
     {
-        private static readonly Func<BaseAI, float, bool> UpdateBase = AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false);
+        private static readonly Func<BaseAI, float, bool> UpdateBase = AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false, new[] { typeof(BaseAI), typeof(float) });
         /// <summary>
         /// A dead dog gets no AI update at all. A ridden dog runs only the base AI and the saddle's
         /// riding logic, skipping MonsterAI's own follow and attack logic.

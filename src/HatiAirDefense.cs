@@ -22,7 +22,7 @@ namespace ValheimAICompanion
         /// <summary>
         /// MoveTo is not public, so the delegate is bound once through reflection.
         /// </summary>
-        private static readonly System.Func<BaseAI, float, Vector3, float, bool, bool> MoveTo = AccessTools.MethodDelegate<System.Func<BaseAI, float, Vector3, float, bool, bool>>(AccessTools.Method(typeof(BaseAI), "MoveTo"), null, false);
+        private static readonly System.Func<BaseAI, float, Vector3, float, bool, bool> MoveTo = AccessTools.MethodDelegate<System.Func<BaseAI, float, Vector3, float, bool, bool>>(AccessTools.Method(typeof(BaseAI), "MoveTo"), null, false, new[] { typeof(BaseAI), typeof(float), typeof(Vector3), typeof(float), typeof(bool) });
         private static readonly int GroundMask = LayerMask.GetMask("Default", "static_solid", "Default_small", "piece", "terrain");
 
         private CompanionDog dog;

@@ -12,6 +12,7 @@ namespace UnityEngine
         public static event Action<string> Printed;
         internal static readonly List<GameObject> objects = new List<GameObject>();
         internal static readonly List<MonoBehaviour> behaviours = new List<MonoBehaviour>();
+        internal static readonly List<Collider> colliders = new List<Collider>();
         internal static readonly List<Object> destroyQueue = new List<Object>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
 
@@ -40,6 +41,8 @@ namespace UnityEngine
             try { return m.Invoke(b, null); }
             catch (Exception e) { LogException(e); return null; }
         }
+
+        internal static void Register(Component c) { if (c is MonoBehaviour mb) behaviours.Add(mb); else if (c is Collider col) colliders.Add(col); }
 
         // Brings every component under go in line with its active state: Awake once, then OnEnable / OnDisable.
         internal static void Refresh(GameObject go)
@@ -78,18 +81,17 @@ namespace UnityEngine
                     if (b.on) { b.on = false; if (mb != null) Send(mb, "OnDisable"); }
                     if (mb != null) { mb.StopAllCoroutines(); mb.CancelInvoke(); if (b.awoken) Send(mb, "OnDestroy"); behaviours.Remove(mb); }
                 }
+                if (c is Collider col) colliders.Remove(col);
                 c.destroyed = true;
                 c.gameObject.components.Remove(c);
             }
             else if (!(obj is Component)) obj.destroyed = true;
         }
 
-        public static string Census() { var d = new Dictionary<string,int>(); foreach (var go in objects) foreach (var c in go.components) { string k = c.GetType().Name + (go.activeInHierarchy ? "" : "(inactive)"); d[k] = d.TryGetValue(k, out int n) ? n + 1 : 1; } return objects.Count + " objects: " + string.Join(", ", d.OrderByDescending(k => k.Value).Take(25).Select(k => k.Key + "=" + k.Value)); }
-        public static Dictionary<string, System.Diagnostics.Stopwatch> prof = new Dictionary<string, System.Diagnostics.Stopwatch>();
         static void Each(string message, Func<MonoBehaviour, bool> when = null)
         {
             foreach (MonoBehaviour b in behaviours.ToArray())
-                if (b.on && !b.destroyed && b.started && (when == null || when(b))) { string k = message + " " + b.GetType().Name; if (!prof.TryGetValue(k, out var sw)) prof[k] = sw = new System.Diagnostics.Stopwatch(); sw.Start(); Send(b, message); sw.Stop(); }
+                if (b.on && !b.destroyed && b.started && (when == null || when(b))) Send(b, message);
         }
 
         static void RunStarts()
@@ -135,7 +137,7 @@ namespace UnityEngine
             {
                 Time.fixedTime += Time.fixedDeltaTime;
                 Time.inFixed = true;
-                try { Each("FixedUpdate"); if (!prof.TryGetValue("sim", out var sw)) prof["sim"] = sw = new System.Diagnostics.Stopwatch(); sw.Start(); Physics.Simulate(Time.fixedDeltaTime); sw.Stop(); }
+                try { Each("FixedUpdate"); Physics.Simulate(Time.fixedDeltaTime); }
                 finally { Time.inFixed = false; }
             }
             Each("Update");
@@ -170,7 +172,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in objects.ToArray()) if (!go.destroyed && go.transform.parent == null) DestroyNow(go);
             foreach (GameObject go in objects.ToArray()) DestroyNow(go);
-            objects.Clear(); behaviours.Clear(); destroyQueue.Clear();
+            objects.Clear(); behaviours.Clear(); colliders.Clear(); destroyQueue.Clear();
             Input.Clear(); Physics.Clear();
             Random.rng = new System.Random(1234);
         }

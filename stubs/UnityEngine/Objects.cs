@@ -69,7 +69,7 @@ namespace UnityEngine
                 var made = (Component)Activator.CreateInstance(comp.GetType(), true);
                 made.gameObject = copy;
                 copy.components.Add(made);
-                if (made is MonoBehaviour mb) Host.behaviours.Add(mb);
+                Host.Register(made);
                 map[comp] = made;
             }
             foreach (Transform child in source.transform.children.ToArray())
@@ -158,7 +158,7 @@ namespace UnityEngine
             var c = (Component)Activator.CreateInstance(type, true);
             c.gameObject = this;
             components.Add(c);
-            if (c is MonoBehaviour mb) Host.behaviours.Add(mb);
+            Host.Register(c);
             Host.Refresh(this);
             return c;
         }

@@ -160,14 +160,12 @@ namespace UnityEngine
             else { ignored.Remove((collider1, collider2)); ignored.Remove((collider2, collider1)); }
         }
 
-        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
+        static List<Collider> Colliders(int layerMask, QueryTriggerInteraction q)
         {
-            foreach (GameObject go in Host.objects.ToArray())
-            {
-                if (go.destroyed || (layerMask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
-                foreach (Component c in go.components)
-                    if (c is Collider col && col.enabled && !col.destroyed && !(col.isTrigger && q == QueryTriggerInteraction.Ignore)) yield return col;
-            }
+            var found = new List<Collider>();
+            foreach (Collider c in Host.colliders)
+                if (c.enabled && (layerMask & (1 << c.gameObject.layer)) != 0 && !(c.isTrigger && q == QueryTriggerInteraction.Ignore) && c.gameObject.activeInHierarchy) found.Add(c);
+            return found;
         }
 
         static RaycastHit[] Hits(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction q)
@@ -264,7 +262,7 @@ namespace UnityEngine
                     ground = h; landed = true;
                 }
                 if (landed && body.linearVelocity.y <= 0) { to.y = ground.point.y; body.linearVelocity = new Vector3(body.linearVelocity.x, 0, body.linearVelocity.z); }
-                if (Blocked(own, to) && !Blocked(own, from)) { to.x = from.x; to.z = from.z; body.linearVelocity = new Vector3(0, body.linearVelocity.y, 0); }
+                if ((to.x != from.x || to.z != from.z) && Blocked(own, to) && !Blocked(own, from)) { to.x = from.x; to.z = from.z; body.linearVelocity = new Vector3(0, body.linearVelocity.y, 0); }
                 t.position = to;
             }
         }

@@ -12,7 +12,7 @@ public partial class Character : MonoBehaviour, Hoverable
 {
     public enum Faction { Players, AnimalsVeg, ForestMonsters, MountainMonsters, SeaMonsters, PlainsMonsters, Dverger }
     static readonly List<Character> s_characters = new List<Character>();
-    const int GroundMask = ~((1 << 2) | (1 << 13) | (1 << 14) | (1 << 15) | (1 << 16) | (1 << 17) | (1 << 26));
+    static readonly int GroundMask = ~LayerMask.GetMask("Ignore Raycast", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "character_trigger", "item");
 
     public string m_name = "";
     public Faction m_faction = Faction.AnimalsVeg;
@@ -31,8 +31,8 @@ public partial class Character : MonoBehaviour, Hoverable
     protected HitData m_lastHit;
     protected Vector3 m_groundTiltNormal = Vector3.up;
     protected Vector3 m_moveDir;
-    protected bool m_run, m_walk, m_crouchToggled, m_onGround, m_swimming, m_dead, m_tamed;
-    protected float m_swimLevel, m_lastGroundTouch;
+    protected bool m_run, m_crouchToggled, m_onGround, m_swimming, m_dead, m_tamed;
+    protected float m_swimLevel;
     protected Collider m_lastGroundCollider;
     protected int m_level = 1;
 
@@ -94,7 +94,6 @@ public partial class Character : MonoBehaviour, Hoverable
     public virtual bool IsDead() => m_dead;
     public bool IsTamed() => Zdo == null ? m_tamed : Zdo.GetBool("tamed", m_tamed);
     public void SetTamed(bool tamed) { m_tamed = tamed; if (Zdo != null) m_nview.InvokeRPC("RPC_SetTamed", tamed); }
-    public int GetLevel() => m_level;
     public void SetLevel(int level) { m_level = Mathf.Max(1, level); if (Zdo != null && m_nview.IsOwner()) Zdo.Set("level", m_level); }
     public bool IsPlayer() => this is Player;
     public bool IsBoss() => m_boss;
@@ -118,10 +117,8 @@ public partial class Character : MonoBehaviour, Hoverable
     protected void RPC_Damage(long sender, HitData hit)
     {
         if (!m_nview.IsOwner() || IsDead() || GetHealth() <= 0f || hit == null) return;
-        Character attacker = hit.GetAttacker();
-        if (attacker != null && attacker != this && !BaseAI.IsEnemy(attacker, this) && hit.m_hitType != HitData.HitType.PlayerHit) return;
         m_lastHit = hit;
-        if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), attacker);
+        if (m_baseAI != null) m_baseAI.OnDamaged(hit.GetTotalDamage(), hit.GetAttacker());
         ApplyDamage(hit, true, true);
         if (hit.m_damage.m_fire > 0f) AddFireDamage(hit.m_damage.m_fire, 0);
         if (hit.m_damage.m_spirit > 0f) AddSpiritDamage(hit.m_damage.m_spirit, 0);
@@ -139,7 +136,8 @@ public partial class Character : MonoBehaviour, Hoverable
         if (mod == HitData.DamageModifier.Resistant) damage *= 0.5f;
         if (mod == HitData.DamageModifier.Weak) damage *= 1.5f;
         Zdo.Set(ZDOVars.s_health, Mathf.Max(0f, GetHealth() - damage));
-        if (showDamageText && (IsPlayer() || hit.GetAttacker() is Player))
+        Character attacker = hit.GetAttacker();
+        if (showDamageText && (IsPlayer() || IsTamed() || attacker != null && (attacker.IsPlayer() || attacker.IsTamed())))
             Host.Print("[Damage] " + DisplayName() + " -" + damage.ToString("0.#") + " (" + GetHealth().ToString("0.#") + "/" + GetMaxHealth().ToString("0") + ")");
         CheckDeath();
     }
@@ -194,7 +192,7 @@ public partial class Character : MonoBehaviour, Hoverable
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     public virtual string GetHoverName() => DisplayName();
-    public virtual string GetHoverText() => GetHoverName();
+    public virtual string GetHoverText() { Tameable tame = GetComponent<Tameable>(); return tame != null ? tame.GetHoverText() : GetHoverName(); }
 
     public Vector3 GetCenterPoint() => m_collider == null ? transform.position + Vector3.up : transform.TransformPoint(m_collider.center);
     public Vector3 GetTopPoint() => m_collider == null ? transform.position + Vector3.up * 2f : transform.TransformPoint(m_collider.center + Vector3.up * (m_collider.height * 0.5f));
@@ -210,7 +208,6 @@ public partial class Character : MonoBehaviour, Hoverable
 
     public void SetMoveDir(Vector3 dir) { dir.y = 0f; m_moveDir = dir.sqrMagnitude > 1f ? dir.normalized : dir; }
     public void SetRun(bool run) { m_run = run; }
-    public void SetWalk(bool walk) { m_walk = walk; }
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 1e-6f) m_lookDir = dir.normalized; }
 
     public void ForceJump(Vector3 vel, bool effects = true)
@@ -218,7 +215,6 @@ public partial class Character : MonoBehaviour, Hoverable
         if (m_body == null || IsDead()) return;
         m_body.linearVelocity = vel;
         m_onGround = false;
-        m_lastGroundTouch = Time.time;
     }
     protected void Jump()
     {
@@ -243,7 +239,7 @@ public partial class Character : MonoBehaviour, Hoverable
             m_lastGroundCollider = hit.collider;
             m_groundTiltNormal = hit.normal;
         }
-        if (best < float.MaxValue && GetVelocity().y <= 0.1f) { m_onGround = true; m_lastGroundTouch = Time.time; }
+        if (best < float.MaxValue && GetVelocity().y <= 0.1f) m_onGround = true;
         else if (best == float.MaxValue) m_groundTiltNormal = Vector3.Lerp(m_groundTiltNormal, Vector3.up, Mathf.Clamp01(dt * 5f));
     }
 
@@ -266,7 +262,7 @@ public partial class Character : MonoBehaviour, Hoverable
         if (m_body == null) return;
         bool canMove = CanMove();
         Vector3 dir = canMove ? m_moveDir : Vector3.zero;
-        float speed = m_swimming ? m_swimSpeed : m_run ? m_runSpeed * GetRunSpeedFactor() : m_walk || m_crouchToggled ? m_walkSpeed : m_speed;
+        float speed = m_swimming ? m_swimSpeed : m_run ? m_runSpeed * GetRunSpeedFactor() : m_crouchToggled ? m_walkSpeed : m_speed;
         m_seman.ApplyStatusEffectSpeedMods(ref speed, dir);
         Vector3 vel = m_body.linearVelocity;
         float accel = m_onGround || m_swimming || m_flying ? 1f : 0.1f;

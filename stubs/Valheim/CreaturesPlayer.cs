@@ -381,6 +381,7 @@ public partial class EnemyHud : MonoBehaviour
         {
             hud = new HudData { m_character = c, m_gui = new GameObject("EnemyHud " + c.DisplayName()) };
             hud.m_gui.transform.SetParent(transform, false);
+            hud.m_gui.AddComponent<RectTransform>();
             hud.m_name = hud.m_gui.AddComponent<TextMesh>();
             m_huds[c] = hud;
         }
@@ -393,6 +394,6 @@ public partial class EnemyHud : MonoBehaviour
         int row = 0;
         foreach (HudData hud in m_huds.Values)
             if (hud.m_character != null)
-                GUI.Label(new Rect(Screen.width - 260, 10 + 40 * row++, 250, 36), ((TextMesh)hud.m_name).text + " [" + Mathf.RoundToInt(hud.m_healthFraction * 100f) + "%]", GUI.skin.label);
+                GUI.Label(new Rect(Screen.width - 260, 10 + 40 * row++ - ((RectTransform)hud.m_gui.transform).anchoredPosition.y, 250, 36), ((TextMesh)hud.m_name).text + " [" + Mathf.RoundToInt(hud.m_healthFraction * 100f) + "%]", GUI.skin.label);
     }
 }

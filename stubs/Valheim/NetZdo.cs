@@ -70,7 +70,6 @@ public partial class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
     public long GetOwner() => m_owner;
     public void SetOwner(long uid) => m_owner = uid;
-    public bool HasOwner() => m_owner != 0L;
     public bool IsOwner() => m_owner != 0L && m_owner == ZDOMan.GetSessionID();
 
     public void Set(int key, int value) => Put(key, value);
@@ -196,25 +195,9 @@ public partial class ZPackage
     }
     public byte[] GetArray() => m_stream.ToArray();
     public void Write(int v) => m_writer.Write(v);
-    public void Write(uint v) => m_writer.Write(v);
-    public void Write(long v) => m_writer.Write(v);
     public void Write(float v) => m_writer.Write(v);
-    public void Write(double v) => m_writer.Write(v);
-    public void Write(bool v) => m_writer.Write(v);
     public void Write(string v) => m_writer.Write(v ?? "");
-    public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-    public void Write(Quaternion v) { Write(v.x); Write(v.y); Write(v.z); Write(v.w); }
-    public void Write(ZDOID v) { Write(v.UserID); Write(v.ID); }
-    public void Write(byte[] v) { Write(v.Length); m_writer.Write(v); }
     public int ReadInt() => m_reader.ReadInt32();
-    public uint ReadUInt() => m_reader.ReadUInt32();
-    public long ReadLong() => m_reader.ReadInt64();
     public float ReadSingle() => m_reader.ReadSingle();
-    public double ReadDouble() => m_reader.ReadDouble();
-    public bool ReadBool() => m_reader.ReadBoolean();
     public string ReadString() => m_reader.ReadString();
-    public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
-    public ZDOID ReadZDOID() => new ZDOID(ReadLong(), ReadUInt());
-    public byte[] ReadByteArray() => m_reader.ReadBytes(ReadInt());
 }

@@ -76,8 +76,8 @@ public static partial class VanillaWorld
     // Puts the world's things in their places: berries and mushrooms near the spawn, a camp, a door in a wall, fish in the shallows, a ship at sea.
     internal static void Populate()
     {
-        Place("RaspberryBush", 8f, 12f); Place("RaspberryBush", 10f, 14f); Place("RaspberryBush", -6f, 16f);
-        Place("Pickable_Mushroom", 12f, -8f); Place("Pickable_Mushroom", -10f, -12f);
+        Place("RaspberryBush", 6f, 8f); Place("RaspberryBush", 8f, 10f); Place("RaspberryBush", -5f, 9f);
+        Place("Pickable_Mushroom", 9f, -6f); Place("Pickable_Mushroom", -7f, -8f);
         Place("fire_pit", -8f, -6f); Place("piece_workbench", -12f, -2f);
         Place("wood_door", 0f, -20f); Place("wood_wall_roof", -3f, -20f); Place("wood_wall_roof", 3f, -20f);
         for (int i = 0; i < 4; i++) Place("Fish1", 112f + i * 3f, -6f + i * 4f, 0f, 28.8f);
