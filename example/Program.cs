@@ -62,7 +62,7 @@ public static class Example
         {
             Character best = null;
             foreach (Character c in Character.GetAllCharacters())
-                if (c != player && c.gameObject.name.StartsWith(what, StringComparison.OrdinalIgnoreCase) && (best == null ||
+                if (c != player && (c.gameObject.name.StartsWith(what, StringComparison.OrdinalIgnoreCase) || c.m_name == what) && (best == null ||
                     Vector3.Distance(c.transform.position, player.transform.position) < Vector3.Distance(best.transform.position, player.transform.position))) best = c;
             if (best == null) { Host.Print("No " + what + " is loaded."); return; }
             target = best.GetCenterPoint();

@@ -86,9 +86,9 @@ namespace UnityEngine
         {
             get
             {
-                var box = new Bounds(transform.TransformPoint(center), Vector3.zero);
-                for (int i = 0; i < 8; i++) box.Encapsulate(transform.TransformPoint(center + new Vector3((i & 1) == 0 ? -size.x / 2 : size.x / 2, (i & 2) == 0 ? -size.y / 2 : size.y / 2, (i & 4) == 0 ? -size.z / 2 : size.z / 2)));
-                return box;
+                Quaternion r = transform.rotation; Vector3 s = Vector3.Scale(transform.lossyScale, size) * 0.5f;
+                Vector3 ax = r * new Vector3(s.x, 0, 0), ay = r * new Vector3(0, s.y, 0), az = r * new Vector3(0, 0, s.z);
+                return new Bounds(transform.TransformPoint(center), 2 * new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x), Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z)));
             }
         }
         internal override float Distance(Vector3 p) { Vector3 q = Local(p); return (p - transform.TransformPoint(center + Clamp(q))).magnitude; }

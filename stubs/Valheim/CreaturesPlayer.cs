@@ -8,7 +8,6 @@ public partial class Humanoid : Character
 {
     [Serializable] public partial class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
     [Serializable] public partial class RandomItem { public GameObject m_prefab; public float m_chance = 0.5f; }
-    static readonly int s_itemsGiven = "humanoid.itemsGiven".GetStableHashCode();
 
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomArmor = new GameObject[0], m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
@@ -24,10 +23,10 @@ public partial class Humanoid : Character
         m_inventory = new Inventory("Inventory", null, 8, 4);
     }
 
+    // A creature's gear is made anew each time it is loaded (it is not saved), as in the game.
     protected virtual void Start()
     {
-        if (m_nview == null || !m_nview.IsValid() || !m_nview.IsOwner() || m_nview.GetZDO().GetBool(s_itemsGiven)) return;
-        m_nview.GetZDO().Set(s_itemsGiven, true);
+        if (m_nview == null || !m_nview.IsValid()) return;
         foreach (GameObject prefab in m_defaultItems) GiveItem(prefab);
         if (m_randomWeapon.Length > 0) GiveItem(m_randomWeapon[UnityEngine.Random.Range(0, m_randomWeapon.Length)]);
         if (m_randomArmor.Length > 0) GiveItem(m_randomArmor[UnityEngine.Random.Range(0, m_randomArmor.Length)]);

@@ -30,7 +30,7 @@ public partial class Terminal : MonoBehaviour
         if (words.Length == 0) return false;
         if (!commands.TryGetValue(words[0].ToLowerInvariant(), out Command c)) { AddString("Unknown command: " + words[0]); return false; }
         try { c.run(words.Skip(1).ToArray(), this); }
-        catch (Exception e) { Host.Print("[Error  : Console] " + words[0] + ": " + e); }
+        catch (Exception e) { Host.Print("[Error  : Console] " + words[0] + ": " + e.GetType().Name + ": " + e.Message); }
         return true;
     }
 }

@@ -43,7 +43,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
 
     string ItemName() { ItemDrop drop = m_itemPrefab ? m_itemPrefab.GetComponent<ItemDrop>() : null; return m_overrideName.Length > 0 ? m_overrideName : drop != null ? drop.m_itemData.m_shared.m_name : name; }
     public string GetHoverName() => Localization.instance.Localize(ItemName());
-    public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(ItemName() + "\n[<b>$KEY_Use</b>] Pick");
+    public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(ItemName() + "\n[$KEY_Use] Pick");
     public bool CanBePicked() => m_nview != null && m_nview.IsValid() && !m_picked;
 
     public bool Interact(Humanoid user, bool hold, bool alt)
@@ -155,7 +155,7 @@ public partial class Ship : MonoBehaviour, Hoverable, Interactable
     }
 
     public string GetHoverName() => "Ship";
-    public string GetHoverText() => Localization.instance.Localize("Ship\n[<b>$KEY_Use</b>] " + (m_controller ? "Leave the helm" : "Steer"));
+    public string GetHoverText() => Localization.instance.Localize("Ship\n[$KEY_Use] " + (m_controller ? "Leave the helm" : "Steer"));
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -229,7 +229,7 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
     bool IsOpen() => m_nview != null && m_nview.IsValid() && m_nview.GetZDO().GetInt(ZDOVars.s_state) != 0;
 
     public string GetHoverName() => m_name;
-    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[<b>$KEY_Use</b>] " + (IsOpen() ? "Close" : "Open"));
+    public string GetHoverText() => Localization.instance.Localize(m_name + "\n[$KEY_Use] " + (IsOpen() ? "Close" : "Open"));
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
@@ -255,7 +255,7 @@ public partial class Teleport : MonoBehaviour, Hoverable, Interactable
     public Vector3 m_targetPoint;
     public string m_text = "Enter";
     public string GetHoverName() => m_text;
-    public string GetHoverText() => Localization.instance.Localize("[<b>$KEY_Use</b>] " + m_text);
+    public string GetHoverText() => Localization.instance.Localize("[$KEY_Use] " + m_text);
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
