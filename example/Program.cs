@@ -10,11 +10,11 @@ using ValheimAICompanion;
 
 public static class Example
 {
-    public static Plugin Boot(string configDir = null)
+    public static Plugin Boot(string configDir = null, string worldFile = null)
     {
         Host.Reset();
         Paths.ConfigPath = configDir ?? Path.Combine(Directory.GetCurrentDirectory(), "BepInEx", "config");
-        StandInWorld.Start();
+        StandInWorld.Start(worldFile);
         Plugin plugin = new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         CreatureManager.InvokeOnVanillaCreaturesAvailable();
         ItemManager.InvokeOnVanillaItemsAvailable();
@@ -73,8 +73,9 @@ public static class Example
     public static void Main(string[] args)
     {
         Host.Printed += System.Console.WriteLine;
-        Boot();
+        Boot(null, args.Length > 0 ? args[0] : null);
         string line;
         while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit") Do(line);
+        StandInWorld.Save();
     }
 }

@@ -12,7 +12,7 @@ public sealed class CompanionEquipment {
     private readonly Humanoid _humanoid;
     private readonly Inventory _inventory;
     private float _nextCheck;
-    private string _signature = string.Empty;
+    private string _signature;
     private bool _failureLogged;
     private ItemDrop.ItemData _ammoSource;
     private string _ammoType;

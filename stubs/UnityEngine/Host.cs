@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop (Host: frame loop, messages, output sink) plus Time, Input, KeyCode, Screen, Debug and Application (written from the mod's calls).
+// Stand-in for Unity's player loop (Host: frame loop, messages, output sink) plus Time, Input, KeyCode and Screen (written from the mod's calls).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -88,10 +88,10 @@ namespace UnityEngine
             else if (!(obj is Component)) obj.destroyed = true;
         }
 
-        static void Each(string message, Func<MonoBehaviour, bool> when = null)
+        static void Each(string message)
         {
             foreach (MonoBehaviour b in behaviours.ToArray())
-                if (b.on && !b.destroyed && b.started && (when == null || when(b))) Send(b, message);
+                if (b.on && !b.destroyed && b.started) Send(b, message);
         }
 
         static void RunStarts()
@@ -173,7 +173,7 @@ namespace UnityEngine
             foreach (GameObject go in objects.ToArray()) if (!go.destroyed && go.transform.parent == null) DestroyNow(go);
             foreach (GameObject go in objects.ToArray()) DestroyNow(go);
             objects.Clear(); behaviours.Clear(); colliders.Clear(); destroyQueue.Clear();
-            Input.Clear(); Physics.Clear();
+            Input.Clear(); Physics.Clear(); Lines.Clear();
             Random.rng = new System.Random(1234);
         }
     }
@@ -183,7 +183,7 @@ namespace UnityEngine
         internal static float frameTime, frameDelta, fixedTime, unscaled;
         internal static bool inFixed;
         public static float fixedDeltaTime = 0.02f;
-        public static int frameCount;
+        internal static int frameCount;
         public static float time => inFixed ? fixedTime : frameTime;
         public static float deltaTime => inFixed ? fixedDeltaTime : frameDelta;
         public static float unscaledTime => unscaled;
@@ -229,12 +229,5 @@ namespace UnityEngine
     public static partial class Screen
     {
         public static int width = 1920, height = 1080;
-    }
-
-    public static partial class Debug
-    {
-        public static void Log(object message) => Host.Print("[Info   : Unity] " + message);
-        public static void LogWarning(object message) => Host.Print("[Warning: Unity] " + message);
-        public static void LogError(object message) => Host.Print("[Error  : Unity] " + message);
     }
 }

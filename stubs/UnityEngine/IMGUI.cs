@@ -102,6 +102,7 @@ namespace UnityEngine
         public static readonly List<string> Drawn = new List<string>();
         static readonly List<string> controls = new List<string>();
         static string click, clickTarget;
+        static int clickNth = 1, clickSeen;
         static bool clickDisabled;
         static readonly Stack<string> groups = new Stack<string>();
         static string indent = "";
@@ -110,14 +111,15 @@ namespace UnityEngine
         static int? dragged;
         static Vector2 dragFrom;
 
-        public static void Click(string label) { click = label; }
+        // "label #n" clicks the n-th control with that label (e.g. the second "Изменить").
+        public static void Click(string label) { Match m = Regex.Match(label, @"^(.*) #(\d+)$"); click = m.Success ? m.Groups[1].Value : label; clickNth = m.Success ? int.Parse(m.Groups[2].Value) : 1; }
         public static string Screen() => string.Join("\n", Drawn);
 
         internal static void BeginFrame()
         {
             // The clicked label names the last frame's control with that text, or failing that the first starting with it.
             clickTarget = click == null ? null : controls.Find(t => t == click) ?? controls.Find(t => t.StartsWith(click));
-            controls.Clear(); Drawn.Clear(); groups.Clear();
+            controls.Clear(); Drawn.Clear(); groups.Clear(); clickSeen = 0;
             color = Color.white; enabled = true; depth = 0; tooltip = ""; indent = "";
         }
 
@@ -143,7 +145,7 @@ namespace UnityEngine
         {
             string text = Line(content.text, style);
             controls.Add(text);
-            bool hit = click != null && (clickTarget != null ? text == clickTarget : text == click || text.StartsWith(click));
+            bool hit = click != null && (clickTarget != null ? text == clickTarget : text == click || text.StartsWith(click)) && ++clickSeen >= clickNth;
             if (hit && !enabled) { clickDisabled = true; hit = false; }
             else if (hit)
             {

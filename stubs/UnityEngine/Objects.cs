@@ -10,7 +10,7 @@ namespace UnityEngine
     // Marks a field for copying by Instantiate; this stand-in copies every field that is not readonly or [NonSerialized] anyway.
     [AttributeUsage(AttributeTargets.Field)] public sealed partial class SerializeField : Attribute { }
 
-        public partial class Object
+    public partial class Object
     {
         [NonSerialized] internal bool destroyed, destroyQueued;
         [NonSerialized] string objName;
@@ -18,18 +18,20 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
+        // Destroyed, or marked by Destroy (itself, its GameObject or a parent): it reads as null at once; the teardown runs at the end of the frame.
+        internal virtual bool Gone => destroyed || destroyQueued;
+        static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.Gone;
         public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
         public static bool operator !=(Object a, Object b) => !(a == b);
         public static implicit operator bool(Object o) => Alive(o);
 
         public static void Destroy(Object obj)
         {
-            if (!Alive(obj) || obj.destroyQueued) return;
+            if (!Alive(obj)) return;
             obj.destroyQueued = true;
             Host.destroyQueue.Add(obj);
         }
-        public static void DestroyImmediate(Object obj) { if (Alive(obj)) Host.DestroyNow(obj); }
+        public static void DestroyImmediate(Object obj) { if (!ReferenceEquals(obj, null) && !obj.destroyed) Host.DestroyNow(obj); }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
@@ -43,26 +45,23 @@ namespace UnityEngine
             var map = new Dictionary<Object, Object>();
             GameObject copy = CopyTree(source, map);
             copy.name = source.name + "(Clone)";
-            foreach (var pair in map) if (pair.Key is Component from && pair.Value is Component to && !(from is Transform)) CopyFields(from, to, map);
+            foreach (var pair in map) if (pair.Key is Component from && pair.Value is Component to) CopyFields(from, to, map);
             Transform t = copy.transform;
             if (pose.HasValue) { t.SetParent(parent, false); t.position = pose.Value.Item1; t.rotation = pose.Value.Item2; }
             else if (parent != null && worldSpace) { t.SetParent(parent, false); t.position = source.transform.position; t.rotation = source.transform.rotation; }
             else if (parent != null) t.SetParent(parent, false);
             else { t.localPosition = source.transform.position; t.localRotation = source.transform.rotation; }
-            copy.activeSelf_ = source.activeSelf;
+            foreach (var pair in map) if (pair.Key is GameObject from) ((GameObject)pair.Value).activeSelf_ = from.activeSelf;
             Host.Refresh(copy);
             return map[original];
         }
 
         static GameObject CopyTree(GameObject source, Dictionary<Object, Object> map)
         {
-            var copy = new GameObject(source.name) { layer = source.layer };
-            copy.activeSelf_ = map.Count > 0 && source.activeSelf;
+            var copy = new GameObject(source.name) { layer = source.layer, activeSelf_ = false };
+            if (source.transform.GetType() != typeof(Transform)) copy.AddComponent(source.transform.GetType());
             map[source] = copy;
             map[source.transform] = copy.transform;
-            copy.transform.localPosition = source.transform.localPosition;
-            copy.transform.localRotation = source.transform.localRotation;
-            copy.transform.localScale = source.transform.localScale;
             foreach (Component comp in source.components)
             {
                 if (comp is Transform || comp.destroyed) continue;
@@ -83,7 +82,7 @@ namespace UnityEngine
             for (Type t = from.GetType(); t != null && t != typeof(object); t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if (f.IsInitOnly || f.IsNotSerialized) continue;
+                    if (f.IsInitOnly || f.IsDefined(typeof(NonSerializedAttribute))) continue;
                     object value = f.GetValue(from);
                     if (value is IEnumerable && !(value is string) && !(value is Array) && !(value is IList && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>))) continue;
                     f.SetValue(to, CopyValue(value, map));
@@ -109,7 +108,7 @@ namespace UnityEngine
                 foreach (object item in (IList)value) list.Add(CopyValue(item, map));
                 return list;
             }
-            if (type.IsClass && type.IsSerializable && type.Namespace != null && !type.Namespace.StartsWith("System") && !typeof(Delegate).IsAssignableFrom(type))
+            if (type.IsClass && type.IsDefined(typeof(SerializableAttribute), false) && !(type.Namespace ?? "").StartsWith("System") && !typeof(Delegate).IsAssignableFrom(type))
             {
                 object made = Activator.CreateInstance(type, true);
                 CopyFields(value, made, map);
@@ -134,6 +133,7 @@ namespace UnityEngine
             Host.objects.Add(this);
         }
         public GameObject gameObject => this;
+        internal override bool Gone => base.Gone || (transform.parent != null && transform.parent.gameObject.Gone);
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) { if (activeSelf_ == value) return; activeSelf_ = value; Host.Refresh(this); }
@@ -190,6 +190,7 @@ namespace UnityEngine
         [NonSerialized] GameObject owner;
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => owner.transform;
+        internal override bool Gone => base.Gone || owner == null || owner.Gone;
         public override string name { get => owner.name; set => owner.name = value; }
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);

@@ -112,25 +112,23 @@ namespace UnityEngine
             float dx = HeightAt(p.x + e, p.z) - HeightAt(p.x - e, p.z), dz = HeightAt(p.x, p.z + e) - HeightAt(p.x, p.z - e);
             return new Vector3(-dx, 2 * e, -dz).normalized;
         }
-        // Marches along the ray until it passes below the height field, then bisects to the surface.
+        // Marches along the ray (steps of half the height above ground, at least 0.5 m) until it passes below the height field, then bisects to the surface.
         public override bool Raycast(Ray ray, out RaycastHit hit, float maxDistance)
         {
             hit = default;
             float Above(float t) { Vector3 p = ray.GetPoint(t); return p.y - HeightAt(p.x, p.z); }
             if (HeightAt == null || Above(0) <= 0) return false;
-            float step = 0.5f, prev = 0;
-            for (float t = step; prev < maxDistance; prev = t, t = Math.Min(t + step, maxDistance))
+            float limit = Math.Min(maxDistance, 10000f);
+            for (float prev = 0, t; prev < limit; prev = t)
             {
-                if (Above(t) <= 0)
-                {
-                    float lo = prev, hi = t;
-                    for (int i = 0; i < 24; i++) { float mid = (lo + hi) / 2; if (Above(mid) > 0) lo = mid; else hi = mid; }
-                    Vector3 p = ray.GetPoint(hi);
-                    p.y = HeightAt(p.x, p.z);
-                    hit = new RaycastHit { point = p, normal = Normal(p), distance = hi, collider = this };
-                    return true;
-                }
-                if (t >= maxDistance) break;
+                t = Math.Min(prev + Math.Max(0.5f, Above(prev) * 0.5f), limit);
+                if (Above(t) > 0) continue;
+                float lo = prev, hi = t;
+                for (int i = 0; i < 24; i++) { float mid = (lo + hi) / 2; if (Above(mid) > 0) lo = mid; else hi = mid; }
+                Vector3 p = ray.GetPoint(hi);
+                p.y = HeightAt(p.x, p.z);
+                hit = new RaycastHit { point = p, normal = Normal(p), distance = hi, collider = this };
+                return true;
             }
             return false;
         }
@@ -256,7 +254,8 @@ namespace UnityEngine
                 Vector3 probe = new Vector3(to.x, Math.Max(from.y, to.y) + stepUp, to.z);
                 float drop = probe.y - to.y;
                 RaycastHit ground = default; bool landed = false;
-                foreach (RaycastHit h in Hits(probe, Vector3.down, drop, ~(1 << 2) & ~LayerMask.GetMask("character_trigger", "WaterVolume", "hitbox"), QueryTriggerInteraction.Ignore))
+                // Loose items are nothing to stand on (else drops on one spot climb each other).
+                foreach (RaycastHit h in Hits(probe, Vector3.down, drop, ~(1 << 2) & ~LayerMask.GetMask("character_trigger", "WaterVolume", "hitbox", "item"), QueryTriggerInteraction.Ignore))
                 {
                     if (own.Contains(h.collider) || own.Any(c => ignored.Contains((c, h.collider))) || (landed && h.distance >= ground.distance)) continue;
                     ground = h; landed = true;

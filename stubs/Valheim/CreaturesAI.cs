@@ -66,6 +66,8 @@ public partial class BaseAI : MonoBehaviour
         if (a == null || b == null || a == b) return false;
         Character.Faction fa = a.IsTamed() ? Character.Faction.Players : a.GetFaction(), fb = b.IsTamed() ? Character.Faction.Players : b.GetFaction();
         if (fa == fb || fa == Character.Faction.Dverger || fb == Character.Faction.Dverger) return false;
+        // Grazing animals are nobody's enemy: they are hunted, not fought.
+        if (fa == Character.Faction.AnimalsVeg || fb == Character.Faction.AnimalsVeg) return false;
         return true;
     }
 

@@ -98,6 +98,7 @@ public partial class Humanoid : Character
         if (victim == null || victim.IsDead()) return true;
         Vector3 gap = victim.transform.position - transform.position; gap.y = 0f;
         if (!ranged && gap.magnitude > weapon.m_shared.m_attackRange + GetRadius() + victim.GetRadius() + 0.5f) return true;
+        if (!ranged && !m_flying && victim.transform.position.y - GetTopPoint().y > weapon.m_shared.m_attackRange) return true; // a flyer above the head is out of a walker's reach
         var hit = new HitData { m_damage = weapon.GetDamage(), m_point = victim.GetCenterPoint(), m_dir = dir, m_skill = weapon.m_shared.m_skillType, m_hitType = this is Player ? HitData.HitType.PlayerHit : HitData.HitType.EnemyHit };
         if (this is Player player)
         {
@@ -257,7 +258,7 @@ public partial class Player : Humanoid
         SetControls(move.normalized, Input.GetKeyDown(KeyCode.Mouse0), Input.GetKeyDown(KeyCode.Mouse1), Input.GetKeyDown(KeyCode.Space), Input.GetKeyDown(KeyCode.LeftControl), alt);
     }
 
-    static bool InputBlocked() => Console.IsVisible() || Menu.IsVisible() || InventoryGui.IsVisible() || Chat.instance != null && Chat.instance.HasFocus();
+    static bool InputBlocked() => Jotunn.Managers.GUIManager.InputBlocked || Console.IsVisible() || Menu.IsVisible() || InventoryGui.IsVisible() || Chat.instance != null && Chat.instance.HasFocus();
 
     bool Interact(GameObject go, bool hold, bool alt)
     {

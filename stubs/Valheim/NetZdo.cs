@@ -12,6 +12,7 @@ public static partial class StringExtensionMethods
     {
         uint h = 2166136261;
         foreach (char c in str) { h ^= c; h *= 16777619; }
+        s_names[(int)h] = str;
         return (int)h;
     }
 }
@@ -56,7 +57,7 @@ public partial class ZDO
     internal Quaternion m_rotation = Quaternion.identity;
     internal long m_owner;
     internal bool m_destroyed;
-    readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
+    internal readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
 
     T Get<T>(int key, T def) => m_values.TryGetValue((typeof(T), key), out object v) ? (T)v : def;
     void Put<T>(int key, T value) => m_values[(typeof(T), key)] = value;
@@ -119,7 +120,7 @@ public partial class ZDOMan
     internal readonly long m_sessionID;
     internal readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
     readonly List<ZDO> m_all = new List<ZDO>();
-    uint m_nextUid = 1;
+    internal uint m_nextUid = 1;
     float m_releaseTimer;
 
     internal ZDOMan(long sessionID) { m_sessionID = sessionID; instance = this; }
@@ -144,10 +145,10 @@ public partial class ZDOMan
         zdo.m_destroyed = true;
     }
 
-    // Adds the ZDOs made from that prefab, a slice per call; true once the whole list was walked.
+    // Adds the ZDOs made from that prefab, a small slice per call (the game walks a few zone sectors a frame); true once the whole list was walked.
     public bool GetAllZDOsWithPrefabIterative(string prefab, List<ZDO> zdos, ref int index)
     {
-        int hash = prefab.GetStableHashCode(), end = Math.Min(m_all.Count, index + 256);
+        int hash = prefab.GetStableHashCode(), end = Math.Min(m_all.Count, index + 4);
         for (; index < end; index++) if (m_all[index].m_prefab == hash) zdos.Add(m_all[index]);
         return index >= m_all.Count;
     }

@@ -87,6 +87,28 @@ public static partial class VanillaCreatures
         return c;
     }
 
+    // The wolf's animated model: its skeleton (legs, neck and head below CG) and an idle clip whose first frame is the rest pose.
+    static void Skeleton(GameObject wolf)
+    {
+        Transform model = Child(wolf, "WolfSmooth", Vector3.zero).transform;
+        foreach (string path in new[] { "CG/Pelvis/Spine/L Thigh/L Calf/L HorseLink/L Foot", "CG/Pelvis/Spine/R Thigh/R Calf/R HorseLink/R Foot", "CG/Pelvis/Spine/Spine1/Spine2/Neck/Head",
+            "CG/Pelvis/Spine/Spine1/Spine2/Neck/L Clavicle/L UpperArm/L Forearm/L Hand", "CG/Pelvis/Spine/Spine1/Spine2/Neck/R Clavicle/R UpperArm/R Forearm/R Hand" })
+        {
+            Transform t = model;
+            foreach (string bone in path.Split('/'))
+                t = t.Find(bone) ?? Child(t.gameObject, bone, bone == "CG" ? new Vector3(0f, 0.7f, 0f) : bone.EndsWith("Thigh") || bone.EndsWith("Clavicle")
+                    ? new Vector3(bone[0] == 'L' ? -0.15f : 0.15f, 0f, 0f) : bone[1] == ' ' ? new Vector3(0f, -0.15f, 0f) : new Vector3(0f, 0f, 0.15f)).transform;
+        }
+        var idle = new AnimationClip { name = "C_Idle01" };
+        foreach (Transform bone in model.GetComponentsInChildren<Transform>())
+        {
+            string path = bone.name;
+            for (Transform up = bone.parent; up != model && bone != model; up = up.parent) path = up.name + "/" + path;
+            if (bone != model) idle.firstFrame.Add((path, bone.localPosition, bone.localRotation));
+        }
+        model.gameObject.AddComponent<Animator>().runtimeAnimatorController = new RuntimeAnimatorController { animationClips = new[] { idle } };
+    }
+
     static StatusEffect Effect(StatusEffect se, string name, float ttl)
     {
         se.name = name; se.m_name = name; se.m_ttl = ttl;
@@ -153,6 +175,7 @@ public static partial class VanillaCreatures
         wolf.gameObject.AddComponent<Tameable>().m_petEffect = Effect(pet);
         wolf.gameObject.AddComponent<Procreation>();
         wolf.gameObject.AddComponent<CharacterDrop>().m_drops.AddRange(new[] { Drop(pelt, 1, 2), Drop(fang, 0, 1), Drop(trophyWolf, 1, 1, 0.1f) });
+        Skeleton(wolf.gameObject);
 
         Humanoid lox = Creature<Humanoid>("Lox", "Lox", Character.Faction.PlainsMonsters, 1000f, 1.5f, 3f, new Color(0.4f, 0.3f, 0.2f));
         lox.m_speed = 3f; lox.m_runSpeed = 7f; lox.m_swimSpeed = 2f; lox.m_swimDepth = 2f;

@@ -1,5 +1,6 @@
 // Stand-in for starting the game's world: StandInWorld makes the singletons, the terrain, the dungeon, the prefabs and the local player, and registers the stand-in's dev console commands.
 using System.Globalization;
+using System.IO;
 using UnityEngine;
 
 public static partial class StandInWorld
@@ -35,8 +36,10 @@ public static partial class StandInWorld
         t.m_targetPoint = target; t.m_text = text;
     }
 
-    // Starts one world that is its own server and returns the local player.
-    public static Player Start()
+    static string s_worldFile;
+
+    // Starts one world that is its own server (with the objects saved in the world file, if given) and returns the local player.
+    public static Player Start(string worldFile = null)
     {
         var main = new GameObject("_GameMain");
         main.AddComponent<ZNet>().m_netTime = 1800 * 1.3;
@@ -90,27 +93,43 @@ public static partial class StandInWorld
         VanillaCreatures.Register();
         VanillaWorld.Register();
         VanillaWorld.Populate();
+        ZDOMan.instance.m_firstSavedUid = ZDOMan.instance.m_nextUid;
+        s_worldFile = worldFile;
+        if (worldFile != null && File.Exists(worldFile)) ZDOMan.instance.Load(worldFile);
         RegisterCommands();
         Game.instance.m_worldSpawn = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
         return Game.instance.SpawnPlayer(Game.instance.m_worldSpawn);
     }
+
+    // Saves the world's objects into the world file it was started with.
+    public static void Save() { if (s_worldFile != null && ZDOMan.instance != null) ZDOMan.instance.Save(s_worldFile); }
 
     static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     static void RegisterCommands()
     {
         Terminal.AddCommand("help", "list the commands", (args, t) => { foreach (var pair in Terminal.commands) t.AddString(pair.Key + " - " + pair.Value.help); });
-        Terminal.AddCommand("spawn", "spawn <prefab> [n]: makes it 3 m ahead", Spawn);
+        Terminal.AddCommand("spawn", "spawn <prefab> [n] [m]: makes it m (3) metres ahead", Spawn);
         Terminal.AddCommand("goto", "goto <x> <z> | goto dungeon | goto sea", Goto);
         Terminal.AddCommand("time", "time night|dawn|day: skips the clock forward", SkipTime);
-        Terminal.AddCommand("hurt", "hurt <n>: the player takes n damage", (args, t) =>
+        Terminal.AddCommand("hurt", "hurt <n> [creature]: the player takes n damage (a creature just loses n health)", (args, t) =>
         {
-            Player p = Player.m_localPlayer;
-            if (!p || args.Length != 1) { t.AddString("hurt <n>"); return; }
-            var hit = new HitData { m_point = p.transform.position, m_dir = Vector3.down };
+            Player p = Player.m_localPlayer; Character c = p;
+            if (p && args.Length == 2) { c = null; foreach (Character o in Character.GetAllCharacters()) if (o != p && (o.DisplayName() == args[1] || ZNetView.PrefabName(o.gameObject.name) == args[1])) c = o; }
+            if (!c || args.Length < 1 || args.Length > 2) { t.AddString("hurt <n> [creature]"); return; }
+            var hit = new HitData { m_point = c.transform.position, m_dir = Vector3.down };
             hit.m_damage.m_damage = F(args[0]);
-            p.Damage(hit);
-            t.AddString("Player health " + p.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + ".");
+            if (c == p) c.Damage(hit); else c.SetHealth(c.GetHealth() - F(args[0]));
+            t.AddString(c.DisplayName() + " health " + c.GetHealth().ToString("0.#", CultureInfo.InvariantCulture) + ".");
+        });
+        Terminal.AddCommand("where", "where <creature>: where the nearest one of that name or prefab stands", (args, t) =>
+        {
+            Player p = Player.m_localPlayer; Character best = null;
+            foreach (Character c in Character.GetAllCharacters())
+                if (p && c != p && args.Length == 1 && (c.DisplayName() == args[0] || ZNetView.PrefabName(c.gameObject.name) == args[0]) && (!best || Vector3.Distance(c.transform.position, p.transform.position) < Vector3.Distance(best.transform.position, p.transform.position))) best = c;
+            if (!best) { t.AddString("where <creature>: none is loaded."); return; }
+            Vector3 at = best.transform.position;
+            t.AddString(best.DisplayName() + " at " + at.x.ToString("0.#", CultureInfo.InvariantCulture) + " " + at.y.ToString("0.#", CultureInfo.InvariantCulture) + " " + at.z.ToString("0.#", CultureInfo.InvariantCulture) + ", " + Vector3.Distance(at, p.transform.position).ToString("0.#", CultureInfo.InvariantCulture) + " m from you.");
         });
         Terminal.AddCommand("give", "give <item> [n]: into the player's inventory", (args, t) =>
         {
@@ -133,7 +152,7 @@ public static partial class StandInWorld
         int n = args.Length > 1 ? int.Parse(args[1], CultureInfo.InvariantCulture) : 1;
         Vector3 forward = p.transform.forward; forward.y = 0f;
         forward = forward.sqrMagnitude > 0.01f ? forward.normalized : Vector3.forward;
-        Vector3 at = p.transform.position + forward * 3f;
+        Vector3 at = p.transform.position + forward * (args.Length > 2 ? F(args[2]) : 3f);
         for (int i = 0; i < n; i++)
         {
             Vector3 spot = at + new Vector3(i * 1.5f, 0f, 0f);

@@ -10,12 +10,17 @@ using Xunit;
 public abstract class HatiTest
 {
     protected readonly Plugin Plugin;
+    // A world file the test starts from (the stand-in world's plain text format), or none.
+    protected virtual string WorldText => null;
 
     protected HatiTest()
     {
         string config = Path.Combine(Path.GetTempPath(), "hati-tests", GetType().Name);
         if (Directory.Exists(config)) Directory.Delete(config, true);
-        Plugin = Example.Boot(config);
+        Directory.CreateDirectory(config);
+        string world = WorldText == null ? null : Path.Combine(config, "world.txt");
+        if (world != null) File.WriteAllText(world, WorldText);
+        Plugin = Example.Boot(config, world);
         Host.Lines.Clear();
     }
 

@@ -1,0 +1,127 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using ValheimAICompanion;
+using Xunit;
+
+public class ConsoleTests : HatiTest
+{
+    static List<ZDO> Zdos(string prefab = Plugin.DogPrefabName)
+    {
+        var all = new List<ZDO>(); int i = 0;
+        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, all, ref i)) { }
+        return all;
+    }
+    static DogMode Mode() => (DogMode)Zdos().Single().GetInt("aifriend.dog.mode");
+    static Character Wolf() => Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
+    static void Wheel(string at) => Do("mouse 960 540", "hold Mouse3", "mouse " + at, "release Mouse3", "wait 0.5");
+
+    [Fact]
+    public void J02_DogSpawnsOwnedAtTheRightAndASecondCallCallsIt()
+    {
+        Player player = Player.m_localPlayer;
+        Vector3 right = player.transform.position + player.transform.right * 2f;
+        Do("console companion dog", "console companion dog", "wait 1");
+        AssertSaw("Ищу Хати в этом мире...");
+        AssertSaw("Уже проверяю, есть ли Хати в этом мире.");
+        AssertSaw("Хати теперь рядом с тобой.");
+        ZDO dog = Zdos().Single();
+        Assert.Equal(player.GetPlayerID(), dog.GetLong("aifriend.dog.owner"));
+        Assert.Equal(DogMode.Follow, Mode());
+        Assert.InRange(Vector3.Distance(new Vector3(dog.GetPosition().x, right.y, dog.GetPosition().z), right), 0f, 0.5f);
+        Do("console goto 0 200", "wait 1");
+        Assert.Null(Wolf());
+        Do("console companion dog", "wait 1");
+        AssertSaw("Хати уже существует. Зову его к тебе.");
+        AssertSaw("Хати услышал. Он вернётся к тебе на суше.");
+        Assert.Single(Zdos());
+        Do("console goto dungeon", "console companion dog", "wait 1");
+        AssertSaw("Впервые вызови Хати снаружи.");
+        Assert.Single(Zdos());
+    }
+
+    [Fact]
+    public void J03_FollowAndStayAtTheAimedGround()
+    {
+        Do("console companion dog", "wait 2", "console companion dogstay", "wait 0.5");
+        AssertSaw("Наведи прицел на доступную точку земли или пола, затем выбери «Место».");
+        Do("aim 6 34 -6", "console companion dogstay", "wait 3");
+        AssertSaw("Хати идёт к месту и будет ждать.");
+        Assert.Equal(DogMode.Stay, Mode());
+        Vector3 stay = Zdos().Single().GetVec3("aifriend.dog.stayPoint", Vector3.zero);
+        Assert.InRange(Vector3.Distance(new Vector3(stay.x, 0f, stay.z), new Vector3(6f, 0f, -6f)), 0f, 1.5f);
+        Do("console companion dogfollow", "wait 0.5");
+        AssertSaw("Хати идёт к тебе.");
+        Assert.Equal(DogMode.Follow, Mode());
+    }
+
+    [Fact]
+    public void J04_J05_StatusAndDismissDropThePocketAboveTheWolf()
+    {
+        Do("console companion status");
+        AssertSaw("Хати 0.7.37: пока не найден");
+        Do("console companion dismissdog");
+        AssertSaw("Хати не загружен рядом. Подойди к нему и повтори команду.");
+        Do("console companion dog", "wait 2", "press F6", "click Искать добычу", "press F6", "wait 4", "console companion status");
+        AssertSaw("Хати 0.7.37: Gather");
+        AssertSaw("Выносливость Хати: максимум 100.");
+        AssertSaw("Карман: 1/15, вес 0.3/150.");
+        Vector3 at = Wolf().transform.position;
+        Do("console companion dismissdog");
+        AssertSaw("Хати убран из этого мира. Его можно вернуть командой companion dog.");
+        Assert.Null(Wolf());
+        Assert.Empty(Zdos());
+        ZDO berries = Zdos("Raspberry").Single();
+        Assert.Equal(3, berries.GetInt("stack"));
+        Assert.InRange(berries.GetPosition().y - at.y, 0.4f, 1.6f);
+    }
+
+    [Fact]
+    public void J06_DismissBjornAndTheHelpAndNoWorldLines()
+    {
+        Do("console companion dismissbjorn", "wait 0.5");
+        AssertSaw("Ищу Бьёрна, созданного этим модом...");
+        AssertSaw("Бьёрн, принадлежащий тебе, не найден в этом мире.");
+        Do("console companion", "console companion a b", "console companion bark");
+        Assert.Equal(3, Host.Lines.Count(l => l == "companion dog | dogfollow | dogstay | dismissdog | status | dismissbjorn"));
+        Object.Destroy(Player.m_localPlayer.gameObject);
+        Do("wait 0.1", "console companion status");
+        AssertSaw("Enter a world first.");
+    }
+
+    // Issue 4: Fish and Home (no kennel) sit past Kennel in DogMode; a loaded wolf must take them.
+    [Fact]
+    public void J17_LoadedWolfTakesFishAndHomeOrders()
+    {
+        Do("console companion dog", "wait 2", "press F6", "click Охота на рыб", "wait 0.5");
+        Assert.Contains("[label] Хати ищет рыбу на мелководье.", Screen());
+        Assert.Equal(DogMode.Fish, Mode());
+        Do("press Escape");
+        Wheel("1060 440");
+        Wheel("960 300");
+        AssertSaw("Хати отправился домой.");
+        Assert.Equal(DogMode.Home, Mode());
+    }
+
+    // Issue 4: an unloaded wolf sent home with a kennel marked goes to the kennel, as a loaded one does.
+    [Fact]
+    public void J18_UnloadedWolfSentHomeGoesToItsKennel()
+    {
+        Do("console companion dog", "wait 2", "press F6", "click Дом", "click Отметить будку здесь", "press Escape", "console goto 0 200", "wait 1");
+        Assert.Null(Wolf());
+        Wheel("960 300");
+        Assert.Equal(DogMode.Kennel, Mode());
+    }
+
+    // Issue 4: a ridden wolf runs only the base AI; its update must not call itself again.
+    [Fact]
+    public void J33_RiddenWolfRunsItsAIAndMoves()
+    {
+        Do("console companion dog", "wait 2", "console give AIFriend_HatiSaddle", "aim Хати", "press Alpha1", "wait 1", "press LeftShift+E", "wait 0.5");
+        AssertSaw("[Ride] Stranger mounts Хати.");
+        Vector3 before = Wolf().transform.position;
+        Do("hold W", "wait 2", "release W");
+        Assert.True(Vector3.Distance(Wolf().transform.position, before) > 3f);
+        Assert.True(Player.m_localPlayer.IsAttached());
+    }
+}
