@@ -174,10 +174,14 @@ public partial class BaseAI : MonoBehaviour
         return false;
     }
 
+    // A wall in the way of the body: probes from its middle and from both of its sides.
     bool Blocked(Vector3 dir)
     {
-        foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f, dir, m_character.GetRadius() + 1f, s_blockers, QueryTriggerInteraction.Ignore))
-            if (hit.collider.GetComponentInParent<Character>() != m_character) return true;
+        float r = m_character.GetRadius();
+        Vector3 side = Vector3.Cross(Vector3.up, dir).normalized * r;
+        foreach (Vector3 from in new[] { Vector3.zero, side, -side })
+            foreach (RaycastHit hit in Physics.RaycastAll(transform.position + Vector3.up * 0.5f + from, dir, r + 1f, s_blockers, QueryTriggerInteraction.Ignore))
+                if (hit.collider.GetComponentInParent<Character>() != m_character) return true;
         return false;
     }
 

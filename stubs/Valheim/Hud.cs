@@ -72,6 +72,14 @@ public partial class Hud : MonoBehaviour
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
     public static bool IsUserHidden() => instance && instance.m_userHidden;
+
+    // The crosshair text: what the local player hovers, as its Hoverable describes it.
+    void OnGUI()
+    {
+        GameObject hover = Player.m_localPlayer ? Player.m_localPlayer.GetHoverObject() : null;
+        Hoverable text = hover ? hover.GetComponentInParent<Hoverable>() : null;
+        if (text != null && !m_userHidden) GUI.Label(new Rect(Screen.width / 2f, Screen.height / 2f, 400f, 80f), "[hover] " + text.GetHoverText(), GUI.skin.label);
+    }
 }
 
 public partial class Menu : MonoBehaviour

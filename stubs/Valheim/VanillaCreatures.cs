@@ -148,6 +148,7 @@ public static partial class VanillaCreatures
         Weapon("Bow", "Crude bow", ItemType.Bow, Skills.SkillType.Bows, 50f, pierce: 22f).m_itemData.m_shared.m_ammoType = "$ammo_arrows";
         Weapon("Hammer", "Hammer", ItemType.Tool, Skills.SkillType.None, 1.5f, blunt: 1f).m_itemData.m_shared.m_buildPieces = new PieceTable { name = "_HammerPieceTable" };
         Item("ArrowWood", "Wood arrow", ItemType.Ammo, 100, 0.1f).m_itemData.m_shared.m_ammoType = "$ammo_arrows";
+        Item("ArmorLeatherChest", "Leather tunic", ItemType.Chest, 1, 5f).m_itemData.m_shared.m_armor = 6f;
         ItemDrop[] wolfBites = { Weapon("Wolf_Attack1", "Bite", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 1.5f, slash: 20f),
             Weapon("Wolf_Attack2", "Bite", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 1.5f, slash: 25f),
             Weapon("Wolf_Attack3", "Lunge", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 2f, slash: 15f) };

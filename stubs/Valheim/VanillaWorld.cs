@@ -1,4 +1,4 @@
-// Stand-in for the game's vanilla world prefabs and their places in the stand-in world: berry bush, mushroom, fish, door, fire pit, workbench, ship (written from the mod's calls).
+// Stand-in for the game's vanilla world prefabs and their places in the stand-in world: berry bush, mushroom, fish, door, low wall, fire pit, workbench, ship (written from the mod's calls).
 using UnityEngine;
 
 public static partial class VanillaWorld
@@ -53,6 +53,10 @@ public static partial class VanillaWorld
         Box(wall, new Vector3(0f, 1.25f, 0f), new Vector3(4f, 2.5f, 0.2f));
         wall.AddComponent<Piece>().m_name = "Wood wall";
 
+        GameObject fence = Prefab("wood_wall_half", "piece");
+        Box(fence, new Vector3(0f, 0.5f, 0f), new Vector3(2f, 1f, 0.2f));
+        fence.AddComponent<Piece>().m_name = "Wood wall half";
+
         GameObject fire = Prefab("fire_pit", "piece");
         Box(fire, new Vector3(0f, 0.25f, 0f), new Vector3(1.6f, 0.5f, 1.6f));
         fire.AddComponent<Piece>().m_name = "Campfire";
@@ -73,12 +77,13 @@ public static partial class VanillaWorld
         return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab), p, Quaternion.Euler(0f, yaw, 0f));
     }
 
-    // Puts the world's things in their places: berries and mushrooms near the spawn, a camp, a door in a wall, fish in the shallows, a ship at sea.
+    // Puts the world's things in their places: berries and mushrooms near the spawn, a camp, a door in a wall, a low fence north of the spawn, fish in the shallows, a ship at sea.
     internal static void Populate()
     {
         Place("RaspberryBush", 6f, 8f); Place("RaspberryBush", 8f, 10f); Place("RaspberryBush", -5f, 9f);
         Place("Pickable_Mushroom", 9f, -6f); Place("Pickable_Mushroom", -7f, -8f);
         Place("fire_pit", -8f, -6f); Place("piece_workbench", -12f, -2f);
+        for (int i = 0; i < 4; i++) Place("wood_wall_half", -3f + i * 2f, 30f);
         Place("wood_door", 0f, -20f); Place("wood_wall_roof", -3f, -20f); Place("wood_wall_roof", 3f, -20f);
         for (int i = 0; i < 4; i++) Place("Fish1", 112f + i * 3f, -6f + i * 4f, 0f, 28.8f);
         Place("Karve", 130f, 0f, 90f, ZoneSystem.instance.m_waterLevel);

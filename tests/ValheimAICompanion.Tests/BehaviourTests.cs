@@ -1,4 +1,4 @@
-// Jobs J20-J23: the wolf's behaviour in each mode, driven from the example.
+// Jobs J20-J23: the wolf's behaviour in each mode (spacing, parking, rest, habits, doors and jumps), driven from the example.
 using System.Linq;
 using UnityEngine;
 using ValheimAICompanion;
@@ -6,18 +6,94 @@ using Xunit;
 
 public class BehaviourTests : HatiTest
 {
-    static CompanionDog Dog => Character.GetAllCharacters().Select(c => c.GetComponent<CompanionDog>()).First(c => c != null);
+    static Character Wolf() => Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
+    static float Gap() => Vector3.Distance(Wolf().transform.position, Player.m_localPlayer.transform.position);
 
     [Fact]
-    public void Debug_Door()
+    public void J20_FollowKeepsTheChosenSpacingAndStayParks()
     {
-        Do("console companion dog", "wait 1", "console goto 0 -10", "wait 6", "console goto 0 -32");
-        for (int i = 0; i < 40; i++)
-        {
-            Do("wait 0.25");
-            var d = Dog; var l = new System.Collections.Generic.List<ZDO>(); int k = 0; while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("wood_door", l, ref k)) { } var door = ZNetScene.instance.FindInstance(l[0]).GetComponent<Door>();
-            Host.Print(d.transform.position + " door " + door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state) + " ground " + d.GetComponent<Character>().IsOnGround() + " move " + d.GetComponent<Character>().GetMoveDir() + " vel " + d.GetComponent<Character>().GetVelocity() + " scale " + d.transform.localScale + " r " + d.GetComponent<Character>().GetRadius());
-        }
-        System.IO.File.WriteAllLines("/tmp/dbgD/out.txt", Host.Lines);
+        Do("console companion dog", "wait 1", "press F6", "click Свободно", "click Закрыть", "console goto 25 0", "wait 4");
+        Assert.InRange(Gap(), 9.5f, 10.5f);
+        Do("press F6", "click Близко", "click Закрыть", "console goto 50 0", "wait 4");
+        Assert.InRange(Gap(), 3.5f, 4.5f);
+        Do("aim 50 34 10", "console companion dogstay", "wait 3");
+        Vector3 parked = Wolf().transform.position;
+        Assert.InRange(parked.z, 6f, 10f);
+        Do("console goto 30 0", "wait 10");
+        Assert.True(Vector3.Distance(parked, Wolf().transform.position) < 0.3f, "The wolf left its stay point.");
+        Assert.Contains("Хати идёт к месту и будет ждать.", Host.Lines);
+    }
+
+    [Fact]
+    public void J21_RestAtTheKennelHealsSitsAndSleeps()
+    {
+        Do("console companion dog", "wait 1", "console goto -10 5", "press F6", "click Дом", "click Отметить будку здесь",
+            "click Отправить в будку", "click Закрыть", "wait 3", "console goto -10 0", "aim -10 34 10", "console spawn Greydwarf", "console goto 5 5", "wait 20");
+        AssertSaw("[Death] Greydwarf died.");
+        Character wolf = Wolf();
+        Assert.True(wolf.GetHealth() < wolf.GetMaxHealth());
+        Host.Lines.Clear();
+        Do("wait 30");
+        AssertSaw("[Heal] Хати +");
+        Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
+        Do("console goto -10 1", "wait 15");
+        Assert.Contains("Отдыхает", Screen());
+        Do("wait 140");
+        Assert.Contains("Спит", Screen());
+        GameObject zzz = Host.objects.Find(o => o.name == "Hati sleep Zzz");
+        Assert.True(zzz != null && zzz.activeSelf && zzz.GetComponent<TextMesh>().text == "Zzz");
+        Assert.True(wolf.transform.Find("WolfSmooth/CG").localPosition.y < 0.4f, "The rest rig did not lower the body.");
+        Assert.True(Vector3.Distance(wolf.transform.position, new Vector3(-10f, 34f, 5f)) < 2.5f);
+    }
+
+    [Fact]
+    public void J21_RestRigWithoutItsSkeletonWarnsOnce()
+    {
+        ZNetScene.instance.GetPrefab(Plugin.DogPrefabName).transform.Find("WolfSmooth/CG/Pelvis/Spine/L Thigh").gameObject.name = "Stump";
+        Do("console companion dog", "wait 3");
+        Assert.Single(Host.Lines, l => l.Contains("Hati rest rig unavailable; keeping native visuals."));
+    }
+
+    [Fact]
+    public void J22_NightHowlReunionAndDangerWarning()
+    {
+        Do("console companion dog", "wait 1", "console time night", "wait 5");
+        Assert.True(Saw("[Хати says] Живой. Ну и хорошо.") || Saw("[Хати says] Наконец-то твой запах."), "No reunion greeting.");
+        Do("wait 120");
+        Assert.True(Saw("[Хати says] Луна опять убегает.") || Saw("[Хати says] Ау-у…"), "No howl at night.");
+        AssertSaw("[sound] a wolf howls");
+        Do("press F6", "click Пассивность", "click Закрыть", "aim 0 34 30", "console spawn Greydwarf", "console goto 0 -10", "aim 0 34 -40", "wait 1.5");
+        AssertSaw("[Хати says] Сзади кто-то недобрый. Я его вижу.");
+        AssertSaw("[sound] a wolf growls");
+    }
+
+    [Fact]
+    public void J22_StepsAsideStandsAsideForBuildingAndRestsByTheFire()
+    {
+        Do("console companion dog", "wait 1", "aim Хати", "press LeftControl", "hold W", "wait 1.2", "release W");
+        Assert.Contains("Уступает дорогу", Screen());
+        Do("press LeftControl", "console give Hammer", "press Alpha1", "wait 2");
+        AssertSaw("[Хати says] Строй спокойно. Я постою в стороне.");
+        Do("press Alpha1", "console goto -8 -2", "press F6", "click Дом", "click Отметить дом для возвращения", "click Закрыть", "wait 22");
+        AssertSaw("[Хати says] У огня хорошо. Полежу рядом, а ты занимайся своим.");
+        Assert.InRange(Vector3.Distance(Wolf().transform.position, new Vector3(-8f, 34f, -6f)), 3.5f, 6f);
+    }
+
+    [Fact]
+    public void J22_BlockedWayToTheStayPointIsReported()
+    {
+        Do("console companion dog", "wait 1", "aim 2 34 12", "console companion dogstay", "console spawn wood_wall_roof 3", "wait 20");
+        AssertSaw("[Хати says] Путь закрыт. Покажи другое место или позови меня.");
+        Assert.True(Wolf().transform.position.z < 3f);
+    }
+
+    [Fact]
+    public void J23_OpensTheDoorAndJumpsTheFence()
+    {
+        Do("console companion dog", "wait 1", "console goto 0 -10", "wait 4", "console goto 0 -32", "wait 6");
+        Assert.True(Wolf().transform.position.z < -21f, "The wolf did not pass the door.");
+        Do("console goto 0 22", "wait 5", "console goto 0 42", "wait 6");
+        Assert.True(Wolf().transform.position.z > 31f, "The wolf did not jump the fence.");
+        Assert.InRange(Wolf().transform.position.x, -4f, 4f);
     }
 }

@@ -85,7 +85,9 @@ public class PanelTests : HatiTest
     [Fact]
     public void J10_PreferenceRowsAreSavedOnTheWolf()
     {
-        Do("console companion dog", "wait 2", "press F6", "click Ждать снаружи", "click Близко", "click Тихо", "click Показывать Хати", "wait 1");
+        Do("console companion dog", "wait 3");
+        AssertSaw("[map] pin \"Хати\" at");
+        Do("press F6", "click Ждать снаружи", "click Близко", "click Тихо", "click Показывать Хати", "wait 2.5");
         Assert.Contains("[label] Настройка сохранена для Хати в этом мире.", Screen());
         ZDO zdo = Zdo();
         Assert.Equal(new[] { 1, 0, 2, 0 }, new[] { "dungeons", "followSpacing", "speech", "map" }.Select(k => zdo.GetInt("aifriend.dog." + k, -1)));
@@ -136,13 +138,12 @@ public class PanelTests : HatiTest
     [Fact]
     public void J13_ConversationAnswersLoadedAndNotLoadedAndKeepsTheWolfsLines()
     {
-        Do("console companion dog", "wait 2", "press F6", "click Разговор");
+        Do("console companion dog", "wait 2", "aim 5 0 10", "console companion dogstay", "wait 1", "press F6", "click Разговор");
         foreach (string q in new[] { "Что вокруг?", "Как ты?", "О чём думаешь?", "Молодец" }) Do("click " + q, "wait 0.1");
         string screen = Screen();
-        Assert.Equal(4, screen.Split('\n').Count(l => l == "  [label] ХАТИ"));
+        Assert.Contains("[label] Останусь в указанном месте.", screen);
+        Assert.Equal(5, screen.Split('\n').Count(l => l == "  [label] ХАТИ"));
         Assert.Contains("[label] Молодец.", screen);
-        Do("press F6", "aim 5 0 10", "console companion dogstay", "wait 1", "press F6", "click Разговор");
-        Assert.Contains("[label] Останусь в указанном месте.", Screen());
         Do("press F6", "console goto 200 0", "wait 2", "press F6", "click Разговор", "click Как ты?", "wait 0.1");
         Assert.Contains("[label] Держусь. До встречи берегу лапы.", Screen());
     }

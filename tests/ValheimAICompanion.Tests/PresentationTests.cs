@@ -1,0 +1,24 @@
+using System.Linq;
+using System.Reflection;
+using UnityEngine;
+using ValheimAICompanion;
+using Xunit;
+
+public class PresentationTests : HatiTest
+{
+    [Fact]
+    public void J36_HoverTextPinMistAndWhiteFur()
+    {
+        Do("console companion dog", "wait 2", "aim Хати", "wait 0.2");
+        string screen = Screen();
+        Assert.Contains("[hover] Хати [E] Карман / [Shift + E] Сесть верхом", screen);
+        Assert.Contains("<size=70%>Рядом</size> / Хати", screen);
+        Assert.Single(Minimap.instance.m_pins, p => p.m_name == "Хати");
+        CompanionDog dog = Plugin.FindOwnedDog(Player.m_localPlayer);
+        Assert.All(dog.GetComponentsInChildren<SkinnedMeshRenderer>(), r => Assert.StartsWith("Hati weathered white", r.sharedMaterials[0].name));
+        GameObject aura = (GameObject)typeof(HatiMistAura).GetField("aura", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dog.GetComponent<HatiMistAura>());
+        Assert.True(Vector3.Distance(aura.transform.position, dog.transform.position) < 3f);
+        Do("press F6", "click Приказы", "click Показывать Хати на моей карте", "wait 2.1");
+        Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name.StartsWith("Хати"));
+    }
+}
