@@ -133,9 +133,9 @@ namespace UnityEngine
             Host.objects.Add(this);
         }
         public GameObject gameObject => this;
-        internal override bool Gone => base.Gone || (transform.parent != null && transform.parent.gameObject.Gone);
+        internal override bool Gone => base.Gone || (transform.parent is Transform p && p.gameObject.Gone);
         public bool activeSelf => activeSelf_;
-        public bool activeInHierarchy => activeSelf_ && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
+        public bool activeInHierarchy => activeSelf_ && (!(transform.parent is Transform p) || p.gameObject.activeInHierarchy);
         public void SetActive(bool value) { if (activeSelf_ == value) return; activeSelf_ = value; Host.Refresh(this); }
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
@@ -179,7 +179,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
         public T GetComponentInParent<T>(bool includeInactive)
         {
-            for (Transform t = transform; t != null; t = t.parent)
+            for (Transform t = transform; t is not null; t = t.parent)
                 if (includeInactive || t.gameObject.activeInHierarchy) foreach (T c in t.gameObject.Live().OfType<T>()) return c;
             return default;
         }
@@ -190,7 +190,7 @@ namespace UnityEngine
         [NonSerialized] GameObject owner;
         public GameObject gameObject { get => owner; internal set => owner = value; }
         public Transform transform => owner.transform;
-        internal override bool Gone => base.Gone || owner == null || owner.Gone;
+        internal override bool Gone => base.Gone || owner is null || owner.Gone;
         public override string name { get => owner.name; set => owner.name = value; }
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);

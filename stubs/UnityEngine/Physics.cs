@@ -261,7 +261,15 @@ namespace UnityEngine
                     ground = h; landed = true;
                 }
                 if (landed && body.linearVelocity.y <= 0) { to.y = ground.point.y; body.linearVelocity = new Vector3(body.linearVelocity.x, 0, body.linearVelocity.z); }
-                if ((to.x != from.x || to.z != from.z) && Blocked(own, to) && !Blocked(own, from)) { to.x = from.x; to.z = from.z; body.linearVelocity = new Vector3(0, body.linearVelocity.y, 0); }
+                // A wall in the way: slide along it on one axis, or stop.
+                if ((to.x != from.x || to.z != from.z) && Blocked(own, to) && !Blocked(own, from))
+                {
+                    Vector3 v = body.linearVelocity;
+                    if (!Blocked(own, new Vector3(to.x, to.y, from.z))) { to.z = from.z; v.z = 0; }
+                    else if (!Blocked(own, new Vector3(from.x, to.y, to.z))) { to.x = from.x; v.x = 0; }
+                    else { to.x = from.x; to.z = from.z; v.x = v.z = 0; }
+                    body.linearVelocity = v;
+                }
                 t.position = to;
             }
         }

@@ -13,11 +13,11 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parentT; set => SetParent(value, true); }
-        public Transform root { get { Transform t = this; while (t.parentT != null) t = t.parentT; return t; } }
+        public Transform root { get { Transform t = this; while (t.parentT is not null) t = t.parentT; return t; } }
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
         {
-            if (p == this) throw new ArgumentException("A transform cannot be its own parent.");
+            if (ReferenceEquals(p, this)) throw new ArgumentException("A transform cannot be its own parent.");
             Vector3 pos = position; Quaternion rot = rotation;
             parentT?.children.Remove(this);
             parentT = p;
@@ -25,7 +25,7 @@ namespace UnityEngine
             if (worldPositionStays) { position = pos; rotation = rot; }
             Host.Refresh(gameObject);
         }
-        public bool IsChildOf(Transform other) { for (Transform t = this; t != null; t = t.parentT) if (t == other) return true; return false; }
+        public bool IsChildOf(Transform other) { for (Transform t = this; t is not null; t = t.parentT) if (ReferenceEquals(t, other)) return true; return false; }
         public Transform Find(string path)
         {
             Transform t = this;
@@ -33,7 +33,7 @@ namespace UnityEngine
             {
                 Transform next = null;
                 foreach (Transform c in t.children) if (!c.destroyed && c.gameObject.name == part) { next = c; break; }
-                if (next == null) return null;
+                if (next is null) return null;
                 t = next;
             }
             return t;
@@ -41,15 +41,15 @@ namespace UnityEngine
 
         public Vector3 position
         {
-            get => parentT == null ? localPosition : parentT.TransformPoint(localPosition);
-            set => localPosition = parentT == null ? value : parentT.InverseTransformPoint(value);
+            get => parentT is null ? localPosition : parentT.TransformPoint(localPosition);
+            set => localPosition = parentT is null ? value : parentT.InverseTransformPoint(value);
         }
         public Quaternion rotation
         {
-            get => parentT == null ? localRotation : parentT.rotation * localRotation;
-            set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
+            get => parentT is null ? localRotation : parentT.rotation * localRotation;
+            set => localRotation = parentT is null ? value : Quaternion.Inverse(parentT.rotation) * value;
         }
-        public Vector3 lossyScale => parentT == null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
+        public Vector3 lossyScale => parentT is null ? localScale : Vector3.Scale(parentT.lossyScale, localScale);
         public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
         public Vector3 right => rotation * Vector3.right;
         public Vector3 up => rotation * Vector3.up;
@@ -57,11 +57,11 @@ namespace UnityEngine
         public Vector3 TransformPoint(Vector3 p)
         {
             Vector3 v = localPosition + localRotation * Vector3.Scale(localScale, p);
-            return parentT == null ? v : parentT.TransformPoint(v);
+            return parentT is null ? v : parentT.TransformPoint(v);
         }
         public Vector3 InverseTransformPoint(Vector3 p)
         {
-            Vector3 v = parentT == null ? p : parentT.InverseTransformPoint(p);
+            Vector3 v = parentT is null ? p : parentT.InverseTransformPoint(p);
             v = Quaternion.Inverse(localRotation) * (v - localPosition);
             return new Vector3(v.x / localScale.x, v.y / localScale.y, v.z / localScale.z);
         }

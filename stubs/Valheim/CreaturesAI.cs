@@ -279,11 +279,11 @@ public partial class MonsterAI : BaseAI
         return true;
     }
 
-    // Keeps the target while it is alive, sensed and within the chase distance; looks for a new enemy every 2 s.
+    // Keeps the target while it is alive and sensed, or unsensed but within the chase distance; looks for a new enemy every 2 s.
     [MethodImpl(MethodImplOptions.NoInlining)]
     protected void UpdateTarget(Humanoid humanoid, float dt, out bool canHearTarget, out bool canSeeTarget)
     {
-        if (m_targetCreature != null && (m_targetCreature.IsDead() || Vector3.Distance(transform.position, m_targetCreature.transform.position) > m_maxChaseDistance)) m_targetCreature = null;
+        if (m_targetCreature != null && (m_targetCreature.IsDead() || m_unsensedTime > 1f && Vector3.Distance(transform.position, m_targetCreature.transform.position) > m_maxChaseDistance)) m_targetCreature = null;
         if (m_targetStatic != null && Vector3.Distance(transform.position, m_targetStatic.GetCenter()) > m_maxChaseDistance) m_targetStatic = null;
         if ((m_updateTargetTimer -= dt) <= 0f)
         {

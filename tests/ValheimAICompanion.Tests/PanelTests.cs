@@ -145,7 +145,7 @@ public class PanelTests : HatiTest
         Assert.Equal(5, screen.Split('\n').Count(l => l == "  [label] ХАТИ"));
         Assert.Contains("[label] Молодец.", screen);
         Do("press F6", "console goto 200 0", "wait 2", "press F6", "click Разговор", "click Как ты?", "wait 0.1");
-        Assert.Contains("[label] Держусь. До встречи берегу лапы.", Screen());
+        string s2 = Screen(); Assert.True(s2.Contains("[label] Держусь. До встречи берегу лапы."), s2 + string.Join("\n", Host.Lines.TakeLast(60)));
     }
 
     [Fact]
