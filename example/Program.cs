@@ -73,9 +73,39 @@ public static class Example
     public static void Main(string[] args)
     {
         Host.Printed += System.Console.WriteLine;
+        if (args.Length >= 2 && (args[0] == "--server" || args[0] == "--client")) { Networked(args); return; }
         Boot(null, args.Length > 0 ? args[0] : null);
         string line;
         while ((line = System.Console.ReadLine()) != null && line.Trim() != "quit") Do(line);
+        StandInWorld.Save();
+    }
+
+    // `--server <port> [world file]` or `--client <port>`: the world runs in real time (20 frames a second) so both peers
+    // go on; typed lines are read beside it and played between frames, `wait <s>` lets the frames run that long.
+    static void Networked(string[] args)
+    {
+        bool client = args[0] == "--client";
+        StandInNet.Client = client;
+        Boot(null, !client && args.Length > 2 ? args[2] : null);
+        StandInNet.Start(client, int.Parse(args[1]));
+        var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+        new System.Threading.Thread(() => { string l; while ((l = System.Console.ReadLine()) != null) lines.Add(l); lines.Add("quit"); }) { IsBackground = true }.Start();
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        double frame = 0, waitUntil = 0;
+        while (true)
+        {
+            if (clock.Elapsed.TotalSeconds >= waitUntil && lines.TryTake(out string line))
+            {
+                string[] w = line.Trim().Split(' ', 2);
+                if (w[0] == "quit") break;
+                if (w[0] == "wait" && w.Length > 1) waitUntil = clock.Elapsed.TotalSeconds + F(w[1]); else Do(line);
+                continue;
+            }
+            Host.Step(0.05f);
+            frame += 0.05;
+            int ahead = (int)((frame - clock.Elapsed.TotalSeconds) * 1000);
+            if (ahead > 0) System.Threading.Thread.Sleep(ahead);
+        }
         StandInWorld.Save();
     }
 }

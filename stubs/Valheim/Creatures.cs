@@ -208,6 +208,7 @@ public partial class Character : MonoBehaviour, Hoverable
 
     public void SetMoveDir(Vector3 dir) { dir.y = 0f; m_moveDir = dir.sqrMagnitude > 1f ? dir.normalized : dir; }
     public void SetRun(bool run) { m_run = run; }
+    internal bool m_walk; // set by the AI while it only wanders
     public void SetLookDir(Vector3 dir, float transitionTime = 0f) { if (dir.sqrMagnitude > 1e-6f) m_lookDir = dir.normalized; }
 
     public void ForceJump(Vector3 vel, bool effects = true)
@@ -262,7 +263,7 @@ public partial class Character : MonoBehaviour, Hoverable
         if (m_body == null) return;
         bool canMove = CanMove();
         Vector3 dir = canMove ? m_moveDir : Vector3.zero;
-        float speed = m_swimming ? m_swimSpeed : m_run ? m_runSpeed * GetRunSpeedFactor() : m_crouchToggled ? m_walkSpeed : m_speed;
+        float speed = m_swimming ? m_swimSpeed : m_run ? m_runSpeed * GetRunSpeedFactor() : m_crouchToggled || m_walk ? m_walkSpeed : m_speed;
         m_seman.ApplyStatusEffectSpeedMods(ref speed, dir);
         Vector3 vel = m_body.linearVelocity;
         float accel = m_onGround || m_swimming || m_flying ? 1f : 0.1f;

@@ -144,6 +144,7 @@ public partial class BaseAI : MonoBehaviour
         }
         if (m_randomMoveTarget == Vector3.zero) { StopMoving(); return; }
         if (MoveTo(dt, m_randomMoveTarget, 1f, false)) m_randomMoveTarget = Vector3.zero;
+        m_character.m_walk = true;
     }
 
     // True once within dist of the point; otherwise takes a step toward it.
@@ -189,6 +190,7 @@ public partial class BaseAI : MonoBehaviour
     {
         m_character.SetMoveDir(dir);
         m_character.SetRun(run);
+        m_character.m_walk = false;
         m_character.SetLookDir(dir);
     }
     public void StopMoving() { if (m_character != null) m_character.SetMoveDir(Vector3.zero); }

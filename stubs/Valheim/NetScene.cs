@@ -22,21 +22,21 @@ public partial class ZNet : MonoBehaviour
     ZDOMan m_zdoMan;
     ZRoutedRpc m_routedRpc;
 
-    void Awake() { instance = this; m_zdoMan = new ZDOMan(++s_sessions); m_routedRpc = new ZRoutedRpc(); }
+    void Awake() { instance = this; m_zdoMan = new ZDOMan(++s_sessions + (StandInNet.Client ? 0x1000 : 0)); m_routedRpc = new ZRoutedRpc(); }
     void OnDestroy()
     {
         if (ZDOMan.instance == m_zdoMan) ZDOMan.instance = null;
         if (ZRoutedRpc.instance == m_routedRpc) ZRoutedRpc.instance = null;
         if (instance == this) instance = null;
     }
-    void Update() { m_netTime += Time.deltaTime; m_zdoMan.Update(Time.deltaTime); }
+    void Update() { m_netTime += Time.deltaTime; StandInNet.Update(); m_zdoMan.Update(Time.deltaTime); }
 
     public static long GetUID() => ZDOMan.GetSessionID();
-    public bool IsServer() => true;
+    public bool IsServer() => !StandInNet.Client;
     public bool IsDedicated() => false;
     public double GetTimeSeconds() => m_netTime;
     public DateTime GetTime() => new DateTime((long)(m_netTime * TimeSpan.TicksPerSecond));
-    public ZNetPeer GetServerPeer() => null;
+    public ZNetPeer GetServerPeer() => StandInNet.Client && m_peers.Count > 0 ? m_peers[0] : null;
     public ZNetPeer GetPeer(long uid) => m_peers.Find(p => p.m_uid == uid);
     internal bool IsPeer(long uid) => uid == GetUID() || GetPeer(uid) != null;
 
@@ -104,6 +104,7 @@ public partial class ZNetView : MonoBehaviour
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
         long me = ZNet.GetUID();
+        if (IsValid() && target != me) StandInNet.SendViewRpc(m_zdo.m_uid, method.GetStableHashCode(), parameters);
         if (!IsValid() || (target != Everybody && target != me)) return;
         if (m_functions.TryGetValue(method.GetStableHashCode(), out Delegate f)) ZRoutedRpc.Deliver(f, me, parameters);
     }
@@ -208,6 +209,7 @@ public partial class ZRoutedRpc
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
         long me = ZNet.GetUID();
+        if (targetPeerID != me) StandInNet.SendRouted(targetPeerID, methodName.GetStableHashCode(), parameters);
         if (targetPeerID != Everybody && targetPeerID != me) return;
         if (m_functions.TryGetValue(methodName.GetStableHashCode(), out Delegate f)) Deliver(f, me, parameters);
     }

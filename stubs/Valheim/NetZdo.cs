@@ -143,6 +143,7 @@ public partial class ZDOMan
         if (zdo == null || !zdo.IsOwner() || !m_objectsByID.Remove(zdo.m_uid)) return;
         m_all.Remove(zdo);
         zdo.m_destroyed = true;
+        StandInNet.SendDestroy(zdo.m_uid);
     }
 
     // Adds the ZDOs made from that prefab, a small slice per call (the game walks a few zone sectors a frame); true once the whole list was walked.
@@ -153,16 +154,18 @@ public partial class ZDOMan
         return index >= m_all.Count;
     }
 
-    // There are no remote peers in the one-process world, so nothing has to travel.
-    public void ForceSendZDO(ZDOID id) { }
-    public void ForceSendZDO(long peerID, ZDOID id) { }
-    public void RequestZDO(ZDOID id) { }
+    // Sends the ZDO now (to the one other peer, when linked), or asks the server for it.
+    public void ForceSendZDO(ZDOID id) => StandInNet.Force(id);
+    public void ForceSendZDO(long peerID, ZDOID id) => StandInNet.Force(id);
+    public void RequestZDO(ZDOID id) => StandInNet.RequestZDO(id);
 
     internal void Update(float dt)
     {
         if ((m_releaseTimer += dt) < 2f) return;
         m_releaseTimer = 0f;
-        if (ZNet.instance != null && ZNet.instance.IsServer()) ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), m_sessionID);
+        if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
+        ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), m_sessionID);
+        foreach (ZNetPeer peer in ZNet.instance.m_peers) { ZDO character = GetZDO(peer.m_characterID); if (character != null) ReleaseNearbyZDOS(character.m_position, peer.m_uid); }
     }
 
     // The peer at refPosition takes the ZDOs near it that nobody valid owns and lets go of the ones it left behind.

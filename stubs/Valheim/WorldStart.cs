@@ -92,10 +92,12 @@ public static partial class StandInWorld
 
         VanillaCreatures.Register();
         VanillaWorld.Register();
-        VanillaWorld.Populate();
+        // A client's world comes from the server: it places nothing, loads nothing and plays another profile.
+        if (!StandInNet.Client) VanillaWorld.Populate();
+        else Game.instance.m_playerProfile = new PlayerProfile("Friend", 2);
         ZDOMan.instance.m_firstSavedUid = ZDOMan.instance.m_nextUid;
-        s_worldFile = worldFile;
-        if (worldFile != null && File.Exists(worldFile)) ZDOMan.instance.Load(worldFile);
+        s_worldFile = StandInNet.Client ? null : worldFile;
+        if (s_worldFile != null && File.Exists(worldFile)) ZDOMan.instance.Load(worldFile);
         RegisterCommands();
         Game.instance.m_worldSpawn = new Vector3(0f, ZoneSystem.TerrainHeight(0f, 0f), 0f);
         return Game.instance.SpawnPlayer(Game.instance.m_worldSpawn);

@@ -184,14 +184,4 @@ public class CombatTests : HatiTest
         Assert.Equal(120f, hati.GetMaxHealth());
         AssertSaw("Укус 14.9–18.2 · предел 24.2 · защита 12 · максимум здоровья 120");
     }
-    [Fact]
-    public void Probe()
-    {
-        Do("console companion dog", "wait 2", "console give Club", "press Alpha1");
-        Humanoid w = Make("Wolf", Hati().transform.position.x, Hati().transform.position.z);
-        w.SetTamed(true); Vector3 at = Hati().transform.position; ZNetScene.instance.Destroy(Hati().gameObject); w.transform.position = at;
-        Do("aim Wolf", "press Mouse0", "wait 1");
-        Player me = Player.m_localPlayer;
-        System.Console.WriteLine("PROBE w " + (me.GetCurrentWeapon() == null ? "none" : me.GetCurrentWeapon().m_shared.m_name) + " look " + me.m_lookDir + " wolf " + w.transform.position + " me " + me.transform.position + " since " + me.GetTimeSinceLastAttack() + " items " + me.GetInventory().GetAllItems().Count + " chars " + string.Join(",", Character.GetAllCharacters().Select(c => c.name + c.transform.position + c.GetHealth())) + " " + string.Join("|", Host.Lines));
-    }
 }

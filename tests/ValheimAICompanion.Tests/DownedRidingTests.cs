@@ -17,8 +17,8 @@ public class DownedRidingTests : HatiTest
         Assert.True(done(), "Not reached in " + seconds + " s.");
     }
 
-    // A Lox that the wolf picks a fight with takes it down.
-    static void DownTheWolf() { Do("console spawn Lox"); Until(() => Dog().IsDowned, 25f); }
+    // A Lox spawned beside the wolf (the player turned toward it) takes it down.
+    static void DownTheWolf() { Do("aim Хати", "wait 1", "console spawn Lox"); Until(() => Dog().IsDowned, 25f); }
 
     [Fact]
     public void J31_DownedWolfIsHeldAndRevivedWithMeat()
@@ -59,7 +59,7 @@ public class DownedRidingTests : HatiTest
         Do("console companion dog", "wait 2");
         DownTheWolf();
         Do("console goto 0 -130", "wait 1");
-        Assert.Null(Wolf());
+        Assert.True(Wolf() == null);
         Do("console time dawn", "wait 3");
         AssertSaw("Хати вернулся домой.");
         Assert.Equal(DogLifeState.Alive, Dog().LifeState);
@@ -69,9 +69,11 @@ public class DownedRidingTests : HatiTest
     [Fact]
     public void J32_WolfIsRecalledAfterTheOwnerRespawns()
     {
-        Do("console companion dog", "console goto 0 -40", "wait 8", "console hurt 100");
+        Do("console companion dog", "console goto 0 -40", "wait 8", "aim 0 34 -44", "console companion dogstay", "wait 2");
+        Assert.Equal(DogMode.Stay, Dog().Mode);
+        Do("console hurt 100");
         Player dead = Me;
-        Until(() => Me != dead && Saw("Наконец-то твой запах") || Saw("Живой. Ну и хорошо"), 15f);
+        Until(() => Me != dead && (Saw("Наконец-то твой запах") || Saw("Живой. Ну и хорошо")), 15f);
         Assert.True(Vector3.Distance(Wolf().transform.position, Me.transform.position) < 15f);
         Assert.Equal(DogMode.Follow, Dog().Mode);
     }
@@ -127,7 +129,7 @@ public class DownedRidingTests : HatiTest
         Do("console companion dog", "wait 2", "aim Хати", "press LeftShift+E");
         AssertSaw("Сначала изготовь седло Хати на верстаке");
         AssertSaw("[Хати says] Сначала седло.");
-        Do("console give AIFriend_HatiSaddle 2", "press Alpha1");
+        Do("console give AIFriend_HatiSaddle", "press Alpha1", "console give AIFriend_HatiSaddle");
         DownTheWolf();
         Do("aim Хати", "press Alpha1");
         AssertSaw("Седло можно надеть на своего здорового Хати рядом, снаружи подземелья.");
