@@ -80,11 +80,15 @@ public static class Example
         StandInWorld.Save();
     }
 
-    // `--server <port> [world file]` or `--client <port>`: the world runs in real time (20 frames a second) so both peers
-    // go on; typed lines are read beside it and played between frames, `wait <s>` lets the frames run that long.
+    // `--server <port> [world file]` or `--client <port>`, then `--speed <n>` if wanted: the world runs in real time (20 frames
+    // a second, n times as fast with --speed) so both peers go on; typed lines are read beside it and played between frames,
+    // `wait <s>` lets the frames run that long (in game seconds).
     static void Networked(string[] args)
     {
         bool client = args[0] == "--client";
+        int at = Array.IndexOf(args, "--speed");
+        float speed = at > 0 && at + 1 < args.Length ? F(args[at + 1]) : 1f;
+        if (at > 0) args = args[..at];
         StandInNet.Client = client;
         Boot(null, !client && args.Length > 2 ? args[2] : null);
         StandInNet.Start(client, int.Parse(args[1]));
@@ -98,11 +102,11 @@ public static class Example
             {
                 string[] w = line.Trim().Split(' ', 2);
                 if (w[0] == "quit") break;
-                if (w[0] == "wait" && w.Length > 1) waitUntil = clock.Elapsed.TotalSeconds + F(w[1]); else Do(line);
+                if (w[0] == "wait" && w.Length > 1) waitUntil = clock.Elapsed.TotalSeconds + F(w[1]) / speed; else Do(line);
                 continue;
             }
             Host.Step(0.05f);
-            frame += 0.05;
+            frame += 0.05 / speed;
             int ahead = (int)((frame - clock.Elapsed.TotalSeconds) * 1000);
             if (ahead > 0) System.Threading.Thread.Sleep(ahead);
         }

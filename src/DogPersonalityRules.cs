@@ -12,7 +12,6 @@ namespace ValheimAICompanion
         internal void ResetMotion()
         {
             stationarySince = -1d;
-            stuckSince = -1d;
         }
 
         /// <summary>
@@ -77,6 +76,7 @@ namespace ValheimAICompanion
             if (last >= 0d && now < last)
             {
                 ResetMotion();
+                stuckSince = -1d;
                 nextWarning = nextExplanation = 0d;
             }
             last = now;

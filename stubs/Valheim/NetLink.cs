@@ -76,6 +76,14 @@ public static partial class StandInNet
             case ZPackage pkg: w.Write((byte)9); WriteBytes(w, pkg.GetArray()); break;
             case byte[] bytes: w.Write((byte)10); WriteBytes(w, bytes); break;
             case double d: w.Write((byte)11); w.Write(d); break;
+            case HitData h:
+                w.Write((byte)12);
+                HitData.DamageTypes t = h.m_damage;
+                foreach (float f in new[] { t.m_damage, t.m_blunt, t.m_slash, t.m_pierce, t.m_fire, t.m_frost, t.m_lightning, t.m_poison, t.m_spirit, h.m_backstabBonus, h.m_staggerMultiplier }) w.Write(f);
+                WriteValue(w, h.m_point); WriteValue(w, h.m_dir); w.Write((int)h.m_hitType); w.Write((int)h.m_skill);
+                ZNetView attacker = h.GetAttacker() ? h.GetAttacker().GetComponent<ZNetView>() : null;
+                WriteValue(w, attacker != null && attacker.IsValid() ? attacker.GetZDO().m_uid : default(ZDOID));
+                break;
             default: throw new ArgumentException("The stand-in network cannot send " + (v == null ? "null" : v.GetType().Name));
         }
     }
@@ -95,6 +103,14 @@ public static partial class StandInNet
             case 8: return new ZDOID(r.ReadInt64(), r.ReadUInt32());
             case 9: return new ZPackage(r.ReadBytes(r.ReadInt32()));
             case 10: return r.ReadBytes(r.ReadInt32());
+            case 12:
+                var h = new HitData();
+                h.m_damage = new HitData.DamageTypes { m_damage = r.ReadSingle(), m_blunt = r.ReadSingle(), m_slash = r.ReadSingle(), m_pierce = r.ReadSingle(), m_fire = r.ReadSingle(), m_frost = r.ReadSingle(), m_lightning = r.ReadSingle(), m_poison = r.ReadSingle(), m_spirit = r.ReadSingle() };
+                h.m_backstabBonus = r.ReadSingle(); h.m_staggerMultiplier = r.ReadSingle();
+                h.m_point = (Vector3)ReadValue(r); h.m_dir = (Vector3)ReadValue(r); h.m_hitType = (HitData.HitType)r.ReadInt32(); h.m_skill = (Skills.SkillType)r.ReadInt32();
+                ZNetView view = ZNetScene.instance && ZDOMan.instance != null ? ZNetScene.instance.FindInstance(ZDOMan.instance.GetZDO((ZDOID)ReadValue(r))) : null;
+                if (view != null) h.SetAttacker(view.GetComponent<Character>());
+                return h;
             default: return r.ReadDouble();
         }
     }

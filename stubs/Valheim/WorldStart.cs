@@ -179,6 +179,8 @@ public static partial class StandInWorld
         else if (args.Length == 2) { to = new Vector3(F(args[0]), 0f, F(args[1])); to.y = Mathf.Max(ZoneSystem.TerrainHeight(to.x, to.z), ZoneSystem.instance.m_waterLevel - 1f) + 0.1f; }
         else { t.AddString("goto <x> <z> | goto dungeon | goto sea"); return; }
         p.transform.position = to;
+        // The ZDO moves with the player at once, so the next ownership sweep doesn't leave it behind.
+        if (p.GetComponent<ZNetView>().GetZDO() is ZDO z) z.SetPosition(to);
         t.AddString("Moved to " + to.x.ToString("0.#", CultureInfo.InvariantCulture) + " " + to.y.ToString("0.#", CultureInfo.InvariantCulture) + " " + to.z.ToString("0.#", CultureInfo.InvariantCulture) + ".");
     }
 

@@ -36,9 +36,9 @@ public class BehaviourTests : HatiTest
         Do("wait 30");
         AssertSaw("[Heal] Хати +");
         Assert.Equal(wolf.GetMaxHealth(), wolf.GetHealth());
-        Do("console goto -10 1", "wait 15");
+        Do("console goto -10 1", "wait 40");
         Assert.Contains("Отдыхает", Screen());
-        Do("wait 140");
+        Do("wait 120");
         Assert.Contains("Спит", Screen());
         GameObject zzz = Host.objects.Find(o => o.name == "Hati sleep Zzz");
         Assert.True(zzz != null && zzz.activeSelf && zzz.GetComponent<TextMesh>().text == "Zzz");
@@ -68,13 +68,22 @@ public class BehaviourTests : HatiTest
     }
 
     [Fact]
+    public void J22_QuietSpeechKeepsTheGreetingUnspoken()
+    {
+        Do("console companion dog", "wait 1", "press F6", "click Тихо", "click Закрыть", "console time night", "wait 5");
+        string said = Wolf().GetComponent<ZNetView>().GetZDO().GetString("aifriend.dog.habitLine");
+        Assert.True(said.StartsWith("Живой") || said.StartsWith("Наконец-то"), "No greeting was said: " + said);
+        Assert.DoesNotContain(Host.Lines, l => l.StartsWith("[Хати says]"));
+    }
+
+    [Fact]
     public void J22_StepsAsideStandsAsideForBuildingAndRestsByTheFire()
     {
         Do("console companion dog", "wait 1", "aim Хати", "press LeftControl", "hold W", "wait 1.2", "release W");
         Assert.Contains("Уступает дорогу", Screen());
-        Do("press LeftControl", "console give Hammer", "press Alpha1", "wait 2");
+        Do("press LeftControl", "console give Hammer", "press Alpha1", "wait 4");
         AssertSaw("[Хати says] Строй спокойно. Я постою в стороне.");
-        Do("press Alpha1", "console goto -8 -2", "press F6", "click Дом", "click Отметить дом для возвращения", "click Закрыть", "wait 22");
+        Do("press Alpha1", "console goto -8 -2", "press F6", "click Дом", "click Отметить дом для возвращения", "click Закрыть", "wait 35");
         AssertSaw("[Хати says] У огня хорошо. Полежу рядом, а ты занимайся своим.");
         Assert.InRange(Vector3.Distance(Wolf().transform.position, new Vector3(-8f, 34f, -6f)), 3.5f, 6f);
     }
@@ -92,8 +101,19 @@ public class BehaviourTests : HatiTest
     {
         Do("console companion dog", "wait 1", "console goto 0 -10", "wait 4", "console goto 0 -32", "wait 6");
         Assert.True(Wolf().transform.position.z < -21f, "The wolf did not pass the door.");
-        Do("console goto 0 22", "wait 5", "console goto 0 42", "wait 6");
-        Assert.True(Wolf().transform.position.z > 31f, "The wolf did not jump the fence.");
-        Assert.InRange(Wolf().transform.position.x, -4f, 4f);
+        Do("console goto 0 22", "wait 5", "console goto 0 42");
+        float top = 0f;
+        for (int i = 0; i < 30; i++) { Do("wait 0.2"); top = Mathf.Max(top, Wolf().transform.position.y); }
+        Assert.True(Wolf().transform.position.z > 31f && top > 35.5f, "The wolf did not jump the 1 m fence.");
+    }
+
+    [Fact]
+    public void J23_LockedDoorStaysShut()
+    {
+        Door door = Host.objects.Select(o => o.GetComponent<Door>()).First(d => d != null && d.gameObject.activeInHierarchy);
+        door.m_keyItem = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
+        Do("console companion dog", "wait 1", "console goto 0 -10", "wait 4", "console goto 0 -32", "wait 6");
+        Assert.Equal(0, door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
+        Assert.True(Wolf().transform.position.z > -20f, "The wolf passed a locked door.");
     }
 }

@@ -15,12 +15,13 @@ public sealed class MultiplayerTests : IDisposable
     {
         readonly Process p;
         readonly List<string> lines = new List<string>();
-        public Peer(string mode, int port)
+        public Peer(string mode, int port, string[] extra)
         {
             string dll = typeof(Example).Assembly.Location, dir = Path.Combine(Path.GetTempPath(), "j37-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var info = new ProcessStartInfo("dotnet") { WorkingDirectory = dir, RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
             foreach (string a in new[] { "exec", "--runtimeconfig", Path.ChangeExtension(typeof(MultiplayerTests).Assembly.Location, ".runtimeconfig.json"), dll, mode, port.ToString() }) info.ArgumentList.Add(a);
+            foreach (string a in extra) info.ArgumentList.Add(a);
             p = Process.Start(info);
             p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
             p.BeginOutputReadLine();
@@ -38,13 +39,13 @@ public sealed class MultiplayerTests : IDisposable
 
     readonly List<Peer> peers = new List<Peer>();
     static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
-    Peer Start(string mode, int port) { var peer = new Peer(mode, port); peers.Add(peer); return peer; }
-    (Peer server, Peer client) Pair()
+    Peer Start(string mode, int port, params string[] extra) { var peer = new Peer(mode, port, extra); peers.Add(peer); return peer; }
+    (Peer server, Peer client) Pair(params string[] extra)
     {
         int port = FreePort();
-        Peer server = Start("--server", port);
+        Peer server = Start("--server", port, extra);
         Assert.True(server.Saw("[Net] Server listening"), server.All());
-        Peer client = Start("--client", port);
+        Peer client = Start("--client", port, extra);
         Assert.True(client.Saw("[Net] Joined server"), client.All());
         return (server, client);
     }
@@ -72,5 +73,57 @@ public sealed class MultiplayerTests : IDisposable
         client.Do("console companion dog");
         Assert.True(client.Saw("Сервер не подтвердил поиск Хати", 1, 25f), client.All());
         Assert.Equal(0, client.Count("Хати теперь рядом с тобой."));
+    }
+
+    [Fact]
+    public void J37_LeaseGoesToTheOwnerAndKeepsTheWolfUnderItsOrders()
+    {
+        var (server, client) = Pair();
+        server.Do("console companion dog");
+        Assert.True(server.Saw("Хати теперь рядом с тобой."), server.All());
+        // The host's wolf is not handed to the client: the client gets a wolf of its own, then the lease on it.
+        client.Do("console companion dog");
+        Assert.True(client.Saw("Хати теперь рядом с тобой."), client.All());
+        client.Do("wait 3", "console companion dog");
+        Assert.True(client.Saw("Хати уже существует. Зову его к тебе."), client.All());
+        client.Do("wait 2", "aim 4 34 4", "console companion dogstay");
+        Assert.True(client.Saw("Хати идёт к месту и будет ждать."), client.All());
+        // Far from the client the server's upkeep would take the wolf back; the lease keeps it the client's.
+        client.Do("console goto -150 0", "wait 6", "console companion dogfollow", "wait 1", "console companion status");
+        Assert.True(client.Saw("Хати услышал."), client.All());
+        Assert.True(client.Saw("Хати 0.7.37: Follow"), client.All());
+    }
+
+    [Fact]
+    public void J37_SaddleRefusedToAnotherPlayer_PreyKillReachesTheOwner()
+    {
+        var (server, client) = Pair();
+        client.Do("console companion dog", "wait 3", "console give AIFriend_HatiSaddle", "aim Хати", "press Alpha1");
+        Assert.True(client.Saw("Saddle put on"), client.All());
+        server.Do("wait 2", "aim Хати", "press LeftShift+E", "wait 1");
+        Assert.True(server.Saw("Подойди к своему Хати"), server.All());
+        Assert.Equal(0, server.Count("[Ride]"));
+        client.Do("wait 1", "aim Хати", "press LeftShift+E");
+        Assert.True(client.Saw("[Ride] Friend mounts Хати."), client.All());
+        // A deer of the server's, bitten by the client's wolf: it dies on the server, the loot lands in the client's pocket.
+        client.Do("press LeftControl", "wait 1", "press F6", "click Охотиться вместе", "press Escape", "wait 3", "aim 30 35 0");
+        server.Do("aim 30 35 0", "console spawn Deer 1 25");
+        Assert.True(server.Saw("Spawned 1 Deer."), server.All());
+        client.Do("wait 2", "aim Deer", "press F6", "click Взять цель под прицелом", "press Escape");
+        Assert.True(server.Saw("[Death] Deer died."), server.All());
+        for (int i = 0; i < 10 && client.Count("Карман: 1/15") == 0; i++) { client.Do("wait 1", "console companion status"); Thread.Sleep(1000); }
+        Assert.True(client.Saw("Карман: 1/15", 1, 2f), client.All());
+    }
+
+    [Fact]
+    public void J37_HabitLineIsSpokenOnTheOwnersPeerOnly()
+    {
+        // Six times real time, so the night's first howl (60-120 s after dusk) comes within half a minute.
+        var (server, client) = Pair("--speed", "6");
+        client.Do("console companion dog", "wait 2", "console time night");
+        server.Do("console time night");
+        Assert.True(client.Saw("[sound] a wolf howls", 1, 40f), client.All());
+        Assert.True(client.Count("[Хати says] Луна опять убегает.") + client.Count("[Хати says] Ау-у…") == 1, client.All());
+        Assert.Equal(0, server.Count("[Хати says]"));
     }
 }

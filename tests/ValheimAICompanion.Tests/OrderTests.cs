@@ -36,7 +36,13 @@ public class OrderTests : HatiTest
     [Fact]
     public void J16_EscapeAndCentreCancelAndPlaceNeedsAnAim()
     {
-        Do("console companion dog", "wait 2", "mouse 960 540", "hold Mouse3", "mouse " + Sector[6], "press Escape", "release Mouse3");
+        Transform player = Player.m_localPlayer.transform;
+        Do("console companion dog", "wait 2", "mouse 960 540", "hold Mouse3", "mouse " + Sector[6]);
+        Vector3 at = player.position;
+        Do("hold W", "wait 0.5", "release W");
+        Assert.Equal(at, player.position);
+        Do("press Escape", "release Mouse3", "hold W", "wait 0.5", "release W");
+        Assert.True(Vector3.Distance(at, player.position) > 1f);
         Do("mouse 960 540", "hold Mouse3", "mouse 960 560", "release Mouse3", "wait 0.5");
         Assert.DoesNotContain(Host.Lines, l => l.StartsWith("[message]"));
         Do("mouse 960 540", "hold Mouse3", "mouse " + Sector[2]);

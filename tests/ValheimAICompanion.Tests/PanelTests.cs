@@ -49,6 +49,8 @@ public class PanelTests : HatiTest
         Do("press F6", "click Позвать Хати", "wait 2");
         Assert.Contains("[label] Хати теперь рядом с тобой.", Screen());
         Assert.Equal(Player.m_localPlayer.GetPlayerID(), Zdo().GetLong("aifriend.dog.owner"));
+        Do("click Позвать Хати", "wait 0.5");
+        Assert.Contains("[label] Хати идёт к тебе.", Screen());
         Do("press F6", "aim 5 0 10", "press F6", "click Место", "wait 1");
         Assert.Contains("[label] Хати идёт к месту и будет ждать.", Screen());
         Assert.Equal((int)DogMode.Stay, Zdo().GetInt("aifriend.dog.mode"));
@@ -145,7 +147,7 @@ public class PanelTests : HatiTest
         Assert.Equal(5, screen.Split('\n').Count(l => l == "  [label] ХАТИ"));
         Assert.Contains("[label] Молодец.", screen);
         Do("press F6", "console goto 200 0", "wait 2", "press F6", "click Разговор", "click Как ты?", "wait 0.1");
-        string s2 = Screen(); Assert.True(s2.Contains("[label] Держусь. До встречи берегу лапы."), s2 + string.Join("\n", Host.Lines.TakeLast(60)));
+        Assert.Contains("[label] Держусь. До встречи берегу лапы.", Screen());
     }
 
     [Fact]
