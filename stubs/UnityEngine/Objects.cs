@@ -18,8 +18,8 @@ namespace UnityEngine
         public override string ToString() => name + " (" + GetType().Name + ")";
         public override bool Equals(object other) => ReferenceEquals(this, other);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
-        // Destroyed, or marked by Destroy (itself, its GameObject or a parent): it reads as null at once; the teardown runs at the end of the frame.
-        internal virtual bool Gone => destroyed || destroyQueued;
+        // Destroy queues the teardown for the end of the frame; from then on the object (and what it owns) reads as null.
+        internal virtual bool Gone => destroyed;
         static bool Alive(Object o) => !ReferenceEquals(o, null) && !o.Gone;
         public static bool operator ==(Object a, Object b) => Alive(a) || Alive(b) ? ReferenceEquals(a, b) : true;
         public static bool operator !=(Object a, Object b) => !(a == b);
@@ -27,7 +27,7 @@ namespace UnityEngine
 
         public static void Destroy(Object obj)
         {
-            if (!Alive(obj)) return;
+            if (!Alive(obj) || obj.destroyQueued) return;
             obj.destroyQueued = true;
             Host.destroyQueue.Add(obj);
         }

@@ -23,6 +23,11 @@ public static partial class StandInNet
     public static void Start(bool client, int port)
     {
         Client = client;
+        Terminal.AddCommand("owners", "owners <prefab>: which peer owns each object of that prefab", (args, t) =>
+        {
+            if (args.Length != 1) { t.AddString("owners <prefab>"); return; }
+            foreach (ZDO zdo in ZDOMan.instance.All) if (zdo.m_prefab == args[0].GetStableHashCode()) t.AddString(args[0] + " " + zdo.m_uid + " owned by " + zdo.m_owner);
+        });
         if (!client)
         {
             var listener = new TcpListener(IPAddress.Loopback, port);
@@ -188,7 +193,6 @@ public static partial class StandInNet
                 zdo.m_values.Clear();
                 for (int i = z.ReadInt32(); i > 0; i--) { int key = z.ReadInt32(); object v = ReadValue(z); zdo.m_values[(v.GetType(), key)] = v; }
                 s_synced[id] = data; s_syncedOwner[id] = zdo.m_owner;
-                if (Environment.GetEnvironmentVariable("NETDBG") != null) { GameObject pf = ZNetScene.instance.GetPrefab(zdo.m_prefab); Host.Print("[dbg] zdo " + id + " " + (pf ? pf.name : "?") + " owner " + zdo.m_owner + " at " + zdo.m_position + " inst " + (ZNetScene.instance.FindInstance(zdo) != null)); }
                 break;
             case 3: man.RemoveRemote((ZDOID)ReadValue(r)); break;
             case 4:

@@ -166,7 +166,6 @@ public partial class ZDOMan
         if (ZNet.instance == null || !ZNet.instance.IsServer()) return;
         ReleaseNearbyZDOS(ZNet.instance.GetReferencePosition(), m_sessionID);
         foreach (ZNetPeer peer in ZNet.instance.m_peers) { ZDO character = GetZDO(peer.m_characterID); if (character != null) ReleaseNearbyZDOS(character.m_position, peer.m_uid); }
-        if (System.Environment.GetEnvironmentVariable("NETDBG") != null) foreach (ZDO z in m_all) if (z.m_prefab == "AIFriend_Hati".GetStableHashCode()) Host.Print("[dbg2] " + z.m_uid + " owner " + z.m_owner);
     }
 
     // The peer at refPosition takes the ZDOs near it that nobody valid owns and lets go of the ones it left behind.

@@ -88,7 +88,7 @@ public class ForagingTests : HatiTest
         Assert.Contains(DropsNear(at, 3f), d => d.name.StartsWith("RawMeat"));
     }
 
-    [Fact(Skip = "The stand-in's Destroy makes the dying serpent read as null inside OnDeath, so HatiSerpentLootPatch's postfix returns early (see the report).")]
+    [Fact]
     public void J26_SerpentLootAtSeaIsFetched()
     {
         Do("console goto sea", "console companion dog", "wait 3", "console spawn Serpent 1 20", "console hurt 500 Serpent", "wait 8");
