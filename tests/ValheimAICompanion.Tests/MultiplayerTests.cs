@@ -88,8 +88,18 @@ public sealed class MultiplayerTests : IDisposable
         Assert.True(client.Saw("Хати уже существует. Зову его к тебе."), client.All());
         client.Do("wait 2", "aim 4 34 4", "console companion dogstay");
         Assert.True(client.Saw("Хати идёт к месту и будет ждать."), client.All());
-        // Far from the client the server's upkeep would take the wolf back; the lease keeps it the client's.
-        client.Do("console goto -150 0", "wait 6", "console companion dogfollow", "wait 1", "console companion status");
+        // Far from the client the server's upkeep lets go of the wolf; the lease gives it back to the client in the same pass.
+        client.Do("console goto -150 0", "wait 7");
+        Thread.Sleep(7000);
+        server.Do("console owners AIFriend_Hati");
+        Assert.True(server.Saw("owned by"), server.All());
+        Thread.Sleep(500);
+        string joined = server.All().Split("[Net] Client joined: ")[1].Split('.')[0], me = client.All().Split("[Net] Joined server ")[1].Split('.')[0];
+        string[] owners = Array.FindAll(server.All().Split('\n'), l => l.StartsWith("AIFriend_Hati "));
+        Assert.Equal(2, owners.Length);
+        Assert.Contains(owners, l => l.StartsWith("AIFriend_Hati " + joined + ":") && l.EndsWith(" owned by " + joined));
+        Assert.Contains(owners, l => l.StartsWith("AIFriend_Hati " + me + ":") && l.EndsWith(" owned by " + me));
+        client.Do("console companion dogfollow", "wait 1", "console companion status");
         Assert.True(client.Saw("Хати услышал."), client.All());
         Assert.True(client.Saw("Хати 0.7.37: Follow"), client.All());
     }
