@@ -117,3 +117,18 @@ public class BehaviourTests : HatiTest
         Assert.True(Wolf().transform.position.z > -20f, "The wolf passed a locked door.");
     }
 }
+
+// Guard is set by no order: a wolf saved in Guard mode (an older world) keeps its guard point.
+public class GuardTests : HatiTest
+{
+    protected override string WorldText => "zdo AIFriend_Hati 10 34 10\n  Int64 aifriend.dog.owner 1\n  Int32 aifriend.dog.mode 5\n  Vector3 aifriend.dog.guardPoint 10 34 10\n";
+
+    [Fact]
+    public void J20_SavedGuardKeepsItsGuardPoint()
+    {
+        Do("wait 1", "console companion status", "console goto -30 0", "wait 8");
+        AssertSaw("Хати 0.7.37: Guard");
+        CompanionDog dog = Plugin.FindOwnedDog(Player.m_localPlayer);
+        Assert.True(Vector3.Distance(dog.transform.position, new Vector3(10f, 34f, 10f)) < 2f);
+    }
+}
