@@ -201,7 +201,6 @@ namespace UnityEngine
             if (down && held.Add(key)) pressed.Add(key);
             else if (!down && held.Remove(key)) released.Add(key);
         }
-        public static void SetMouseButton(int button, bool down) => SetKey(KeyCode.Mouse0 + button, down);
         internal static void BeginFrame()
         {
             framePressed.Clear(); framePressed.UnionWith(pressed); pressed.Clear();
@@ -211,7 +210,6 @@ namespace UnityEngine
 
         public static bool GetKey(KeyCode key) => held.Contains(key) || framePressed.Contains(key) && frameReleased.Contains(key);
         public static bool GetKeyDown(KeyCode key) => framePressed.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => frameReleased.Contains(key);
         public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
     }
 

@@ -33,7 +33,6 @@ namespace UnityEngine
         }
         public static void DestroyImmediate(Object obj) { if (!ReferenceEquals(obj, null) && !obj.destroyed) Host.DestroyNow(obj); }
 
-        public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, false, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)Clone(original, null, false, (position, rotation));
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object => (T)Clone(original, parent, instantiateInWorldSpace, null);
 
@@ -132,7 +131,6 @@ namespace UnityEngine
             components.Add(transform);
             Host.objects.Add(this);
         }
-        public GameObject gameObject => this;
         internal override bool Gone => base.Gone || (transform.parent is Transform p && p.gameObject.Gone);
         public bool activeSelf => activeSelf_;
         public bool activeInHierarchy => activeSelf_ && (!(transform.parent is Transform p) || p.gameObject.activeInHierarchy);
@@ -193,9 +191,7 @@ namespace UnityEngine
         internal override bool Gone => base.Gone || owner is null || owner.Gone;
         public override string name { get => owner.name; set => owner.name = value; }
         public T GetComponent<T>() => owner.GetComponent<T>();
-        public Component GetComponent(Type type) => owner.GetComponent(type);
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
-        public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>() => owner.GetComponentsInChildren<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();

@@ -22,8 +22,6 @@ namespace UnityEngine
         public Vector3 point, normal;
         public float distance;
         public Collider collider;
-        public Transform transform => collider == null ? null : collider.transform;
-        public Rigidbody rigidbody => collider == null ? null : collider.attachedRigidbody;
     }
 
     public partial class Collider : Component
@@ -140,7 +138,6 @@ namespace UnityEngine
         public bool isKinematic, useGravity = true;
         public RigidbodyConstraints constraints;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 position) => transform.position = position;
         public void MoveRotation(Quaternion rotation) => transform.rotation = rotation;
     }

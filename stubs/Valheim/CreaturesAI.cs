@@ -95,7 +95,6 @@ public partial class BaseAI : MonoBehaviour
     public bool CanHearTarget(Character target) => target != null && Vector3.Distance(transform.position, target.transform.position) <= target.GetNoiseRange();
 
     public void Alert() { m_alerted = true; }
-    public bool IsAlerted() => m_alerted;
     public bool HaveRider() => m_tameable != null && m_tameable.HaveRider();
     internal virtual void OnDamaged(float damage, Character attacker) { Alert(); }
 

@@ -6,7 +6,7 @@ using UnityEngine;
 
 public partial class Humanoid : Character
 {
-    [Serializable] public partial class ItemSet { public string m_name = ""; public GameObject[] m_items = new GameObject[0]; }
+    [Serializable] public partial class ItemSet { public GameObject[] m_items = new GameObject[0]; }
     [Serializable] public partial class RandomItem { public GameObject m_prefab; public float m_chance = 0.5f; }
 
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomArmor = new GameObject[0], m_randomShield = new GameObject[0];
@@ -174,7 +174,6 @@ public partial class Player : Humanoid
     public static List<Player> GetAllPlayers() => s_players;
     public static Player GetPlayer(long playerID) => s_players.Find(p => p && p.GetPlayerID() == playerID);
     public long GetPlayerID() => m_playerID;
-    public string GetPlayerName() => m_name;
     public void SetPlayerID(long playerID, string name)
     {
         m_playerID = playerID;

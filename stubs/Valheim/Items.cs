@@ -93,7 +93,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
 }
 
 // What a building tool can place.
-public partial class PieceTable : UnityEngine.Object { public List<GameObject> m_pieces = new List<GameObject>(); }
+public partial class PieceTable : UnityEngine.Object { }
 
 public partial class Inventory
 {

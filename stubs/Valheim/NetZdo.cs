@@ -26,8 +26,6 @@ public partial struct ZDOID : IEquatable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID o && Equals(o);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)ID;
-    public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
-    public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
 }
 
@@ -88,8 +86,6 @@ public partial class ZDO
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, ZDOID value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, byte[] value) => Set(name.GetStableHashCode(), value);
 
     public int GetInt(int key, int defaultValue = 0) => Get(key, defaultValue);
@@ -98,8 +94,6 @@ public partial class ZDO
     public bool GetBool(int key, bool defaultValue = false) => Get(key, defaultValue ? 1 : 0) != 0;
     public string GetString(int key, string defaultValue = "") => Get(key, defaultValue);
     public Vector3 GetVec3(int key, Vector3 defaultValue) => Get(key, defaultValue);
-    public Quaternion GetQuaternion(int key, Quaternion defaultValue) => Get(key, defaultValue);
-    public ZDOID GetZDOID(int key) => Get(key, default(ZDOID));
     public byte[] GetByteArray(int key, byte[] defaultValue = null) => Get(key, defaultValue);
     public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
@@ -107,8 +101,6 @@ public partial class ZDO
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
     public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
-    public ZDOID GetZDOID(string name) => GetZDOID(name.GetStableHashCode());
     public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 }
 
