@@ -508,6 +508,7 @@ namespace ValheimAICompanion
                 action == 13 ? "Тройной свист: Хати перенесён подальше и ждёт." :
                 mode == DogMode.Stay ? "Хати пойдёт к указанному месту и останется там." :
                 mode == DogMode.Home ? "Хати получил команду идти домой." :
+                mode == DogMode.Kennel ? "Хати получил команду идти к будке." :
                 mode == DogMode.Away ? "Хати получил команду отойти." : "Хати услышал. Он вернётся к тебе на суше.");
             // Only actions 0 and 7 keep waiting, for up to 120 s, for the dog to load near the
             // player.

@@ -71,7 +71,7 @@ namespace ValheimAICompanion
                 ownerWasSleeping = owner.IsSleeping();
             }
             HatiMount mount = GetComponent<HatiMount>();
-            // Any of these drops the current activity. A mode other than Free is tolerated only
+            // Any of these drops the current activity. A mode other than Follow is tolerated only
             // while yielding.
             if (owner == null || owner.IsDead() || owner.IsTeleporting() || owner.InCutscene() || owner.InInterior() || dog.LifeState != DogLifeState.Alive || (dog.Mode != DogMode.Follow && !yielding) || dog.IsAboard || wolf.IsDead() || wolf.InWater() || owner.InWater() || (mount != null && (mount.IsRidden || mount.WaitingOutside))) Cancel();
         }

@@ -84,7 +84,7 @@ namespace ValheimAICompanion
             if (zdo == null) return;
             Discover();
             bool alive = dog.LifeState == DogLifeState.Alive;
-            // A dog that isn't alive always shows Down, whatever pose is stored.
+            // A dog that isn't alive always shows Sleeping, whatever pose is stored.
             int pose = alive ? zdo.GetInt(PoseKey, 0) : (int)DogRestPose.Sleeping;
             HatiMount mount = GetComponent<HatiMount>();
             // Hati defends himself even while sitting; keep that presentation authoritative.

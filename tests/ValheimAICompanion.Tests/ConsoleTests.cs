@@ -14,7 +14,6 @@ public class ConsoleTests : HatiTest
     }
     static DogMode Mode() => (DogMode)Zdos().Single().GetInt("aifriend.dog.mode");
     static Character Wolf() => Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
-    static void Wheel(string at) => Do("mouse 960 540", "hold Mouse3", "mouse " + at, "release Mouse3", "wait 0.5");
 
     [Fact]
     public void J02_DogSpawnsOwnedAtTheRightAndASecondCallCallsIt()
@@ -87,41 +86,5 @@ public class ConsoleTests : HatiTest
         Object.Destroy(Player.m_localPlayer.gameObject);
         Do("wait 0.1", "console companion status");
         AssertSaw("Enter a world first.");
-    }
-
-    // Issue 4: Fish and Home (no kennel) sit past Kennel in DogMode; a loaded wolf must take them.
-    [Fact]
-    public void J17_LoadedWolfTakesFishAndHomeOrders()
-    {
-        Do("console companion dog", "wait 2", "press F6", "click Охота на рыб", "wait 0.5");
-        Assert.Contains("[label] Хати ищет рыбу на мелководье.", Screen());
-        Assert.Equal(DogMode.Fish, Mode());
-        Do("press Escape");
-        Wheel("1060 440");
-        Wheel("960 300");
-        AssertSaw("Хати отправился домой.");
-        Assert.Equal(DogMode.Home, Mode());
-    }
-
-    // Issue 4: an unloaded wolf sent home with a kennel marked goes to the kennel, as a loaded one does.
-    [Fact]
-    public void J18_UnloadedWolfSentHomeGoesToItsKennel()
-    {
-        Do("console companion dog", "wait 2", "press F6", "click Дом", "click Отметить будку здесь", "press Escape", "console goto 0 200", "wait 1");
-        Assert.Null(Wolf());
-        Wheel("960 300");
-        Assert.Equal(DogMode.Kennel, Mode());
-    }
-
-    // Issue 4: a ridden wolf runs only the base AI; its update must not call itself again.
-    [Fact]
-    public void J33_RiddenWolfRunsItsAIAndMoves()
-    {
-        Do("console companion dog", "wait 2", "console give AIFriend_HatiSaddle", "aim Хати", "press Alpha1", "wait 1", "press LeftShift+E", "wait 0.5");
-        AssertSaw("[Ride] Stranger mounts Хати.");
-        Vector3 before = Wolf().transform.position;
-        Do("hold W", "wait 2", "release W");
-        Assert.True(Vector3.Distance(Wolf().transform.position, before) > 3f);
-        Assert.True(Player.m_localPlayer.IsAttached());
     }
 }

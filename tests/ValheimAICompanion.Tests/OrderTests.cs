@@ -68,7 +68,12 @@ public class OrderTests : HatiTest
         Do("press F6", "click Охотиться вместе", "wait 0.5");
         AssertSaw("[Хати says] Покажи, кого взять.");
         Assert.Contains("Хати ждёт твоего сигнала на дичь.", Screen());
-        Do("click Дом", "click Отметить будку здесь", "press Escape", "console goto 20 0", "wait 1");
+        Do("press Escape");
+        Wheel(3);
+        Wheel(4);
+        AssertSaw("Хати отправился домой.");
+        Assert.Equal(DogMode.Home, Mode());
+        Do("press F6", "click Дом", "click Отметить будку здесь", "press Escape", "console goto 20 0", "wait 4");
         Wheel(4);
         AssertSaw("Хати отправился домой.");
         AssertSaw("[Хати says] Пойду к будке отдохнуть.");
@@ -111,6 +116,10 @@ public class OrderTests : HatiTest
         Wheel(4);
         AssertSaw("Хати получил команду идти домой.");
         Assert.Equal(DogMode.Home, Mode());
+        Do("press F6", "click Дом", "click Отметить будку здесь", "press Escape");
+        Wheel(4);
+        AssertSaw("Хати получил команду идти к будке.");
+        Assert.Equal(DogMode.Kennel, Mode());
         Wheel(6);
         AssertSaw("Хати услышал.");
         Assert.Equal(DogMode.Gather, Mode());
