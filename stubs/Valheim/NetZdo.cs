@@ -160,16 +160,17 @@ public partial class ZDOMan
         foreach (ZNetPeer peer in ZNet.instance.m_peers) { ZDO character = GetZDO(peer.m_characterID); if (character != null) ReleaseNearbyZDOS(character.m_position, peer.m_uid); }
     }
 
-    // The peer at refPosition takes the ZDOs near it that nobody valid owns and lets go of the ones it left behind.
+    // The peer at refPosition takes the ZDOs near it that nobody valid owns and lets go of its own in the ring just
+    // outside the active range; further ones keep their owner.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void ReleaseNearbyZDOS(Vector3 refPosition, long uid)
     {
         foreach (ZDO zdo in m_all)
         {
             Vector3 d = zdo.m_position - refPosition;
-            bool near = d.x * d.x + d.z * d.z <= ActiveRange * ActiveRange;
-            if (near && (zdo.m_owner == 0L || !ZNet.instance.IsPeer(zdo.m_owner))) zdo.SetOwner(uid);
-            else if (!near && zdo.m_owner == uid) zdo.SetOwner(0L);
+            float range = Mathf.Sqrt(d.x * d.x + d.z * d.z) / ActiveRange;
+            if (range <= 1f && (zdo.m_owner == 0L || !ZNet.instance.IsPeer(zdo.m_owner))) zdo.SetOwner(uid);
+            else if (range > 1f && range <= 2f && zdo.m_owner == uid) zdo.SetOwner(0L);
         }
     }
 }

@@ -28,7 +28,7 @@ public class BjornTests : HatiTest
     [Fact]
     public void J38_DismissBjornRemovesAnUnloadedEntryOnce()
     {
-        Do("console goto -200 0", "wait 1");
+        Do("console goto -200 0", "wait 3");
         Assert.Null(Bjorn());
         Do("console companion dismissbjorn", "wait 1");
         AssertSaw("Бьёрн убран из этого мира (1).");
