@@ -189,6 +189,8 @@ public static partial class StandInNet
                 var z = new BinaryReader(new MemoryStream(data));
                 var id = (ZDOID)ReadValue(z);
                 ZDO zdo = man.GetZDO(id) ?? man.AddRemote(id);
+                // The owner's own data is newer than any copy from the other peer: it takes only the owner field and sends its data again.
+                if (zdo.IsOwner()) { z.ReadInt32(); ReadValue(z); ReadValue(z); zdo.m_owner = s_syncedOwner[id] = z.ReadInt64(); s_synced.Remove(id); break; }
                 zdo.m_prefab = z.ReadInt32(); zdo.m_position = (Vector3)ReadValue(z); zdo.m_rotation = (Quaternion)ReadValue(z); zdo.m_owner = z.ReadInt64();
                 zdo.m_values.Clear();
                 for (int i = z.ReadInt32(); i > 0; i--) { int key = z.ReadInt32(); object v = ReadValue(z); zdo.m_values[(v.GetType(), key)] = v; }

@@ -78,7 +78,7 @@ public sealed class MultiplayerTests : IDisposable
     [Fact]
     public void J37_LeaseGoesToTheOwnerAndKeepsTheWolfUnderItsOrders()
     {
-        var (server, client) = Pair();
+        var (server, client) = Pair("--speed", "10");
         server.Do("console companion dog");
         Assert.True(server.Saw("Хати теперь рядом с тобой."), server.All());
         // The host's wolf is not handed to the client: the client gets a wolf of its own, then the lease on it.
@@ -88,9 +88,10 @@ public sealed class MultiplayerTests : IDisposable
         Assert.True(client.Saw("Хати уже существует. Зову его к тебе."), client.All());
         client.Do("wait 2", "aim 4 34 4", "console companion dogstay");
         Assert.True(client.Saw("Хати идёт к месту и будет ждать."), client.All());
-        // Far from the client the server's upkeep lets go of the wolf; the lease gives it back to the client in the same pass.
-        client.Do("console goto -150 0", "wait 7");
-        Thread.Sleep(7000);
+        // In the ring just outside the client's active range its sweep lets go of the wolf; the lease gives it back to the
+        // client in the same pass and sends the server's copy.
+        client.Do("console goto -100 0", "wait 7", "aim -96 34 4");
+        Thread.Sleep(1500);
         server.Do("console owners AIFriend_Hati");
         Assert.True(server.Saw("owned by"), server.All());
         Thread.Sleep(500);
@@ -99,9 +100,15 @@ public sealed class MultiplayerTests : IDisposable
         Assert.Equal(2, owners.Length);
         Assert.Contains(owners, l => l.StartsWith("AIFriend_Hati " + joined + ":") && l.EndsWith(" owned by " + joined));
         Assert.Contains(owners, l => l.StartsWith("AIFriend_Hati " + me + ":") && l.EndsWith(" owned by " + me));
-        client.Do("console companion dogfollow", "wait 1", "console companion status");
-        Assert.True(client.Saw("Хати услышал."), client.All());
-        Assert.True(client.Saw("Хати 0.7.37: Follow"), client.All());
+        // The client's far orders are never undone by such a copy.
+        for (int i = 1; i <= 10; i++)
+        {
+            client.Do("console companion dogfollow", "wait 0.5", "console companion status", "console companion dogstay", "wait 0.5", "console companion status");
+            Assert.True(client.Saw("Хати 0.7.37: Follow", i, 5f) && client.Saw("Хати 0.7.37: Stay", i, 5f), client.All());
+        }
+        client.Do("console companion dogfollow", "wait 20", "console where Хати");
+        Assert.True(client.Saw("Хати at "), client.All());
+        Assert.InRange(float.Parse(client.All().Split("Хати at ")[1].Split(", ")[1].Split(' ')[0], System.Globalization.CultureInfo.InvariantCulture), 0f, 10f);
     }
 
     [Fact]
