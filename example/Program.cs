@@ -45,7 +45,7 @@ public static class Example
             case "click": GUI.Click(rest); Host.Step(); break;
             case "aim": Aim(rest); Host.Step(); break;
             case "wait": Host.Run(F(rest)); break;
-            case "screen": Host.Print(GUI.Screen()); break;
+            case "screen": Host.Print(GUI.Screen()); if (Host.ShownInWorld() is string world && world != "") Host.Print(world); break;
             case "": break;
             default: Host.Print("? console <line> | press <key>[+<key>] | hold <key> | release <key> | mouse <x> <y> | click <label> | aim <x> <y> <z> | aim <creature> | wait <s> | screen | quit"); break;
         }

@@ -1,6 +1,7 @@
-// Stand-in for Unity's rendering side: renderers, materials, textures (pixel buffers), sprites, animator clips, text meshes, lights, cameras and canvases (written from the mod's calls).
+// Stand-in for Unity's rendering side: renderers, materials, textures (pixel buffers), sprites, animator clips, text meshes, lights, cameras and canvases, and what the world shows (written from the mod's calls).
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace UnityEngine
 {
@@ -156,6 +157,25 @@ namespace UnityEngine
         public TextAnchor anchor;
         public TextAlignment alignment;
         public Color color = Color.white;
+    }
+
+    public static partial class Host
+    {
+        // Host API: the text meshes and sprites shown in the world (not on a canvas's RectTransform), a line each with where it stands.
+        public static string ShownInWorld()
+        {
+            var lines = new List<string>();
+            string At(Vector3 p) => " at " + string.Join(" ", new[] { p.x, p.y, p.z }.Select(f => f.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)));
+            foreach (GameObject go in objects)
+            {
+                if (go.destroyed || !go.activeInHierarchy || go.transform is RectTransform) continue;
+                Renderer shown = go.GetComponent<Renderer>();
+                if (shown != null && !shown.enabled) continue;
+                if (go.GetComponent<TextMesh>() is TextMesh text) lines.Add("[world text] " + text.text + At(go.transform.position));
+                if (shown is SpriteRenderer sprite && sprite.sprite != null) lines.Add("[world sprite] " + sprite.sprite.name + At(go.transform.position));
+            }
+            return string.Join("\n", lines);
+        }
     }
 
     public partial class Light : Behaviour { }

@@ -10,7 +10,7 @@ public interface IDoodadController { void OnUseStop(Player player); void ApplyCo
 
 public partial class Character : MonoBehaviour, Hoverable
 {
-    public enum Faction { Players, AnimalsVeg, ForestMonsters, MountainMonsters, SeaMonsters, PlainsMonsters, Dverger }
+    public enum Faction { Players, AnimalsVeg, ForestMonsters, Demon, MountainMonsters, SeaMonsters, PlainsMonsters, Boss, Dverger }
     static readonly List<Character> s_characters = new List<Character>();
     static readonly int GroundMask = ~LayerMask.GetMask("Ignore Raycast", "character", "character_net", "character_ghost", "hitbox", "character_noenv", "character_trigger", "item");
 
@@ -354,6 +354,7 @@ public partial class Demister : MonoBehaviour
     void DisableForcefield() { ParticleSystemForceField field = GetComponent<ParticleSystemForceField>(); if (field != null) field.enabled = false; }
 }
 
+// A character's status effects; one that starts shows on the character (it is printed).
 public partial class SEMan
 {
     public static readonly int s_statusEffectBurning = "Burning".GetStableHashCode(), s_statusEffectPoison = "Poison".GetStableHashCode(),
@@ -396,6 +397,7 @@ public partial class SEMan
         made.m_character = m_character;
         made.m_time = 0f;
         m_statusEffects.Add(made);
+        if (m_character != null) Host.Print("[Status] " + m_character.DisplayName() + ": " + made.m_name);
         return made;
     }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's Humanoid (inventory, equipment, attacks), the local Player (input each frame, hover, interact, hotbar, riding), Talker, NpcTalk and EnemyHud (written from the mod's calls).
+// Stand-in for the game's Humanoid (inventory, equipment, attacks), the local Player (input each frame, hover, interact, hotbar, riding, food, sleep), Talker, NpcTalk and EnemyHud (written from the mod's calls).
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -77,6 +77,7 @@ public partial class Humanoid : Character
         {
             if (item.m_shared.m_food <= 0f) return;
             inventory.RemoveOneItem(item);
+            if (this is Player player) player.EatFood(item);
             Heal(item.m_shared.m_food, true);
             Message(MessageHud.MessageType.TopLeft, "Ate " + item.m_shared.m_name);
         }
@@ -143,7 +144,7 @@ public partial class Player : Humanoid
 {
     public static Player m_localPlayer;
     static readonly List<Player> s_players = new List<Player>();
-    public float m_maxInteractDistance = 5f, m_maxStamina = 50f;
+    public float m_maxInteractDistance = 5f, m_maxStamina = 50f, m_foodBurnTime = 1200f;
     int m_interactMask;
     long m_playerID;
     Skills m_skills;
@@ -152,6 +153,7 @@ public partial class Player : Humanoid
     IDoodadController m_doodadController;
     Transform m_attachPoint;
     Vector3 m_detachOffset;
+    readonly Dictionary<string, (float health, float until)> m_foods = new Dictionary<string, (float, float)>();
     bool m_attached, m_teleporting, m_sleeping, m_inCutscene;
 
     protected override void Awake()
@@ -179,6 +181,18 @@ public partial class Player : Humanoid
         m_playerID = playerID;
         m_name = name;
         if (m_nview != null && m_nview.IsValid()) m_nview.GetZDO().Set(ZDOVars.s_playerID, playerID);
+    }
+
+    // A food eaten raises the maximum health by its food value until it is used up (eating it again only renews it).
+    internal void EatFood(ItemDrop.ItemData item)
+    {
+        if (!m_foods.ContainsKey(item.m_shared.m_name)) SetMaxHealth(GetMaxHealth() + item.m_shared.m_food);
+        m_foods[item.m_shared.m_name] = (item.m_shared.m_food, Time.time + m_foodBurnTime);
+    }
+    void UpdateFood()
+    {
+        foreach (var food in new List<KeyValuePair<string, (float health, float until)>>(m_foods))
+            if (Time.time >= food.Value.until) { m_foods.Remove(food.Key); SetMaxHealth(GetMaxHealth() - food.Value.health); }
     }
 
     public Skills GetSkills() => m_skills;
@@ -212,9 +226,17 @@ public partial class Player : Humanoid
     {
         if (!m_attached) return;
         m_attached = false;
+        if (m_sleeping) { m_sleeping = false; Host.Print("[Game] " + DisplayName() + " wakes up."); }
         if (m_attachPoint != null) transform.position = m_attachPoint.TransformPoint(m_detachOffset);
         m_attachPoint = null;
         if (m_body != null) m_body.linearVelocity = Vector3.zero;
+    }
+    // Lying down in a bed: held there asleep until Game ends the night or the player gets up.
+    internal void LieDown(Transform bed, Vector3 detachOffset)
+    {
+        AttachStart(bed, detachOffset);
+        m_sleeping = true;
+        Host.Print("[Game] " + DisplayName() + " lies down and sleeps.");
     }
     public IDoodadController GetDoodadController() => m_doodadController;
     public void StartDoodadControl(IDoodadController controller) { m_doodadController = controller; }
@@ -242,6 +264,7 @@ public partial class Player : Humanoid
     {
         base.Update();
         if (this != m_localPlayer || IsDead()) return;
+        UpdateFood();
         FindHoverObject(out m_hovering, out m_hoveringCreature);
         if (InputBlocked()) { SetControls(Vector3.zero, false, false, false, false, false); return; }
         bool alt = Input.GetKey(KeyCode.LeftShift) || Input.GetKey(KeyCode.RightShift);

@@ -1,4 +1,4 @@
-// Stand-in for the game's vanilla creature and item prefabs the mod looks up by name: Wolf, Lox with its saddle, Dverger, Deer, Greydwarf, Deathsquito, Serpent, the Player, their weapons and drops, foods, saddle materials, status effects and sounds (written from the mod's calls).
+// Stand-in for the game's vanilla creature and item prefabs the mod looks up by name: Wolf, Lox with its saddle, Dverger, Deer, Greydwarf, Deathsquito, Serpent, the boss Eikthyr, the fiery Surtling, the Player, their weapons and drops, foods, the door key, saddle materials, status effects and sounds (written from the mod's calls).
 using UnityEngine;
 using ItemType = ItemDrop.ItemData.ItemType;
 
@@ -144,6 +144,7 @@ public static partial class VanillaCreatures
         ItemDrop trophyGreydwarf = Item("TrophyGreydwarf", "Greydwarf trophy", ItemType.Trophy, 20);
         ItemDrop trophySerpent = Item("TrophySerpent", "Serpent trophy", ItemType.Trophy, 20);
         ItemDrop saddle = Item("SaddleLox", "Lox saddle", ItemType.Material, 1, 10f);
+        Item("DoorKey", "Door key", ItemType.Material, 1, 0.1f);
         ItemDrop club = Weapon("Club", "Club", ItemType.OneHandedWeapon, Skills.SkillType.Clubs, 2f, blunt: 12f);
         Weapon("Bow", "Crude bow", ItemType.Bow, Skills.SkillType.Bows, 50f, pierce: 22f).m_itemData.m_shared.m_ammoType = "$ammo_arrows";
         Weapon("Hammer", "Hammer", ItemType.Tool, Skills.SkillType.None, 1.5f, blunt: 1f).m_itemData.m_shared.m_buildPieces = new PieceTable { name = "_HammerPieceTable" };
@@ -156,6 +157,9 @@ public static partial class VanillaCreatures
         ItemDrop sting = Weapon("Deathsquito_sting", "Sting", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 1.5f, pierce: 30f);
         ItemDrop serpentBite = Weapon("Serpent_bite", "Bite", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 3f, slash: 50f);
         ItemDrop loxBite = Weapon("Lox_Bite", "Bite", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 2.5f, blunt: 40f);
+        ItemDrop antlers = Weapon("Eikthyr_antler", "Antlers", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 2.5f, pierce: 15f);
+        ItemDrop flame = Weapon("Surtling_fire", "Flame", ItemType.OneHandedWeapon, Skills.SkillType.Unarmed, 1.5f, blunt: 2f);
+        flame.m_itemData.m_shared.m_damages.m_fire = 10f;
 
         foreach (string dot in new[] { "Burning", "Poison", "Frost", "Lightning", "Spirit" }) Effect(new SE_Stats(), dot, 4f);
         Effect(new SE_Stats { m_speedModifier = -0.15f }, "Smoked", 10f);
@@ -221,6 +225,15 @@ public static partial class VanillaCreatures
         serpent.m_defaultItems = new[] { serpentBite.gameObject };
         serpent.gameObject.AddComponent<MonsterAI>().m_pathAgentType = Pathfinding.AgentType.Fish;
         serpent.gameObject.AddComponent<CharacterDrop>().m_drops.AddRange(new[] { Drop(serpentMeat, 2, 3), Drop(scale, 2, 4), Drop(trophySerpent, 1, 1, 0.33f) });
+
+        Humanoid eikthyr = Creature<Humanoid>("Eikthyr", "Eikthyr", Character.Faction.Boss, 500f, 1f, 2.5f, new Color(0.3f, 0.25f, 0.2f));
+        eikthyr.m_boss = true; eikthyr.m_speed = 3f; eikthyr.m_runSpeed = 6f;
+        eikthyr.m_defaultItems = new[] { antlers.gameObject };
+        eikthyr.gameObject.AddComponent<MonsterAI>();
+
+        Humanoid surtling = Creature<Humanoid>("Surtling", "Surtling", Character.Faction.Demon, 20f, 0.4f, 1.2f, new Color(0.9f, 0.4f, 0.1f));
+        surtling.m_defaultItems = new[] { flame.gameObject };
+        surtling.gameObject.AddComponent<MonsterAI>();
 
         Player player = Creature<Player>("Player", "", Character.Faction.Players, 25f, 0.35f, 1.85f, new Color(0.8f, 0.7f, 0.6f));
         player.m_swimDepth = 1.4f;

@@ -1,4 +1,4 @@
-// Stand-in for the game's vanilla world prefabs and their places in the stand-in world: berry bush, mushroom, fish, door, low wall, fire pit, workbench, ship (written from the mod's calls).
+// Stand-in for the game's vanilla world prefabs and their places in the stand-in world: berry bush, mushroom, fish, door, locked door, low wall, fire pit, workbench, bed, ship (written from the mod's calls).
 using UnityEngine;
 
 public static partial class VanillaWorld
@@ -49,6 +49,12 @@ public static partial class VanillaWorld
         door.AddComponent<Piece>().m_name = "Wood door";
         door.AddComponent<Door>().m_name = "Wood door";
 
+        GameObject locked = Prefab("wood_door_locked", "piece");
+        Box(locked, new Vector3(0f, 1.25f, 0f), new Vector3(2f, 2.5f, 0.2f));
+        locked.AddComponent<Piece>().m_name = "Locked wood door";
+        Door lockedDoor = locked.AddComponent<Door>();
+        lockedDoor.m_name = "Locked wood door"; lockedDoor.m_keyItem = Item("DoorKey").GetComponent<ItemDrop>();
+
         GameObject wall = Prefab("wood_wall_roof", "piece");
         Box(wall, new Vector3(0f, 1.25f, 0f), new Vector3(4f, 2.5f, 0.2f));
         wall.AddComponent<Piece>().m_name = "Wood wall";
@@ -66,6 +72,14 @@ public static partial class VanillaWorld
         Box(bench, new Vector3(0f, 0.5f, 0f), new Vector3(2f, 1f, 1f));
         bench.AddComponent<Piece>().m_name = "Workbench";
         bench.AddComponent<CraftingStation>().m_name = "$piece_workbench";
+
+        GameObject bed = Prefab("bed", "piece");
+        Box(bed, new Vector3(0f, 0.25f, 0f), new Vector3(1f, 0.5f, 2f));
+        bed.AddComponent<Piece>().m_name = "Bed";
+        var pillow = new GameObject("spawnpoint");
+        pillow.transform.SetParent(bed.transform, false);
+        pillow.transform.localPosition = new Vector3(0f, 0.5f, 0f);
+        bed.AddComponent<Bed>().m_spawnPoint = pillow.transform;
 
         GameObject ship = Prefab("Karve", "vehicle");
         ship.AddComponent<Ship>().m_floatCollider = Box(ship, new Vector3(0f, 0.75f, 0f), new Vector3(3f, 0.5f, 10f));

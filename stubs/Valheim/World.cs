@@ -1,4 +1,4 @@
-// Stand-in for the game's world: ZoneSystem (ground and sea), EnvMan (day and night), Game, PlayerProfile, ObjectDB, Recipe and Piece (written from the mod's calls).
+// Stand-in for the game's world: ZoneSystem (ground and sea), EnvMan (day and night), Game (respawn, sleeping through the night), PlayerProfile, ObjectDB, Recipe and Piece (written from the mod's calls).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -90,8 +90,8 @@ public partial class Game : MonoBehaviour
     public float m_resourceRate = 1f;
     internal PlayerProfile m_playerProfile = new PlayerProfile("Stranger", 1);
     internal Vector3 m_worldSpawn;
-    public float m_respawnDelay = 5f;
-    float m_deadSince = -1f;
+    public float m_respawnDelay = 5f, m_sleepTime = 4f;
+    float m_deadSince = -1f, m_asleepSince = -1f;
     void Awake() { instance = this; }
     void OnDestroy() { if (instance == this) instance = null; }
 
@@ -101,6 +101,7 @@ public partial class Game : MonoBehaviour
     void Update()
     {
         Player player = Player.m_localPlayer;
+        UpdateSleep(player);
         if (!player || !player.IsDead()) { m_deadSince = -1f; return; }
         if (m_deadSince < 0f) m_deadSince = Time.time;
         if (Time.time - m_deadSince < m_respawnDelay) return;
@@ -108,6 +109,20 @@ public partial class Game : MonoBehaviour
         if (ZNetScene.instance) ZNetScene.instance.Destroy(player.gameObject); else Destroy(player.gameObject);
         Player.m_localPlayer = null;
         SpawnPlayer(m_playerProfile.HaveCustomSpawnPoint() ? m_playerProfile.GetCustomSpawnPoint() : m_worldSpawn);
+    }
+
+    // A few seconds after the local player falls asleep the night passes to morning; two seconds later they wake.
+    void UpdateSleep(Player player)
+    {
+        if (!player || !player.IsSleeping()) { m_asleepSince = -1f; return; }
+        if (m_asleepSince < 0f) m_asleepSince = Time.time;
+        float slept = Time.time - m_asleepSince;
+        if (slept >= m_sleepTime && EnvMan.IsNight() && ZNet.instance)
+        {
+            EnvMan.instance.SkipTo(EnvMan.Dawn);
+            Host.Print("[Game] The night passes: morning of day " + EnvMan.instance.GetDay(ZNet.instance.GetTimeSeconds()) + ".");
+        }
+        else if (slept >= m_sleepTime + 2f) player.AttachStop();
     }
 
     internal Player SpawnPlayer(Vector3 point)

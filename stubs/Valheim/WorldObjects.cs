@@ -1,4 +1,4 @@
-// Stand-in for the game's world objects: Pickable, DropTable, Fish, FishingFloat, Ship, Fireplace, Door and the dungeon Teleport (written from the mod's calls).
+// Stand-in for the game's world objects: Pickable, DropTable, Fish, FishingFloat, Ship, Fireplace, Door, Bed and the dungeon Teleport (written from the mod's calls).
 using System.Collections.Generic;
 using UnityEngine;
 
@@ -234,7 +234,11 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || m_nview == null || !m_nview.IsValid()) return false;
-        if (m_keyItem != null && (user.GetInventory() == null || !user.GetInventory().HaveItem(m_keyItem.m_itemData.m_shared.m_name))) return false;
+        if (m_keyItem != null && (user.GetInventory() == null || !user.GetInventory().HaveItem(m_keyItem.m_itemData.m_shared.m_name)))
+        {
+            user.Message(MessageHud.MessageType.Center, "You need the " + m_keyItem.m_itemData.m_shared.m_name + ".");
+            return false;
+        }
         Vector3 toUser = user.transform.position - transform.position;
         m_nview.InvokeRPC("UseDoor", Vector3.Dot(transform.forward, toUser) < 0f);
         return true;
@@ -247,6 +251,23 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
     }
 
     void Update() { bool open = IsOpen(); foreach (Collider c in GetComponentsInChildren<Collider>()) c.enabled = !open; }
+}
+
+// A bed: Use at night lies the player down in it to sleep (Game ends the night); by day it refuses.
+public partial class Bed : MonoBehaviour, Hoverable, Interactable
+{
+    public Transform m_spawnPoint;
+    public string GetHoverName() => "Bed";
+    public string GetHoverText() => Localization.instance.Localize("Bed\n[$KEY_Use] Sleep");
+    public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
+    public bool Interact(Humanoid user, bool hold, bool alt)
+    {
+        Player p = user as Player;
+        if (hold || !p || p.IsSleeping() || m_spawnPoint == null) return false;
+        if (!EnvMan.IsNight()) { p.Message(MessageHud.MessageType.Center, "You can sleep only at night."); return false; }
+        p.LieDown(m_spawnPoint, new Vector3(1.3f, 0f, 0f));
+        return true;
+    }
 }
 
 // A dungeon doorway: Use moves the user to the other side (inside, y 5000; or back out).

@@ -132,6 +132,14 @@ public static partial class StandInWorld
             if (!best) { t.AddString("where <creature>: none is loaded."); return; }
             Vector3 at = best.transform.position;
             t.AddString(best.DisplayName() + " at " + at.x.ToString("0.#", CultureInfo.InvariantCulture) + " " + at.y.ToString("0.#", CultureInfo.InvariantCulture) + " " + at.z.ToString("0.#", CultureInfo.InvariantCulture) + ", " + Vector3.Distance(at, p.transform.position).ToString("0.#", CultureInfo.InvariantCulture) + " m from you.");
+            // What the eye sees of its body: its size, its skin (shown or hidden) and a mist-clearing field it stands in.
+            Renderer skin = best.gameObject.GetComponentInChildren<SkinnedMeshRenderer>(true);
+            ParticleSystemForceField mist = null;
+            foreach (GameObject go in Host.objects)
+                if (!go.destroyed && go.activeInHierarchy && go.GetComponent<ParticleSystemForceField>() is ParticleSystemForceField f && f.enabled && Vector3.Distance(go.transform.position, best.transform.position) <= f.endRange && (mist == null || f.endRange > mist.endRange)) mist = f;
+            t.AddString("  body: scale " + best.transform.localScale.y.ToString("0.##", CultureInfo.InvariantCulture) + ", radius " + best.GetRadius().ToString("0.##", CultureInfo.InvariantCulture)
+                + ", skin " + (skin == null || skin.sharedMaterials.Length == 0 ? "none" : skin.sharedMaterials[0].name + (skin.enabled && skin.gameObject.activeInHierarchy ? " (shown)" : " (hidden)"))
+                + (mist == null ? ", no mist cleared" : ", mist cleared within " + mist.endRange.ToString("0.#", CultureInfo.InvariantCulture) + " m") + ".");
         });
         Terminal.AddCommand("give", "give <item> [n]: into the player's inventory", (args, t) =>
         {
