@@ -40,10 +40,16 @@ public class BehaviourTests : HatiTest
         Assert.Contains("Отдыхает", Screen());
         Do("wait 120");
         Assert.Contains("Спит", Screen());
-        GameObject zzz = Host.objects.Find(o => o.name == "Hati sleep Zzz");
-        Assert.True(zzz != null && zzz.activeSelf && zzz.GetComponent<TextMesh>().text == "Zzz");
+        AssertSaw("[world text] Zzz at ");
         Assert.True(wolf.transform.Find("WolfSmooth/CG").localPosition.y < 0.4f, "The rest rig did not lower the body.");
         Assert.True(Vector3.Distance(wolf.transform.position, new Vector3(-10f, 34f, 5f)) < 2.5f);
+        // The owner sleeps in a bed at night: the skipped night heals the hurt wolf at once, and the owner wakes in the morning.
+        Host.Lines.Clear();
+        Do("console goto -14 1", "console spawn bed", "aim -14 34.2 4", "console time night", "console hurt 30 Хати", "press E", "wait 8");
+        AssertSaw("[Game] Stranger lies down and sleeps.");
+        AssertSaw("[Heal] Хати +30");
+        AssertSaw("[Game] Stranger wakes up.");
+        Assert.False(EnvMan.IsNight());
     }
 
     [Fact]
@@ -110,9 +116,11 @@ public class BehaviourTests : HatiTest
     [Fact]
     public void J23_LockedDoorStaysShut()
     {
-        Door door = Host.objects.Select(o => o.GetComponent<Door>()).First(d => d != null && d.gameObject.activeInHierarchy);
-        door.m_keyItem = ObjectDB.instance.GetItemPrefab("Club").GetComponent<ItemDrop>();
-        Do("console companion dog", "wait 1", "console goto 0 -10", "wait 4", "console goto 0 -32", "wait 6");
+        // The player opens the world's door and places a locked one in its doorway; the wolf carries the key, so only the mod's own check keeps it shut.
+        Do("console companion dog", "wait 1", "console goto 0 -16", "wait 3", "aim 0 35 -20", "wait 1", "press E", "console spawn wood_door_locked 1 4");
+        Door door = Host.objects.Select(o => o.GetComponent<Door>()).First(d => d != null && d.m_keyItem != null && d.gameObject.activeInHierarchy);
+        ((Humanoid)Wolf()).GetInventory().AddItem(door.m_keyItem.m_itemData.Clone());
+        Do("console goto 0 -32", "wait 6");
         Assert.Equal(0, door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
         Assert.True(Wolf().transform.position.z > -20f, "The wolf passed a locked door.");
     }
