@@ -6,7 +6,6 @@ using Xunit;
 
 public class BehaviourTests : HatiTest
 {
-    static Character Wolf() => Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
     static float Gap() => Vector3.Distance(Wolf().transform.position, Player.m_localPlayer.transform.position);
 
     [Fact]
@@ -49,7 +48,7 @@ public class BehaviourTests : HatiTest
     [Fact]
     public void J21_RestRigWithoutItsSkeletonWarnsOnce()
     {
-        ZNetScene.instance.GetPrefab(Plugin.DogPrefabName).transform.Find("WolfSmooth/CG/Pelvis/Spine/L Thigh").gameObject.name = "Stump";
+        Reboot(scene => scene.GetPrefab("Wolf").transform.Find("WolfSmooth/CG/Pelvis/Spine/L Thigh").gameObject.name = "Stump");
         Do("console companion dog", "wait 3");
         Assert.Single(Host.Lines, l => l.Contains("Hati rest rig unavailable; keeping native visuals."));
     }
@@ -71,7 +70,7 @@ public class BehaviourTests : HatiTest
     public void J22_QuietSpeechKeepsTheGreetingUnspoken()
     {
         Do("console companion dog", "wait 1", "press F6", "click Тихо", "click Закрыть", "console time night", "wait 5");
-        string said = Wolf().GetComponent<ZNetView>().GetZDO().GetString("aifriend.dog.habitLine");
+        string said = Zdo().GetString("aifriend.dog.habitLine");
         Assert.True(said.StartsWith("Живой") || said.StartsWith("Наконец-то"), "No greeting was said: " + said);
         Assert.DoesNotContain(Host.Lines, l => l.StartsWith("[Хати says]"));
     }
@@ -128,7 +127,6 @@ public class GuardTests : HatiTest
     {
         Do("wait 1", "console companion status", "console goto -30 0", "wait 8");
         AssertSaw("Хати 0.7.37: Guard");
-        CompanionDog dog = Plugin.FindOwnedDog(Player.m_localPlayer);
-        Assert.True(Vector3.Distance(dog.transform.position, new Vector3(10f, 34f, 10f)) < 2f);
+        Assert.True(Vector3.Distance(Wolf().transform.position, new Vector3(10f, 34f, 10f)) < 2f);
     }
 }

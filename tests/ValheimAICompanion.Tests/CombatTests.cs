@@ -8,9 +8,6 @@ using Xunit;
 
 public class CombatTests : HatiTest
 {
-    static Humanoid Hati() => (Humanoid)Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
-    static ZDO Zdo(Character c) => c.GetComponent<ZNetView>().GetZDO();
-
     static Humanoid Make(string prefab, float x, float z, bool asleep = false)
     {
         var at = new Vector3(x, 0f, z);
@@ -48,8 +45,8 @@ public class CombatTests : HatiTest
         Humanoid north = Make("Greydwarf", 0f, 12f, true), south = Make("Greydwarf", 0f, -10f, true);
         HitOwner(north);
         Do("wait 2");
-        Assert.Equal((int)DogCombatStance.Passive, Zdo(Hati()).GetInt("aifriend.dog.combatStance"));
-        Assert.False(Hati().StartAttack(north, false));
+        Assert.Equal((int)DogCombatStance.Passive, Zdo().GetInt("aifriend.dog.combatStance"));
+        Assert.False(Wolf().StartAttack(north, false));
         Assert.Equal(40f, north.GetHealth());
 
         Do("click Защита", "wait 2");
@@ -68,7 +65,7 @@ public class CombatTests : HatiTest
     public void J28_HatiDefendsATamedAnimalAtTheOwnersBase()
     {
         Do("console companion dog", "wait 2");
-        Humanoid hati = Hati(), lox = Make("Lox", 0f, 26f), greydwarf = Make("Greydwarf", 2f, 27f);
+        Humanoid hati = Wolf(), lox = Make("Lox", 0f, 26f), greydwarf = Make("Greydwarf", 2f, 27f);
         lox.SetTamed(true);
         greydwarf.SetMaxHealth(1000f);
         greydwarf.SetHealth(1000f);
@@ -84,11 +81,10 @@ public class CombatTests : HatiTest
     public void J29_OwnerCannotHurtHatiWhoseBitesHealItAndBleed()
     {
         Do("console companion dog", "wait 2", "console give Club", "press Alpha1", "aim Хати", "press Mouse0", "wait 1");
-        Humanoid hati = Hati();
+        Humanoid hati = Wolf();
         Assert.False(Saw("[Damage] Хати"));
         Assert.Equal(50f, hati.GetHealth());
-        hati.SetHealth(25f);
-        Do("console spawn Greydwarf", "wait 4");
+        Do("console hurt 25 Хати", "console spawn Greydwarf", "wait 4");
         AssertSaw("[Damage] Greydwarf -");
         AssertSaw("[Heal] Хати +");
         AssertSaw("[Damage] Greydwarf -0.");
@@ -98,8 +94,8 @@ public class CombatTests : HatiTest
     public void J29_BiteFollowsTheOwnersPeakUnderDayNightAndBossCaps()
     {
         Do("console companion dog", "wait 2");
-        Humanoid hati = Hati();
-        Zdo(hati).Set("aifriend.dog.ownerPeakDamage", 1000f);
+        Humanoid hati = Wolf();
+        Zdo().Set("aifriend.dog.ownerPeakDamage", 1000f);
         Do("console companion status");
         AssertSaw("предел 200 ·");
         Make("Greydwarf", 0f, 4f);
@@ -128,7 +124,7 @@ public class CombatTests : HatiTest
     public void J29_ElementsDebuffsStealthNoiseAndTheOwnersHunters()
     {
         Do("console companion dog", "wait 2");
-        Humanoid hati = Hati(), plain = Make("Wolf", -20f, -20f);
+        Humanoid hati = Wolf(), plain = Make("Wolf", -20f, -20f);
         foreach (Humanoid wolf in new[] { hati, plain })
         {
             wolf.AddFireDamage(10f, 0); wolf.AddFrostDamage(10f, 0); wolf.AddPoisonDamage(10f, 0);
@@ -158,7 +154,7 @@ public class CombatTests : HatiTest
     {
         Do("console companion dog", "wait 2", "press F6", "click Агрессия");
         Player.m_localPlayer.SetMaxHealth(200f);
-        Humanoid hati = Hati(), squito = Make("Deathsquito", hati.transform.position.x, hati.transform.position.z);
+        Humanoid hati = Wolf(), squito = Make("Deathsquito", hati.transform.position.x, hati.transform.position.z);
         squito.m_flyHeight = 6f;
         squito.transform.position += Vector3.up * 6f;
         Do("wait 2");
@@ -172,15 +168,15 @@ public class CombatTests : HatiTest
     {
         Do("console companion dog", "wait 2", "console companion status");
         AssertSaw("защита 0 · максимум здоровья 50");
-        Humanoid hati = Hati();
+        Humanoid hati = Wolf();
         Player me = Player.m_localPlayer;
         me.SetMaxHealth(60f);
         Do("console give Bow", "console give ArmorLeatherChest", "press Alpha1", "press Alpha2", "wait 2");
         me.SetMaxHealth(25f);
         Do("press Alpha1", "press Alpha2", "wait 2", "console companion status");
-        Assert.Equal(60f, Zdo(hati).GetFloat("aifriend.dog.ownerPeakHealth"));
-        Assert.Equal(11f, Zdo(hati).GetFloat("aifriend.dog.ownerPeakDamage"));
-        Assert.Equal(6f, Zdo(hati).GetFloat("aifriend.dog.ownerPeakArmor"));
+        Assert.Equal(60f, Zdo().GetFloat("aifriend.dog.ownerPeakHealth"));
+        Assert.Equal(11f, Zdo().GetFloat("aifriend.dog.ownerPeakDamage"));
+        Assert.Equal(6f, Zdo().GetFloat("aifriend.dog.ownerPeakArmor"));
         Assert.Equal(120f, hati.GetMaxHealth());
         AssertSaw("Укус 14.9–18.2 · предел 24.2 · защита 12 · максимум здоровья 120");
     }

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using ValheimAICompanion;
@@ -6,15 +5,6 @@ using Xunit;
 
 public class ConsoleTests : HatiTest
 {
-    static List<ZDO> Zdos(string prefab = Plugin.DogPrefabName)
-    {
-        var all = new List<ZDO>(); int i = 0;
-        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(prefab, all, ref i)) { }
-        return all;
-    }
-    static DogMode Mode() => (DogMode)Zdos().Single().GetInt("aifriend.dog.mode");
-    static Character Wolf() => Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
-
     [Fact]
     public void J02_DogSpawnsOwnedAtTheRightAndASecondCallCallsIt()
     {
@@ -24,7 +14,7 @@ public class ConsoleTests : HatiTest
         AssertSaw("Ищу Хати в этом мире...");
         AssertSaw("Уже проверяю, есть ли Хати в этом мире.");
         AssertSaw("Хати теперь рядом с тобой.");
-        ZDO dog = Zdos().Single();
+        ZDO dog = Zdo();
         Assert.Equal(player.GetPlayerID(), dog.GetLong("aifriend.dog.owner"));
         Assert.Equal(DogMode.Follow, Mode());
         Assert.InRange(Vector3.Distance(new Vector3(dog.GetPosition().x, right.y, dog.GetPosition().z), right), 0f, 0.5f);
@@ -47,7 +37,7 @@ public class ConsoleTests : HatiTest
         Do("aim 6 34 -6", "console companion dogstay", "wait 3");
         AssertSaw("Хати идёт к месту и будет ждать.");
         Assert.Equal(DogMode.Stay, Mode());
-        Vector3 stay = Zdos().Single().GetVec3("aifriend.dog.stayPoint", Vector3.zero);
+        Vector3 stay = Zdo().GetVec3("aifriend.dog.stayPoint", Vector3.zero);
         Assert.InRange(Vector3.Distance(new Vector3(stay.x, 0f, stay.z), new Vector3(6f, 0f, -6f)), 0f, 1.5f);
         Do("console companion dogfollow", "wait 0.5");
         AssertSaw("Хати идёт к тебе.");

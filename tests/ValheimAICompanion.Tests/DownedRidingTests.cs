@@ -5,8 +5,6 @@ using Xunit;
 
 public class DownedRidingTests : HatiTest
 {
-    static Humanoid Wolf() => (Humanoid)Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
-    static CompanionDog Dog() => Wolf()?.GetComponent<CompanionDog>();
     static Sadle Saddle() => Wolf().GetComponent<Tameable>().m_saddle;
     static Player Me => Player.m_localPlayer;
 
@@ -70,12 +68,12 @@ public class DownedRidingTests : HatiTest
     public void J32_WolfIsRecalledAfterTheOwnerRespawns()
     {
         Do("console companion dog", "console goto 0 -40", "wait 8", "aim 0 34 -44", "console companion dogstay", "wait 2");
-        Assert.Equal(DogMode.Stay, Dog().Mode);
+        Assert.Equal(DogMode.Stay, Mode());
         Do("console hurt 100");
         Player dead = Me;
         Until(() => Me != dead && (Saw("Наконец-то твой запах") || Saw("Живой. Ну и хорошо")), 15f);
         Assert.True(Vector3.Distance(Wolf().transform.position, Me.transform.position) < 15f);
-        Assert.Equal(DogMode.Follow, Dog().Mode);
+        Assert.Equal(DogMode.Follow, Mode());
     }
 
     [Fact]
@@ -100,7 +98,7 @@ public class DownedRidingTests : HatiTest
         Assert.True(Saddle().GetStamina() >= jumped);
         Do("wait 1", "press LeftControl", "wait 1");
         Assert.False(Me.IsAttached());
-        Assert.Equal(DogMode.Follow, Dog().Mode);
+        Assert.Equal(DogMode.Follow, Mode());
         Assert.DoesNotContain("LeftControl — слезть", Screen());
     }
 

@@ -6,7 +6,6 @@ using Xunit;
 
 public class ForagingTests : HatiTest
 {
-    static CompanionDog Dog() => Character.GetAllCharacters().Select(c => c.GetComponent<CompanionDog>()).First(c => c != null);
     static string[] Pocket() => Dog().Backpack.Items.GetAllItems().Select(i => i.m_dropPrefab.name).ToArray();
     static ItemDrop[] DropsNear(Vector3 at, float r) { var cs = new Collider[128]; int n = Physics.OverlapSphereNonAlloc(at, r, cs); return cs.Take(n).Select(c => c.GetComponentInParent<ItemDrop>()).Where(d => d != null).Distinct().ToArray(); }
     static int Picked() { var cs = new Collider[128]; int n = Physics.OverlapSphereNonAlloc(new Vector3(0f, 34f, 0f), 20f, cs); return cs.Take(n).Select(c => c.GetComponentInParent<Pickable>()).Distinct().Count(p => p != null && !p.CanBePicked()); }
@@ -74,16 +73,15 @@ public class ForagingTests : HatiTest
     [Fact]
     public void J26_FullPocketIsCarriedToTheUnloadPointAndDismissalDropsThePocket()
     {
-        // A full pocket (15 saddles, 150 weight) is carried to the unload point marked at the spawn.
-        Do("console companion dog", "wait 2", "press F6", "click Дом", "click Отметить место у входа", "press Escape", "console goto 30 0", "wait 2");
-        ItemDrop saddle = ObjectDB.instance.GetItemPrefab("SaddleLox").GetComponent<ItemDrop>();
-        for (int i = 0; i < 15; i++) Dog().Backpack.Items.AddItem(saddle.m_itemData.Clone());
-        Do("wait 5");
+        // A full pocket (15 saddles gathered in Hunt mode, 150 weight) is carried to the unload point marked at the spawn.
+        Do("console companion dog", "wait 2", "press F6", "click Охотиться вместе", "click Дом", "click Отметить место у входа", "press Escape",
+           "console goto 30 0", "console spawn SaddleLox 8", "console spawn SaddleLox 7 6", "wait 40");
         Assert.Empty(Pocket());
         Assert.Equal(15, DropsNear(new Vector3(0f, 34f, 0f), 3f).Count(d => d.name.StartsWith("SaddleLox")));
         // Dismissal drops what the pocket holds 1 m above the wolf.
-        Dog().Backpack.Items.AddItem(ObjectDB.instance.GetItemPrefab("RawMeat").GetComponent<ItemDrop>().m_itemData.Clone());
-        Vector3 at = Dog().transform.position;
+        Do("console spawn RawMeat 1 6", "wait 5");
+        Assert.Equal(new[] { "RawMeat" }, Pocket());
+        Vector3 at = Wolf().transform.position;
         Do("console companion dismissdog", "wait 1");
         Assert.Contains(DropsNear(at, 3f), d => d.name.StartsWith("RawMeat"));
     }
@@ -104,7 +102,7 @@ public class ForagingTests : HatiTest
         AssertSaw("[Heal] Хати +10");
         Do("press Escape", "aim Хати", "press Alpha1");
         AssertSaw("Хати поел и полностью восстановился.");
-        Assert.Equal(50f, Dog().GetComponent<Character>().GetHealth());
+        Assert.Equal(50f, Wolf().GetHealth());
     }
 
     [Fact]
@@ -117,7 +115,7 @@ public class ForagingTests : HatiTest
         // A raspberry used from the hotbar while aiming at the wolf is the player's own snack.
         Do("press Escape", "aim Хати", "press Alpha1");
         AssertSaw("Ate Raspberries");
-        Assert.Equal(1f, Dog().GetComponent<Character>().GetHealth());
+        Assert.Equal(1f, Wolf().GetHealth());
         Do("console give RawMeat 5", "press F6", "click Покормить мясом или рыбой", "click Покормить мясом или рыбой", "console hurt 30 Хати",
            "click Покормить мясом или рыбой", "wait 0.1", "click Покормить мясом или рыбой", "wait 0.1");
         Assert.Contains("[label] Уже действует максимальная регенерация: 30 HP/4 с; еда не потрачена.", Screen());

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using ValheimAICompanion;
@@ -6,19 +5,7 @@ using Xunit;
 
 public class OrderTests : HatiTest
 {
-    // Wheel sectors at 1920x1080 (mouse y from the bottom): 0 Взять up, then clockwise every 45°.
-    static readonly string[] Sector = { "960 800", "1060 640", "1100 540", "1060 440", "960 300", "860 440", "860 540", "860 640" };
-
-    static void Wheel(int sector) => Do("mouse 960 540", "hold Mouse3", "mouse " + Sector[sector], "release Mouse3", "wait 0.5");
     static int Count(string text) => Host.Lines.Count(l => l.Contains(text));
-    static Character Wolf() => Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null);
-    static ZDO Zdo()
-    {
-        var all = new List<ZDO>(); int i = 0;
-        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative("AIFriend_Hati", all, ref i)) { }
-        return all.Single();
-    }
-    static DogMode Mode() => (DogMode)Zdo().GetInt("aifriend.dog.mode");
 
     [Fact]
     public void J16_WheelDrawsSectorsAndGivesTheOrderOnRelease()

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using UnityEngine;
@@ -7,12 +6,6 @@ using Xunit;
 
 public class PanelTests : HatiTest
 {
-    static ZDO Zdo()
-    {
-        var all = new List<ZDO>(); int i = 0;
-        while (!ZDOMan.instance.GetAllZDOsWithPrefabIterative(Plugin.DogPrefabName, all, ref i)) { }
-        return all.Single();
-    }
     static bool Open() => Screen().Contains("[window 204612]");
     const string Hint = "[label] F6 — панель Хати / Мышь 4 — удерживать: приказы";
 
@@ -53,11 +46,11 @@ public class PanelTests : HatiTest
         Assert.Contains("[label] Хати идёт к тебе.", Screen());
         Do("press F6", "aim 5 0 10", "press F6", "click Место", "wait 1");
         Assert.Contains("[label] Хати идёт к месту и будет ждать.", Screen());
-        Assert.Equal((int)DogMode.Stay, Zdo().GetInt("aifriend.dog.mode"));
+        Assert.Equal(DogMode.Stay, Mode());
         foreach (var (label, mode) in new[] { ("Охотиться вместе", DogMode.Hunt), ("Искать добычу", DogMode.Gather), ("Охота на рыб", DogMode.Fish), ("Рядом", DogMode.Follow) })
         {
             Do("click " + label, "wait 0.5");
-            Assert.Equal((int)mode, Zdo().GetInt("aifriend.dog.mode"));
+            Assert.Equal(mode, Mode());
         }
         Do("press F6", "console spawn Deer", "aim Deer", "press F6", "click Взять цель под прицелом", "wait 0.5");
         Assert.Contains("[label] Хати берёт цель!", Screen());
@@ -70,7 +63,7 @@ public class PanelTests : HatiTest
         Assert.Contains("[label] Закрой панель, наведи прицел на землю или пол и снова открой её для команды «Место».", Screen());
         Do("click Взять цель под прицелом", "wait 0.1");
         Assert.Contains("[label] Закрой панель, наведи прицел на цель и открой её снова.", Screen());
-        Assert.Equal((int)DogMode.Follow, Zdo().GetInt("aifriend.dog.mode"));
+        Assert.Equal(DogMode.Follow, Mode());
     }
 
     [Fact]
@@ -127,14 +120,14 @@ public class PanelTests : HatiTest
         Vector3 here = Player.m_localPlayer.transform.position;
         foreach (string key in new[] { "kennel", "home", "unloadPoint" }) Assert.Equal(here, Zdo().GetVec3("aifriend.dog." + key, Vector3.zero));
         Do("click Отправить в будку", "wait 0.5");
-        Assert.Equal((int)DogMode.Kennel, Zdo().GetInt("aifriend.dog.mode"));
+        Assert.Equal(DogMode.Kennel, Mode());
         Do("click Отнести добычу домой");
         Assert.Contains("[label] В кармане Хати пока нет добычи или он ранен.", Screen());
         Do("click Удалить Хати из этого мира", "click Отмена", "wait 0.5");
         Assert.DoesNotContain("[button] Да, удалить", Screen());
         Do("click Удалить Хати из этого мира", "click Да, удалить", "wait 0.5");
         AssertSaw("[message] Хати убран из этого мира.");
-        Assert.Null(Character.GetAllCharacters().Find(c => c.GetComponent<CompanionDog>() != null));
+        Assert.Null(Wolf());
     }
 
     [Fact]

@@ -1,5 +1,3 @@
-using System.Linq;
-using System.Reflection;
 using UnityEngine;
 using ValheimAICompanion;
 using Xunit;
@@ -14,9 +12,9 @@ public class PresentationTests : HatiTest
         Assert.Contains("[hover] Хати [E] Карман / [Shift + E] Сесть верхом", screen);
         Assert.Contains("<size=70%>Рядом</size> / Хати", screen);
         Assert.Single(Minimap.instance.m_pins, p => p.m_name == "Хати");
-        CompanionDog dog = Plugin.FindOwnedDog(Player.m_localPlayer);
+        CompanionDog dog = Dog();
         Assert.All(dog.GetComponentsInChildren<SkinnedMeshRenderer>(), r => Assert.StartsWith("Hati weathered white", r.sharedMaterials[0].name));
-        GameObject aura = (GameObject)typeof(HatiMistAura).GetField("aura", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dog.GetComponent<HatiMistAura>());
+        GameObject aura = Host.objects.Find(o => o.name == "Hati_MistAura");
         Assert.True(Vector3.Distance(aura.transform.position, dog.transform.position) < 3f);
         Do("press F6", "click Приказы", "click Показывать Хати на моей карте", "wait 2.1");
         Assert.DoesNotContain(Minimap.instance.m_pins, p => p.m_name.StartsWith("Хати"));

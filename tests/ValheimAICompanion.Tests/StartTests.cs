@@ -32,12 +32,7 @@ public class StartTests : HatiTest
     [Fact]
     public void J01_WithoutAWolfPrefabHatiStaysUnregistered()
     {
-        Host.Reset();
-        StandInWorld.Start();
-        ZNetScene.instance.m_prefabs.Remove(ZNetScene.instance.GetPrefab("Wolf"));
-        new GameObject("BepInEx_Manager").AddComponent<Plugin>();
-        CreatureManager.InvokeOnVanillaCreaturesAvailable();
-        ItemManager.InvokeOnVanillaItemsAvailable();
+        Reboot(scene => scene.m_prefabs.Remove(scene.GetPrefab("Wolf")));
         AssertSaw("Vanilla Wolf prefab was not found.");
         Assert.Null(ZNetScene.instance.GetPrefab(Plugin.DogPrefabName));
         Do("console companion dog");

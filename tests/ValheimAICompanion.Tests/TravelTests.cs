@@ -4,8 +4,6 @@ using Xunit;
 
 public class TravelTests : HatiTest
 {
-    CompanionDog Dog() => Plugin.FindOwnedDog(Player.m_localPlayer);
-
     [Fact]
     public void J34_FollowsIntoTheDungeonAndOutOrWaitsOutside()
     {
