@@ -107,7 +107,6 @@ namespace Jotunn.Entities
             data.m_shared = data.m_shared.ShallowCopy();
             data.m_dropPrefab = ItemPrefab;
             if (config != null && config.Name != null) data.m_shared.m_name = config.Name;
-            if (config != null && config.Description != null) data.m_shared.m_description = config.Description;
             ItemDrop.m_itemData = data;
             recipe = null;
             return true;

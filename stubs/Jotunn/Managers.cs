@@ -107,14 +107,14 @@ namespace Jotunn.Managers
                     GameObject res = PrefabManager.Instance.GetPrefab(r.Item);
                     ItemDrop drop = res == null ? null : res.GetComponent<ItemDrop>();
                     if (drop == null) { Main.Log.LogError("Recipe for " + item.ItemPrefab.name + ": item " + r.Item + " not found."); return false; }
-                    resources.Add(new Piece.Requirement { m_resItem = drop, m_amount = r.Amount, m_amountPerLevel = r.AmountPerLevel, m_recover = r.Recover });
+                    resources.Add(new Piece.Requirement { m_resItem = drop, m_amount = r.Amount });
                 }
                 GameObject station = string.IsNullOrEmpty(config.CraftingStation) ? null : PrefabManager.Instance.GetPrefab(config.CraftingStation);
                 recipe = new Recipe
                 {
                     name = "Recipe_" + item.ItemPrefab.name, m_item = item.ItemDrop,
                     m_craftingStation = station == null ? null : station.GetComponent<CraftingStation>(),
-                    m_minStationLevel = config.MinStationLevel, m_resources = resources.ToArray()
+                    m_resources = resources.ToArray()
                 };
             }
             PrefabManager.Register(item.ItemPrefab);

@@ -37,12 +37,11 @@ namespace UnityEngine
     public partial class Material : Object
     {
         readonly Dictionary<string, object> properties = new Dictionary<string, object>();
-        readonly HashSet<string> keywords = new HashSet<string>();
         public Material() { }
-        public Material(Material source) { name = source.name; foreach (var p in source.properties) properties[p.Key] = p.Value; keywords.UnionWith(source.keywords); }
+        public Material(Material source) { name = source.name; foreach (var p in source.properties) properties[p.Key] = p.Value; }
         public bool HasProperty(string name) => properties.ContainsKey(name);
         public void SetColor(string name, Color value) => properties[name] = value;
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
+        public void DisableKeyword(string keyword) { }
         public Texture mainTexture { get => properties.TryGetValue("_MainTex", out object v) ? v as Texture : null; set => properties["_MainTex"] = value; }
     }
 

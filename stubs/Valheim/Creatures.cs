@@ -330,7 +330,7 @@ public partial class StatusEffect : UnityEngine.Object
 public partial class SE_Stats : StatusEffect
 {
     public Skills.SkillType m_skillLevel;
-    public float m_skillLevelModifier, m_speedModifier, m_jumpModifier, m_tickDamage;
+    public float m_skillLevelModifier, m_speedModifier, m_tickDamage;
     float m_tickTimer;
 
     public override void UpdateStatusEffect(float dt)
@@ -403,7 +403,8 @@ public partial class SEMan
     public bool HaveStatusEffect(int nameHash) => m_statusEffects.Exists(s => s.NameHash() == nameHash);
     public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public void ApplyStatusEffectSpeedMods(ref float speed, Vector3 dir) { float m = 1f; foreach (StatusEffect s in m_statusEffects) if (s is SE_Stats st) m += st.m_speedModifier; speed *= Mathf.Max(0f, m); }
-    public void ApplyStatusEffectJumpMods(ref Vector3 jump) { float m = 1f; foreach (StatusEffect s in m_statusEffects) if (s is SE_Stats st) m += st.m_jumpModifier; jump.y *= Mathf.Max(0f, m); }
+    // No stand-in status effect changes a jump.
+    public void ApplyStatusEffectJumpMods(ref Vector3 jump) { }
 }
 
 

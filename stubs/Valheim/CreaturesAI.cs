@@ -31,7 +31,6 @@ public partial class BaseAI : MonoBehaviour
     protected ZNetView m_nview;
     protected Character m_character;
     protected Tameable m_tameable;
-    protected bool m_alerted;
     Vector3 m_randomMoveTarget;
     float m_randomMoveTimer;
 
@@ -94,7 +93,7 @@ public partial class BaseAI : MonoBehaviour
     }
     public bool CanHearTarget(Character target) => target != null && Vector3.Distance(transform.position, target.transform.position) <= target.GetNoiseRange();
 
-    public void Alert() { m_alerted = true; }
+    public void Alert() { }
     public bool HaveRider() => m_tameable != null && m_tameable.HaveRider();
     internal virtual void OnDamaged(float damage, Character attacker) { Alert(); }
 

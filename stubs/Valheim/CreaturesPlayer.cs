@@ -12,7 +12,6 @@ public partial class Humanoid : Character
     public GameObject[] m_defaultItems = new GameObject[0], m_randomWeapon = new GameObject[0], m_randomArmor = new GameObject[0], m_randomShield = new GameObject[0];
     public ItemSet[] m_randomSets = new ItemSet[0];
     public RandomItem[] m_randomItems = new RandomItem[0];
-    public ItemDrop m_unarmedWeapon;
     protected Inventory m_inventory;
     protected ItemDrop.ItemData m_rightItem;
     protected float m_lastAttackTime = -1000f, m_attackEnd;
@@ -45,7 +44,7 @@ public partial class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem != null && m_rightItem.m_equipped && m_inventory.ContainsItem(m_rightItem) ? m_rightItem : m_unarmedWeapon != null ? m_unarmedWeapon.m_itemData : null;
+    public ItemDrop.ItemData GetCurrentWeapon() => m_rightItem != null && m_rightItem.m_equipped && m_inventory.ContainsItem(m_rightItem) ? m_rightItem : null;
 
     public bool EquipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
     {

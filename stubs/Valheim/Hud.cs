@@ -131,7 +131,7 @@ public partial class Minimap : MonoBehaviour
 {
     public static Minimap instance;
     public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4 }
-    public partial class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; public bool m_save, m_checked; }
+    public partial class PinData { public string m_name; public Vector3 m_pos; }
     [Serializable] public partial class SpriteData { public PinType m_name; public Sprite m_icon; }
     public partial class MapImage : Behaviour { public RectTransform rectTransform => GetComponent<RectTransform>(); }
     public List<SpriteData> m_icons = new List<SpriteData>();
@@ -146,7 +146,7 @@ public partial class Minimap : MonoBehaviour
 
     public PinData AddPin(Vector3 pos, PinType type, string name, bool save, bool isChecked)
     {
-        var pin = new PinData { m_pos = pos, m_type = type, m_name = name, m_save = save, m_checked = isChecked };
+        var pin = new PinData { m_pos = pos, m_name = name };
         m_pins.Add(pin);
         Host.Print("[map] pin \"" + name + "\" at " + pos.x.ToString("0") + " " + pos.z.ToString("0"));
         return pin;

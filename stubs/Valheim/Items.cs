@@ -15,7 +15,7 @@ public partial class ItemDrop : MonoBehaviour, Hoverable, Interactable
         [Serializable]
         public partial class SharedData
         {
-            public string m_name = "", m_description = "", m_ammoType = "";
+            public string m_name = "", m_ammoType = "";
             public ItemType m_itemType = ItemType.Material;
             public Sprite[] m_icons = new Sprite[0];
             public int m_maxStackSize = 1;

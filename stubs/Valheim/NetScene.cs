@@ -1,4 +1,4 @@
-// Stand-in for the game's network layer: ZNet, ZNetPeer, ZNetView, ZNetScene and ZRoutedRpc, one process that is its own server (written from the mod's calls).
+// Stand-in for the game's network layer: ZNet, ZNetPeer, ZNetView, ZNetScene and ZRoutedRpc; a world is the server, or a client joined over the peer link (NetLink.cs) (written from the mod's calls).
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -12,7 +12,7 @@ public partial class ZNetPeer
     public ZDOID m_characterID;
 }
 
-// The session: network time, the peers, the ZDOMan and the router. This world is its own server.
+// The session: network time, the peers, the ZDOMan and the router. A server has the client as its peer, a client the server.
 public partial class ZNet : MonoBehaviour
 {
     public static ZNet instance;
@@ -98,7 +98,7 @@ public partial class ZNetView : MonoBehaviour
     public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
     public void Register<T, U>(string name, Action<long, T, U> f) => m_functions[name.GetStableHashCode()] = f;
 
-    // To the ZDO's owner. Only this process exists, so the call lands here when this process is the target.
+    // To the ZDO's owner: sent over the peer link unless this peer is the target, and run here for this peer or everybody.
     public void InvokeRPC(string method, params object[] parameters) { if (IsValid()) InvokeRPC(m_zdo.GetOwner(), method, parameters); }
     public void InvokeRPC(long target, string method, params object[] parameters)
     {
@@ -194,7 +194,7 @@ public partial class ZNetScene : MonoBehaviour
     }
 }
 
-// Calls addressed to peers rather than objects. There are no remote peers, so calls for this peer or everybody are delivered at once.
+// Calls addressed to peers rather than objects: sent over the peer link unless this peer is the target, delivered here at once for this peer or everybody.
 public partial class ZRoutedRpc
 {
     public static ZRoutedRpc instance;

@@ -142,7 +142,6 @@ public partial class Recipe : Object
 {
     public ItemDrop m_item;
     public CraftingStation m_craftingStation;
-    public int m_minStationLevel = 1;
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
 
@@ -154,8 +153,6 @@ public partial class Piece : MonoBehaviour
     {
         public ItemDrop m_resItem;
         public int m_amount = 1;
-        public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
 }
 

@@ -18,7 +18,6 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
     public int m_minAmountScaled = 1;
     public bool m_dontScale;
     public DropTable m_extraDrops = new DropTable();
-    public string m_overrideName = "";
     public float m_respawnTimeMinutes = 60f;
     static readonly int s_pickedTime = "picked_time".GetStableHashCode();
     ZNetView m_nview;
@@ -41,7 +40,7 @@ public partial class Pickable : MonoBehaviour, Hoverable, Interactable
         if (m_picked && ZNet.instance && (ZNet.instance.GetTime().Ticks - zdo.GetLong(s_pickedTime)) / 1e7 > m_respawnTimeMinutes * 60f) SetPicked(false);
     }
 
-    string ItemName() { ItemDrop drop = m_itemPrefab ? m_itemPrefab.GetComponent<ItemDrop>() : null; return m_overrideName.Length > 0 ? m_overrideName : drop != null ? drop.m_itemData.m_shared.m_name : name; }
+    string ItemName() { ItemDrop drop = m_itemPrefab ? m_itemPrefab.GetComponent<ItemDrop>() : null; return drop != null ? drop.m_itemData.m_shared.m_name : name; }
     public string GetHoverName() => Localization.instance.Localize(ItemName());
     public string GetHoverText() => m_picked ? "" : Localization.instance.Localize(ItemName() + "\n[$KEY_Use] Pick");
     public bool CanBePicked() => m_nview != null && m_nview.IsValid() && !m_picked;
