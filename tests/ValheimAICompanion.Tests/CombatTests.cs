@@ -26,7 +26,7 @@ public class CombatTests : HatiTest
     }
 
     // The size of the last printed hit on that creature.
-    static float LastHit(string who) => float.Parse(Host.Lines.Last(l => l.StartsWith("[Damage] " + who + " -")).Split(' ')[2].Substring(1), CultureInfo.InvariantCulture);
+    static float BiggestHit(string who) => Host.Lines.Where(l => l.StartsWith("[Damage] " + who + " -")).Max(l => float.Parse(l.Split(' ')[2].Substring(1), CultureInfo.InvariantCulture));
 
     [Fact]
     public void J28_HatiBitesTheGreydwarfThatAttacksItsOwner()
@@ -100,16 +100,15 @@ public class CombatTests : HatiTest
         AssertSaw("предел 200 ·");
         Make("Greydwarf", 0f, 4f);
         Do("wait 3");
-        Assert.InRange(LastHit("Greydwarf"), 180f, 200f);
+        Assert.InRange(BiggestHit("Greydwarf"), 180f, 200f);
 
         Do("console time night", "console companion status");
         AssertSaw("предел 300 (ночью ×2)");
         Make("Greydwarf", 0f, 4f);
         Do("wait 3");
-        Assert.InRange(LastHit("Greydwarf"), 270f, 300f);
-        Make("Greydwarf", 0f, 4f).m_boss = true;
-        Do("wait 3");
-        Assert.InRange(LastHit("Greydwarf"), 135f, 150f);
+        Assert.InRange(BiggestHit("Greydwarf"), 270f, 300f);
+        Do("console spawn Eikthyr", "wait 3");
+        Assert.InRange(BiggestHit("Eikthyr"), 135f, 150f);
 
         // A bite that reaches ApplyDamage past the roll is cut to the limit all the same.
         Humanoid victim = Make("Lox", 20f, 20f);
@@ -117,7 +116,7 @@ public class CombatTests : HatiTest
         hit.m_damage.m_slash = 5000f;
         hit.SetAttacker(hati);
         victim.ApplyDamage(hit, true, false);
-        Assert.Equal(300f, LastHit("Lox"));
+        Assert.Equal(300f, BiggestHit("Lox"));
     }
 
     [Fact]
