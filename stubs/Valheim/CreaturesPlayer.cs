@@ -231,9 +231,9 @@ public partial class Player : Humanoid
         if (m_body != null) m_body.linearVelocity = Vector3.zero;
     }
     // Lying down in a bed: held there asleep until Game ends the night or the player gets up.
-    internal void LieDown(Transform bed, Vector3 detachOffset)
+    internal void LieDown(Transform bed)
     {
-        AttachStart(bed, detachOffset);
+        AttachStart(bed, new Vector3(1.3f, 0f, 0f));
         m_sleeping = true;
         Host.Print("[Game] " + DisplayName() + " lies down and sleeps.");
     }

@@ -76,10 +76,7 @@ public static partial class VanillaWorld
         GameObject bed = Prefab("bed", "piece");
         Box(bed, new Vector3(0f, 0.25f, 0f), new Vector3(1f, 0.5f, 2f));
         bed.AddComponent<Piece>().m_name = "Bed";
-        var pillow = new GameObject("spawnpoint");
-        pillow.transform.SetParent(bed.transform, false);
-        pillow.transform.localPosition = new Vector3(0f, 0.5f, 0f);
-        bed.AddComponent<Bed>().m_spawnPoint = pillow.transform;
+        bed.AddComponent<Bed>();
 
         GameObject ship = Prefab("Karve", "vehicle");
         ship.AddComponent<Ship>().m_floatCollider = Box(ship, new Vector3(0f, 0.75f, 0f), new Vector3(3f, 0.5f, 10f));

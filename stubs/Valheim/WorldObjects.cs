@@ -255,16 +255,15 @@ public partial class Door : MonoBehaviour, Hoverable, Interactable
 // A bed: Use at night lies the player down in it to sleep (Game ends the night); by day it refuses.
 public partial class Bed : MonoBehaviour, Hoverable, Interactable
 {
-    public Transform m_spawnPoint;
     public string GetHoverName() => "Bed";
     public string GetHoverText() => Localization.instance.Localize("Bed\n[$KEY_Use] Sleep");
     public bool UseItem(Humanoid user, ItemDrop.ItemData item) => false;
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         Player p = user as Player;
-        if (hold || !p || p.IsSleeping() || m_spawnPoint == null) return false;
+        if (hold || !p || p.IsSleeping()) return false;
         if (!EnvMan.IsNight()) { p.Message(MessageHud.MessageType.Center, "You can sleep only at night."); return false; }
-        p.LieDown(m_spawnPoint, new Vector3(1.3f, 0f, 0f));
+        p.LieDown(transform);
         return true;
     }
 }

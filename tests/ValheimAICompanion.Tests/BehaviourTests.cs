@@ -118,7 +118,7 @@ public class BehaviourTests : HatiTest
         // The player opens the world's door and places a locked one in its doorway; the wolf carries the key, so only the mod's own check keeps it shut.
         Do("console companion dog", "wait 1", "console goto 0 -16", "wait 3", "aim 0 35 -20", "wait 1", "press E", "console spawn wood_door_locked 1 4");
         Door door = Host.objects.Select(o => o.GetComponent<Door>()).First(d => d != null && d.m_keyItem != null && d.gameObject.activeInHierarchy);
-        ((Humanoid)Wolf()).GetInventory().AddItem(door.m_keyItem.m_itemData.Clone());
+        Wolf().GetInventory().AddItem(door.m_keyItem.m_itemData.Clone());
         Do("console goto 0 -32", "wait 6");
         Assert.Equal(0, door.GetComponent<ZNetView>().GetZDO().GetInt(ZDOVars.s_state));
         Assert.True(Wolf().transform.position.z > -20f, "The wolf passed a locked door.");
