@@ -421,9 +421,9 @@ namespace ValheimAICompanion
         private static bool Prefix(Sadle __instance, long sender, long playerID)
         {
             // Saddles outside a companion keep vanilla behaviour. A companion saddle also requires
-            // the sender to equal the requested id.
+            // the requested player id to be the owner's, whom the sender was matched to.
             return __instance.GetComponentInParent<CompanionDog>() == null
-                || (HatiMount.Authenticated(__instance, sender) && sender == playerID);
+                || (HatiMount.Authenticated(__instance, sender) && playerID == __instance.GetComponentInParent<CompanionDog>().OwnerId);
         }
     }
     [HarmonyLib.HarmonyPatch(typeof(Sadle), "RPC_Controls")]

@@ -410,8 +410,8 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public float GetStamina() => Valid ? m_nview.GetZDO().GetFloat(ZDOVars.s_stamina, m_maxStamina) : 0f;
     public float GetMaxStamina() => m_maxStamina;
     long UserID => Valid ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
-    // The rider is named by their peer's id; the player object whose ZDO that peer owns.
-    static Player Rider(long uid) => Player.GetAllPlayers().Find(p => p && p.GetComponent<ZNetView>() != null && p.GetComponent<ZNetView>().IsValid() && p.GetComponent<ZNetView>().GetZDO().GetOwner() == uid);
+    // The rider is named by their player id; the player object whose ZDO holds that id.
+    static Player Rider(long id) => Player.GetAllPlayers().Find(p => p && p.GetComponent<ZNetView>() != null && p.GetComponent<ZNetView>().IsValid() && p.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_playerID, 0L) == id);
 
     void Update()
     {
@@ -435,7 +435,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         if (repeat || player == null || !Valid || Vector3.Distance(player.transform.position, transform.position) > m_maxUseRange) return false;
         if (alternate) { m_nview.InvokeRPC("RPC_RemoveSaddle", player.transform.position); return true; }
         if (player.IsAttached()) return false;
-        m_nview.InvokeRPC("RPC_RequestControl", ZNet.GetUID());
+        m_nview.InvokeRPC("RPC_RequestControl", player.GetPlayerID());
         return true;
     }
 
@@ -459,7 +459,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
         Host.Print("[Ride] " + player.DisplayName() + " mounts " + (m_character != null ? m_character.DisplayName() : name) + ".");
     }
 
-    public void OnUseStop(Player player) { if (Valid) m_nview.InvokeRPC("RPC_ReleaseControl", ZNet.GetUID()); }
+    public void OnUseStop(Player player) { if (Valid) m_nview.InvokeRPC("RPC_ReleaseControl", player.GetPlayerID()); }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
     void RPC_ReleaseControl(long sender, long playerID)
