@@ -410,14 +410,12 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     public float GetStamina() => Valid ? m_nview.GetZDO().GetFloat(ZDOVars.s_stamina, m_maxStamina) : 0f;
     public float GetMaxStamina() => m_maxStamina;
     long UserID => Valid ? m_nview.GetZDO().GetLong(ZDOVars.s_user, 0L) : 0L;
-    // The rider is named by their player id; the player object whose ZDO holds that id.
-    static Player Rider(long id) => Player.GetAllPlayers().Find(p => p && p.GetComponent<ZNetView>() != null && p.GetComponent<ZNetView>().IsValid() && p.GetComponent<ZNetView>().GetZDO().GetLong(ZDOVars.s_playerID, 0L) == id);
 
     void Update()
     {
         if (!Valid || !m_nview.IsOwner()) return;
         long user = UserID;
-        Player rider = user == 0L ? null : Rider(user);
+        Player rider = user == 0L ? null : Player.GetPlayer(user);
         m_haveValidUser = rider != null && !rider.IsDead() && rider.IsAttached() && rider.GetDoodadController() == (IDoodadController)this;
         if (user != 0L && !m_haveValidUser && rider == null) m_nview.GetZDO().Set(ZDOVars.s_user, 0L);
         float dt = Time.deltaTime;
@@ -443,7 +441,7 @@ public partial class Sadle : MonoBehaviour, Interactable, Hoverable, IDoodadCont
     void RPC_RequestControl(long sender, long playerID)
     {
         if (!m_nview.IsOwner()) return;
-        bool free = UserID == 0L || UserID == playerID || Rider(UserID) == null;
+        bool free = UserID == 0L || UserID == playerID || Player.GetPlayer(UserID) == null;
         if (free) m_nview.GetZDO().Set(ZDOVars.s_user, playerID);
         m_nview.InvokeRPC(sender, "RPC_RequestRespons", free);
     }
