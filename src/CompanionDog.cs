@@ -372,10 +372,10 @@ namespace ValheimAICompanion
 
             // Reusing the ordinary command path above cancels returning-loot
             // and invalid targets captured while the owner was arriving.
-            FieldInfo creature = AccessTools.Field(typeof(MonsterAI), "m_targetCreature");
-            FieldInfo statik = AccessTools.Field(typeof(MonsterAI), "m_targetStatic");
-            if (creature != null) creature.SetValue(_ai, null);
-            if (statik != null) statik.SetValue(_ai, null);
+            FieldInfo targetCreature = AccessTools.Field(typeof(MonsterAI), "m_targetCreature");
+            FieldInfo targetStatic = AccessTools.Field(typeof(MonsterAI), "m_targetStatic");
+            if (targetCreature != null) targetCreature.SetValue(_ai, null);
+            if (targetStatic != null) targetStatic.SetValue(_ai, null);
             // The teleport comes last, after every target and activity has been cleared.
             TeleportNearOwner(point);
             return true;
@@ -424,7 +424,7 @@ namespace ValheimAICompanion
             // health, and the kill is within 35 m of the owner.
             if (owner == null || owner.GetPlayerID() != OwnerId || _view == null || !_view.IsOwner()
                 || LifeState != DogLifeState.Alive || !IsFollowing
-                || CompanionShipPassenger.GetOwnerShip(owner) == null || _wolf.GetHealthPercentage() < 0.2f
+                || CompanionShipPassenger.GetOwnerShip(owner) == null || _wolf.GetHealthPercentage() < DogCareRules.RetreatThreshold
                 || Vector3.Distance(owner.transform.position, point) > 35f)
                 return;
             _serpentDeathPoint = point;
@@ -438,7 +438,7 @@ namespace ValheimAICompanion
             if (!_seaRetrieval) return false;
             Ship ownShip = CompanionShipPassenger.GetOwnerShip(owner);
             // Retrieval ends after 45 s, below 20% health, or once the owner leaves their ship.
-            if (ownShip == null || Time.time - _seaRetrievalStarted > 45f || _wolf.GetHealthPercentage() < 0.2f)
+            if (ownShip == null || Time.time - _seaRetrievalStarted > 45f || _wolf.GetHealthPercentage() < DogCareRules.RetreatThreshold)
             {
                 FinishSerpentRetrieval();
                 return false;
@@ -467,11 +467,11 @@ namespace ValheimAICompanion
             // 0.8, so the dog swims at the surface rather than diving to the item's depth.
             _seaMarker.transform.position = new Vector3(item.transform.position.x, owner.transform.position.y - 0.8f, item.transform.position.z);
             if (_ai.GetFollowTarget() != _seaMarker) _ai.SetFollowTarget(_seaMarker);
-            Vector3 flatDelta = transform.position - item.transform.position;
-            float horizontal = new Vector2(flatDelta.x, flatDelta.z).magnitude;
+            Vector3 delta = transform.position - item.transform.position;
+            float horizontal = new Vector2(delta.x, delta.z).magnitude;
             // Pickup needs 2.5 m of horizontal distance. The vertical tolerance of 80 m
             // effectively ignores depth.
-            if (horizontal < 2.5f && Mathf.Abs(flatDelta.y) < 80f) _backpack.CollectSerpentLoot(item);
+            if (horizontal < 2.5f && Mathf.Abs(delta.y) < 80f) _backpack.CollectSerpentLoot(item);
             return true;
         }
 
@@ -596,7 +596,7 @@ namespace ValheimAICompanion
 
             // The network time is captured before any state changes. It is NaN when there is no
             // ZNet, and HatiDawnRecovery.Schedule receives it as is.
-            double timestampValid = ZNet.instance == null
+            double now = ZNet.instance == null
                 ? double.NaN : ZNet.instance.GetTimeSeconds();
 
             ClearFoodRegeneration();
@@ -608,16 +608,15 @@ namespace ValheimAICompanion
             _unloadRequested = false;
             ClearUnloadMarker();
 
-            // A swimming dog is kept just above the water surface.
-            Vector3 downed = transform.position;
+            Vector3 downPoint = transform.position;
             // A swimming dog's down point is kept at least 0.4 above the water level.
             if (!IsAboard && _wolf.IsSwimming() && ZoneSystem.instance != null)
-                downed.y = Mathf.Max(downed.y, ZoneSystem.instance.m_waterLevel + 0.4f);
-            zdo.Set(DownPointKey, downed);
-            zdo.SetPosition(downed);
+                downPoint.y = Mathf.Max(downPoint.y, ZoneSystem.instance.m_waterLevel + 0.4f);
+            zdo.Set(DownPointKey, downPoint);
+            zdo.SetPosition(downPoint);
             zdo.Set(LifeKey, (int)DogLifeState.Downed);
             zdo.Set(CatchupAtKey, 0L);
-            HatiDawnRecovery.Schedule(zdo, EnvMan.instance, timestampValid);
+            HatiDawnRecovery.Schedule(zdo, EnvMan.instance, now);
             // Health is held at 1 rather than 0, so the body stays as a downed dog instead of
             // dying.
             _wolf.SetHealth(1f);
@@ -671,9 +670,9 @@ namespace ValheimAICompanion
         {
             if (_view != null && _view.IsValid())
             {
-                var owner = OwnerId == 0L ? null : Player.GetPlayer(OwnerId);
-                if (_view.IsOwner() && owner != null)
-                    GetZdo().Set("aifriend.dog.waitOutside", owner.InInterior());
+                var player = OwnerId == 0L ? null : Player.GetPlayer(OwnerId);
+                if (_view.IsOwner() && player != null)
+                    GetZdo().Set("aifriend.dog.waitOutside", player.InInterior());
                 // Life state and shelter presentation are applied every frame on every peer, so
                 // hidden and disabled parts match the ZDO even where this peer does not own the
                 // dog.
@@ -708,9 +707,9 @@ namespace ValheimAICompanion
                 return;
             }
 
-            var owner2 = OwnerId == 0L ? null : Player.GetPlayer(OwnerId);
+            var owner = OwnerId == 0L ? null : Player.GetPlayer(OwnerId);
             var personality = GetComponent<HatiPersonality>();
-            if (personality != null) personality.ObserveOwner(owner2);
+            if (personality != null) personality.ObserveOwner(owner);
             DogLifeState state = LifeState;
             if (state != DogLifeState.Alive)
             {
@@ -720,19 +719,19 @@ namespace ValheimAICompanion
                 return;
             }
 
-            if (owner2 != null && owner2.GetPlayerID() == OwnerId && !owner2.IsDead())
-                MatchOwnerHealth(owner2);
+            if (owner != null && owner.GetPlayerID() == OwnerId && !owner.IsDead())
+                MatchOwnerHealth(owner);
             // Food regeneration continues even when the owner is offline or far away. Rest healing
             // is the only other care done without an owner.
-            UpdateFoodHealing(owner2 != null && owner2.IsSleeping());
+            UpdateFoodHealing(owner != null && owner.IsSleeping());
             // Without a live owner the dog only rests. It takes no combat or movement decisions.
-            if (owner2 == null || owner2.GetPlayerID() != OwnerId || owner2.IsDead())
+            if (owner == null || owner.GetPlayerID() != OwnerId || owner.IsDead())
             {
                 CancelForaging();
                 UpdateRestHealing();
                 return;
             }
-            if (owner2.IsDead() || owner2.IsTeleporting() || (owner2.InCutscene() && !owner2.IsSleeping()))
+            if (owner.IsDead() || owner.IsTeleporting() || (owner.InCutscene() && !owner.IsSleeping()))
             {
                 CancelForaging();
                 ResetRest();
@@ -744,16 +743,16 @@ namespace ValheimAICompanion
             // limit otherwise.
             if (personality != null
                 && (Mode == DogMode.Gather || Mode == DogMode.Hunt || Mode == DogMode.Fish) && _backpack != null && _backpack.IsFull && !_ai.HaveTarget()
-                && !BaseAI.HaveEnemyInRange(_wolf, owner2.transform.position, 20f))
-                personality.Explain(_backpack.Weight >= 150f
+                && !BaseAI.HaveEnemyInRange(_wolf, owner.transform.position, 20f))
+                personality.Explain(_backpack.Weight >= CompanionDogBackpack.MaxWeight
                     ? "Карман достиг 150 веса. Забери часть добычи через взаимодействие — продолжу сбор."
                     : "Все 15 ячеек кармана заполнены. Освободи место через взаимодействие — продолжу сбор.", true);
             var threatSystem = GetComponent<CompanionDogCombat>();
-            Character ownerPriorityThreat = threatSystem == null ? null : threatSystem.SelectPriorityThreat(owner2);
+            Character ownerPriorityThreat = threatSystem == null ? null : threatSystem.SelectPriorityThreat(owner);
             // Sleep is not a guarantee against a body that is already being
             // carried or hit. Only a real owner support threat cancels this
             // and yields to normal AI/player-support handling.
-            if (owner2.IsSleeping() && ownerPriorityThreat == null)
+            if (owner.IsSleeping() && ownerPriorityThreat == null)
             {
                 CancelForaging();
                 _restTimer.Reset();
@@ -785,11 +784,11 @@ namespace ValheimAICompanion
                 UpdateRestHealing();
                 return;
             }
-            CompanionDogStealth.Update(this, owner2, GetZdo());
+            CompanionDogStealth.Update(this, owner, GetZdo());
 
             // Wait until the owner's pending respawn has settled.
             var lifecycle = Plugin.Instance == null ? null : Plugin.Instance.GetComponent<CompanionDogLifecycle>();
-            if (lifecycle != null && lifecycle.IsOwnerRespawnPending(owner2))
+            if (lifecycle != null && lifecycle.IsOwnerRespawnPending(owner))
             {
                 ResetRest();
                 ResetIdlePose();
@@ -801,19 +800,19 @@ namespace ValheimAICompanion
             if (!_wolf.IsTamed()) _wolf.SetTamed(true);
             // An active ordered hunt may chase almost without limit (10000). Guard uses 25 m and
             // every other mode uses 15 m.
-            _ai.m_maxChaseDistance = Mode == DogMode.Hunt && GetHuntTarget(owner2) != null ? 10000f
+            _ai.m_maxChaseDistance = Mode == DogMode.Hunt && GetHuntTarget(owner) != null ? 10000f
                 : Mode == DogMode.Guard ? 25f : 15f;
             var travel = GetComponent<CompanionDogTravel>();
             // Below 20% health the dog drops loot runs and hunts, and only defends close to its
             // owner.
-            bool lowHealth = _wolf.GetHealthPercentage() < 0.2f;
+            bool lowHealth = _wolf.GetHealthPercentage() < DogCareRules.RetreatThreshold;
             if (lowHealth) FinishHuntLoot();
             if (ownerPriorityThreat == null && _huntLootActive && !lowHealth)
             {
                 ClearNativeCombatTarget();
                 ResetRest();
                 ResetIdlePose();
-                if (UpdateHuntLoot(owner2))
+                if (UpdateHuntLoot(owner))
                 {
                     CancelForaging();
                     return;
@@ -821,12 +820,12 @@ namespace ValheimAICompanion
             }
             if (ownerPriorityThreat == null)
             {
-                if (UpdateSerpentRetrieval(owner2))
+                if (UpdateSerpentRetrieval(owner))
                 {
                     CancelForaging();
                     return;
                 }
-                if (travel != null && travel.UpdateTravel(owner2, _passenger))
+                if (travel != null && travel.UpdateTravel(owner, _passenger))
                 {
                     CancelForaging();
                     return;
@@ -835,8 +834,8 @@ namespace ValheimAICompanion
                 // A hunter's aimed prey remains authoritative. An exclusive
                 // unload retakes the body before forage or opportunistic loot
                 // can move the now-full dog away from its return point.
-                bool activeHunt = Mode == DogMode.Hunt && GetHuntTarget(owner2) != null;
-                if (!lowHealth && !activeHunt && _ai.GetTargetCreature() == null && UpdateUnload(owner2))
+                bool activeHunt = Mode == DogMode.Hunt && GetHuntTarget(owner) != null;
+                if (!lowHealth && !activeHunt && _ai.GetTargetCreature() == null && UpdateUnload(owner))
                 {
                     CancelForaging();
                     return;
@@ -863,17 +862,17 @@ namespace ValheimAICompanion
                         ? GetZdo().GetVec3(AwayPointKey, transform.position)
                         : mode == DogMode.Guard
                             ? GetZdo().GetVec3(GuardPointKey, transform.position)
-                            : owner2.transform.position;
+                            : owner.transform.position;
             // A threat to the owner always overrides a retreat.
             if (ownerPriorityThreat != null) retreat = false;
             // Target priority: the owner's threat first, then the ordered hunt prey unless health
             // is low, then the local searches below.
             Character prey = ownerPriorityThreat != null ? ownerPriorityThreat : (lowHealth ? null
-                : mode == DogMode.Hunt ? GetHuntTarget(owner2) : null);
+                : mode == DogMode.Hunt ? GetHuntTarget(owner) : null);
             if (prey == null && lowHealth && threatSystem != null)
             {
                 // A weakened dog still defends right beside its owner.
-                prey = threatSystem.SelectTarget(owner2.transform.position, 5.01f);
+                prey = threatSystem.SelectTarget(owner.transform.position, 5.01f);
                 if (prey != null) retreat = false;
             }
             // The search widens in steps: 5.01 m around the dog; then, in Stay only, the owner's
@@ -884,7 +883,7 @@ namespace ValheimAICompanion
                 prey = threatSystem.SelectTarget(transform.position,
                     5.01f);
                 if (prey == null && mode == DogMode.Stay)
-                    prey = threatSystem.SelectOwnerThreat(owner2);
+                    prey = threatSystem.SelectOwnerThreat(owner);
                 if (prey == null)
                 {
                     Vector3 center = mode == DogMode.Stay ?
@@ -909,7 +908,7 @@ namespace ValheimAICompanion
 
             if (lowHealth) FinishHuntLoot();
             // Hunt loot resumes only when there is nothing to fight.
-            if (prey == null && UpdateHuntLoot(owner2))
+            if (prey == null && UpdateHuntLoot(owner))
             {
                 CancelForaging();
                 return;
@@ -920,8 +919,8 @@ namespace ValheimAICompanion
                 // Normal points and Stay are never nomadic.
                 bool seek = (Mode == DogMode.Gather || Mode == DogMode.Hunt)
                     && !retreat && prey == null;
-                opportunisticLoot = _backpack.FindGroundLoot(owner2, transform.position, seek);
-                if (UpdateForaging(owner2, prey, retreat, opportunisticLoot != null)) return;
+                opportunisticLoot = _backpack.FindGroundLoot(owner, transform.position, seek);
+                if (UpdateForaging(owner, prey, retreat, opportunisticLoot != null)) return;
             }
             // Follow-target precedence: the owner's threat, then retreat to the owner, then a
             // low-health defence, then the mode's anchor, and for following modes the hunt prey,
@@ -930,25 +929,25 @@ namespace ValheimAICompanion
             if (ownerPriorityThreat != null && prey != null)
                 followTarget = prey.gameObject;
             else if (retreat)
-                followTarget = owner2.gameObject;
+                followTarget = owner.gameObject;
             else if (lowHealth && prey != null)
                 followTarget = prey.gameObject;
             else if (mode == DogMode.Guard)
                 followTarget = null;
             else if (mode == DogMode.Stay || mode == DogMode.Home || mode == DogMode.Away)
                 followTarget = prey != null ? prey.gameObject
-                    : Vector3.Distance(transform.position, point) > 2f ? GetCommandMarker(GetZdo(), mode) : null;
+                    : Vector3.Distance(transform.position, point) > HatiPointWaiting.ArrivalDistance ? GetCommandMarker(GetZdo(), mode) : null;
             else if (mode == DogMode.Kennel)
                 followTarget = prey != null ? prey.gameObject
-                    : Vector3.Distance(transform.position, point) > 2f
+                    : Vector3.Distance(transform.position, point) > HatiPointWaiting.ArrivalDistance
                         ? GetKennelMarker(GetZdo()) : null;
             else
                 followTarget = prey != null && mode == DogMode.Hunt && prey == _huntTarget ? prey.gameObject
                     : opportunisticLoot != null ? opportunisticLoot.gameObject
-                    : owner2.gameObject;
+                    : owner.gameObject;
 
             if (personality != null
-                && personality.TryActivity(owner2, prey,
+                && personality.TryActivity(owner, prey,
                     retreat || opportunisticLoot != null
                         || _huntLootActive || _seaRetrieval || _unloadRequested))
                 return;
@@ -998,7 +997,7 @@ namespace ValheimAICompanion
             }
             // The enemy warning is said at most once every 40 s, and only while the owner is
             // within 20 m of the anchor.
-            if (Time.time >= _nextWarning && Vector3.Distance(owner2.transform.position, point) < 20f)
+            if (Time.time >= _nextWarning && Vector3.Distance(owner.transform.position, point) < 20f)
             {
                 _nextWarning = Time.time + 40f;
                 if (Plugin.Instance != null)
@@ -1335,7 +1334,7 @@ namespace ValheimAICompanion
             // A loot run ends on a mode change, after 35 s, or once the pack holds 150 weight.
             if (Mode != _huntLootMode || _backpack == null || !_backpack.IsReadable
                 || Time.time - _huntLootStarted > 35f
-                || _backpack.Items.GetTotalWeight() >= 150f)
+                || _backpack.Items.GetTotalWeight() >= CompanionDogBackpack.MaxWeight)
             {
                 FinishHuntLoot();
                 return false;
@@ -1397,7 +1396,7 @@ namespace ValheimAICompanion
         {
             // Reading the target also expires it: a dead prey, a passed deadline or health below
             // 20% clears the target and the stored deadline.
-            if (_huntTarget == null || _huntTarget.IsDead() || Time.time > _huntUntil || _wolf.GetHealthPercentage() < 0.2f)
+            if (_huntTarget == null || _huntTarget.IsDead() || Time.time > _huntUntil || _wolf.GetHealthPercentage() < DogCareRules.RetreatThreshold)
             {
                 _huntTarget = null;
                 ClearHuntDeadline();
@@ -1586,11 +1585,11 @@ namespace ValheimAICompanion
             Inventory inventory = owner.GetInventory();
             // An explicitly offered item takes precedence. Otherwise the cheapest accepted food is
             // used.
-            ItemDrop.ItemData revive = offered ?? FindMeatOrFish(inventory);
+            ItemDrop.ItemData food = offered ?? FindMeatOrFish(inventory);
             // Exactly one accepted food item must be removed from the inventory before the dog's
             // state changes. If removal fails, nothing is revived.
-            if (inventory == null || revive == null || !IsMeatOrFish(revive)
-                || !inventory.ContainsItem(revive) || !inventory.RemoveOneItem(revive))
+            if (inventory == null || food == null || !IsMeatOrFish(food)
+                || !inventory.ContainsItem(food) || !inventory.RemoveOneItem(food))
                 return false;
 
             zdo.Set(LifeKey, (int)DogLifeState.Alive);

@@ -59,24 +59,24 @@ public sealed class CompanionDogCombat : MonoBehaviour {
         if (wolf.IsSwimming() && target.IsFlying() && target.transform.position.y - wolf.transform.position.y > wolf.GetRadius() + target.GetRadius() + 1f) return false;
         bool ownerThreat = DogCareRules.ProtectNearbyOwner(Stance, HostileToOwner(target, owner), owner == null ? float.MaxValue : Vector3.Distance(owner.transform.position, target.transform.position));
         if (ownerThreat && ai != null && ai.CanSeeTarget(target)) return true;
-        bool retreat = wolf.GetHealthPercentage() < 0.2f;
+        bool retreat = wolf.GetHealthPercentage() < DogCareRules.RetreatThreshold;
         // Below 20% health the dog fights only a nearby owner threat that has hit the owner within
         // the last 60 seconds.
         if (retreat) return ownerThreat && HitOwner(target);
         if (Stance != DogCombatStance.Passive && HerdVictim(target) != null && ai != null && ai.CanSeeTarget(target)) return true;
-        if (Stance != DogCombatStance.Passive && owner != null && !owner.IsDead() && HatiEnemyRelation.TargetsProtected(target, owner, wolf) && Vector3.Distance(owner.transform.position, target.transform.position) <= 200f && ai != null && ai.CanSeeTarget(target)) return true;
+        if (Stance != DogCombatStance.Passive && owner != null && !owner.IsDead() && HatiEnemyRelation.TargetsProtected(target, owner, wolf) && Vector3.Distance(owner.transform.position, target.transform.position) <= CompanionDog.HuntAimDistance && ai != null && ai.CanSeeTarget(target)) return true;
         bool ordered = dog.IsOrderedPrey(target);
         bool enemyThreat = EnemyOfOwner(target) || BaseAI.IsEnemy(wolf, target);
-        if (DogCareRules.ProtectNearbyOwner(Stance, enemyThreat, Vector3.Distance(base.transform.position, target.transform.position)) && ai != null && ai.CanSeeTarget(target)) return true;
-        if (dog.Mode == DogMode.Stay) return DogCareRules.StayAttack(Stance, HitOwner(target), enemyThreat, Vector3.Distance(target.transform.position, base.transform.position), Vector3.Distance(target.transform.position, dog.GetZdo().GetVec3("aifriend.dog.stayPoint", base.transform.position))) && (HitOwner(target) || ai != null && ai.CanSeeTarget(target));
+        if (DogCareRules.ProtectNearbyOwner(Stance, enemyThreat, Vector3.Distance(transform.position, target.transform.position)) && ai != null && ai.CanSeeTarget(target)) return true;
+        if (dog.Mode == DogMode.Stay) return DogCareRules.StayAttack(Stance, HitOwner(target), enemyThreat, Vector3.Distance(target.transform.position, transform.position), Vector3.Distance(target.transform.position, dog.GetZdo().GetVec3("aifriend.dog.stayPoint", transform.position))) && (HitOwner(target) || ai != null && ai.CanSeeTarget(target));
         if (!DogCombatPolicy.Allows(Stance, HitOwner(target), ordered)) return false;
         // Under Aggressive stance, an unordered target also needs line of sight.
         return ordered || Stance != DogCombatStance.Aggressive || (ai != null && ai.CanSeeTarget(target));
     }
     internal Character SelectOwnerThreat(Player owner) {
         Prune(); if (owner == null || owner.IsDead() || dog == null || owner.GetPlayerID() != dog.OwnerId || Stance == DogCombatStance.Passive) return null;
-        // 40000 is 200 squared, so only threats within 200 m of the owner are picked.
-        Character best = null; float bestScore = 40000f;
+        // Only threats within HuntAimDistance (200 m) of the owner are picked.
+        Character best = null; float bestScore = CompanionDog.HuntAimDistance * CompanionDog.HuntAimDistance;
         foreach (Threat t in threats) { float score=(t.Target.transform.position-owner.transform.position).sqrMagnitude; if(score<bestScore&&CanAttack(t.Target)){best=t.Target;bestScore=score;} }
         foreach (var character in Character.GetAllCharacters()) {
             if (character == null || !HatiEnemyRelation.TargetsProtected(character, owner, wolf)) continue;
@@ -104,12 +104,12 @@ public sealed class CompanionDogCombat : MonoBehaviour {
             bestScore = score;
         }
         if (best != null) return best;
-        Character tamed = SelectOwnerThreat(owner);
-        return tamed != null ? tamed : SelectHerdThreat(owner);
+        Character ownerThreat = SelectOwnerThreat(owner);
+        return ownerThreat != null ? ownerThreat : SelectHerdThreat(owner);
     }
     private Character SelectHerdThreat(Player owner) {
         // Herd defence stops when the stance is Passive or health is below 20%.
-        if(Stance==DogCombatStance.Passive||wolf==null||wolf.GetHealthPercentage()<0.2f) return null;
+        if(Stance==DogCombatStance.Passive||wolf==null||wolf.GetHealthPercentage()<DogCareRules.RetreatThreshold) return null;
         Character best=null; float bestScore=float.MaxValue;
         foreach(var character in Character.GetAllCharacters()) {
             if(HatiHerdProtection.VictimOf(character,dog,owner,wolf)==null||!CanAttack(character)||ai==null||!ai.CanSeeTarget(character)) continue;

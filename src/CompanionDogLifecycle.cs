@@ -89,7 +89,7 @@ namespace ValheimAICompanion
                 // A jump of more than 70 m between two polls is treated as a portal or teleport.
                 // Catch-up is then scheduled 12 s later, unless the owner is aboard a ship.
                 if (_hasOwnerPosition && Vector3.Distance(_lastOwnerPosition, owner.transform.position) > 70f &&
-                    CompanionShipPassenger.GetOwnerShip(owner) == null)
+                    !sailing)
                     _portalCatchupAt = now + 12000;
                 _lastOwnerPosition = owner.transform.position; _hasOwnerPosition = true;
                 ZDO dog = _hasDogId ? world.GetZDO(_dogId) : null;
@@ -127,7 +127,7 @@ namespace ValheimAICompanion
                     HatiBaseArea.Observe(dog, owner);
                     CompanionDogProgression.Observe(dog, owner);
                     HatiMount.ObservePeak(dog, owner);
-                    Advance(dog, owner);
+                    ReturnAtDawnIfReady(dog, owner);
                     dog.Set("aifriend.dog.waitOutside", owner.InInterior());
                     // While in a dungeon or interior, all catch-up state is dropped, so no
                     // teleport happens inside.
@@ -154,7 +154,7 @@ namespace ValheimAICompanion
             }
         }
 
-        private static void Advance(ZDO zdo, Player owner)
+        private static void ReturnAtDawnIfReady(ZDO zdo, Player owner)
         {
             if (!HatiDawnReturnPoint.TryResolve(zdo, owner, out Vector3 point)) return;
             CompanionDog dog = Plugin.Instance == null ? null : Plugin.Instance.FindOwnedDog(owner);
@@ -163,11 +163,11 @@ namespace ValheimAICompanion
             else
             {
                 zdo.SetPosition(point);
-                zdo.Set("aifriend.dog.life", 0);
+                zdo.Set("aifriend.dog.life", (int)DogLifeState.Alive);
                 HatiDawnRecovery.Clear(zdo);
                 zdo.Set(ZDOVars.s_sleeping, false); zdo.Set(ZDOVars.s_patrol, false);
-                zdo.Set("aifriend.dog.restPose", 0);
-                zdo.Set("aifriend.dog.mode", 0);
+                zdo.Set("aifriend.dog.restPose", (int)DogRestPose.Standing);
+                zdo.Set("aifriend.dog.mode", (int)DogMode.Follow);
                 // Queues a catch-up teleport 60 s after the dawn return.
                 zdo.Set("aifriend.dog.catchupAt",
                     (long)(ZNet.instance.GetTimeSeconds() * 1000d) + 60000);
@@ -306,12 +306,12 @@ namespace ValheimAICompanion
             Vector3 look = view.forward;
             // This points away from where the camera looks, flattened to the horizontal.
             // Candidates land behind the camera, so the dog appears out of view.
-            Vector3 right = -Vector3.ProjectOnPlane(look, Vector3.up);
+            Vector3 back = -Vector3.ProjectOnPlane(look, Vector3.up);
             // When the camera looks almost straight up or down, there is no usable horizontal
             // direction.
-            if (right.sqrMagnitude < .01f) return false;
-            right.Normalize();
-            Vector3 side = Vector3.Cross(Vector3.up, right);
+            if (back.sqrMagnitude < .01f) return false;
+            back.Normalize();
+            Vector3 side = Vector3.Cross(Vector3.up, back);
             Vector3 ownerPosition = owner.transform.position;
             Vector3 anchor = new Vector3(origin.x, ownerPosition.y, origin.z);
             for (int distanceIndex = 0; distanceIndex < 3; distanceIndex++)
@@ -322,7 +322,7 @@ namespace ValheimAICompanion
                 for (int sideIndex = 0; sideIndex < 3; sideIndex++)
                 {
                     float sideDistance = sideIndex == 0 ? 0f : sideIndex == 1 ? -3f : 3f;
-                    Vector3 candidate = anchor + right * distance + side * sideDistance;
+                    Vector3 candidate = anchor + back * distance + side * sideDistance;
                     // 900 is 30², so candidates more than 30 m from the owner are skipped.
                     if ((candidate - ownerPosition).sqrMagnitude > 900f) continue;
                     // The ray starts 4 m above the candidate and runs 9 m, so it covers from 4 m

@@ -24,7 +24,7 @@ namespace ValheimAICompanion
         /// One cached wheel per selected sector plus one for no selection, indexed by selected + 1
         /// (-1 maps to 0).
         /// </summary>
-        private readonly Texture2D[] _wheelTextures = new Texture2D[9];
+        private readonly Texture2D[] _wheelTextures = new Texture2D[Sectors + 1];
         private readonly HatiInputLease _inputLease = new HatiInputLease();
         private int _selected = -1;
         private readonly HatiWheelSelection _selection = new HatiWheelSelection();

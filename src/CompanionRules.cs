@@ -62,7 +62,7 @@ public sealed class CompanionEquipment {
             ItemDrop.ItemData copy = source.Clone();
             copy.m_equipped = false;
             // The copy's stack is forced to exactly 1, whatever the owner holds.
-            copy.m_stack = Math.Max(1, Math.Min(1, copy.m_stack));
+            copy.m_stack = 1;
             copy.m_durability = copy.GetMaxDurability();
             // The club fallback is skipped only when the owner's weapon was both added and
             // equipped. Armor succeeding does not count.
@@ -182,7 +182,7 @@ internal static class CompanionFriendlyFire {
         var targetDog = target.GetComponent<CompanionDog>();
         if (targetDog != null && targetDog.LifeState != DogLifeState.Alive) return false;
 
-        var playerAttacker = hit.GetAttacker() as Player;
+        var playerAttacker = attacker as Player;
         // Prey is marked for any player's hit on small prey, before and independent of the owner
         // check below.
         if (playerAttacker != null && CompanionDog.IsSmallPrey(target) && Plugin.Instance != null) {
@@ -190,9 +190,8 @@ internal static class CompanionFriendlyFire {
             if (ownedHunter != null) ownedHunter.MarkPrey(playerAttacker, target);
         }
         var companion = target.GetComponent<CompanionCharacter>();
-        CompanionDog ownedDog = target.GetComponent<CompanionDog>();
-        if (companion == null && ownedDog == null) return true;
-        long owner = companion != null ? companion.OwnerId : ownedDog.OwnerId;
+        if (companion == null && targetDog == null) return true;
+        long owner = companion != null ? companion.OwnerId : targetDog.OwnerId;
         // An owner id of 0 means unowned, so damage is allowed.
         if (owner == 0L) return true;
 
@@ -405,18 +404,18 @@ public sealed class CompanionShipPassenger {
 
     internal static bool TryFindDeckPosition(Ship ship, Player owner, bool preferLeft, out Vector3 localSeat) {
         localSeat = Vector3.zero;
-        Vector3 c = owner.transform.position;
+        Vector3 center = owner.transform.position;
         Vector3 right = ship.transform.right;
         Vector3 forward = ship.transform.forward;
         // preferLeft doubles every offset: sides at 1.8 instead of 0.9, fore and aft at 2.4
         // instead of 1.2. It also tries the left side first.
-        float gap = preferLeft ? 2f : 1f;
+        float offsetScale = preferLeft ? 2f : 1f;
         Vector3[] origins = new Vector3[] {
-            c + right * (preferLeft ? -0.9f : 0.9f) * gap,
-            c + right * (preferLeft ? 0.9f : -0.9f) * gap,
-            c + forward * 1.2f * gap,
-            c - forward * 1.2f * gap,
-            c
+            center + right * (preferLeft ? -0.9f : 0.9f) * offsetScale,
+            center + right * (preferLeft ? 0.9f : -0.9f) * offsetScale,
+            center + forward * 1.2f * offsetScale,
+            center - forward * 1.2f * offsetScale,
+            center
         };
         for (int i = 0; i < origins.Length; i++) {
             // Rays start 2 above each probe and reach 3 below it.
@@ -439,8 +438,8 @@ public sealed class CompanionShipPassenger {
     }
 
     private static Vector3 FindLandingPoint(Player owner) {
-        Vector3 c = owner.transform.position;
-        Vector3[] origins = new Vector3[] { c + owner.transform.right * 1.5f, c - owner.transform.right * 1.5f, c - owner.transform.forward * 1.5f, c };
+        Vector3 center = owner.transform.position;
+        Vector3[] origins = new Vector3[] { center + owner.transform.right * 1.5f, center - owner.transform.right * 1.5f, center - owner.transform.forward * 1.5f, center };
         for (int i = 0; i < origins.Length; i++) {
             RaycastHit[] hits = Physics.RaycastAll(origins[i] + Vector3.up * 2f, Vector3.down, 6f);
             float top = float.NegativeInfinity;
@@ -457,7 +456,7 @@ public sealed class CompanionShipPassenger {
         }
         // If no ground is found, the companion is placed 1.5 to the owner's right at the owner's
         // own height.
-        return c + owner.transform.right * 1.5f;
+        return center + owner.transform.right * 1.5f;
     }
 }
 internal static class DogAttackScaling {
@@ -644,7 +643,7 @@ internal sealed class DogBleedTimer {
             // The small epsilon keeps an exact fit from being lost to float rounding. Example:
             // limit 100, carried 90 and unit weight 2.5 fit 4.
             double room = (limit - carried + 0.0001) / unitWeight;
-            return (int)Math.Min((double)stack, Math.Max(0d, Math.Floor(room)));
+            return (int)Math.Min(stack, Math.Max(0d, Math.Floor(room)));
         }
     }
 }

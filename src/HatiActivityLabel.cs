@@ -33,8 +33,8 @@ namespace ValheimAICompanion
             // use the away point.
             string key = mode == DogMode.Kennel ? "aifriend.dog.kennel" : mode == DogMode.Home ? "aifriend.dog.home" : mode == DogMode.Stay ? "aifriend.dog.stayPoint" : "aifriend.dog.awayPoint";
             // A missing point falls back to the wolf's own position, which counts as arrived.
-            bool home = zdo != null && Vector3.Distance(wolf.transform.position, zdo.GetVec3(key, wolf.transform.position)) <= 2f;
-            string activity = HatiActivityText.Describe(mode, (int)dog.LifeState, ai != null && ai.HaveTarget(), mount != null && mount.IsRidden, personality != null && personality.Yielding, zdo == null ? 0 : zdo.GetInt("aifriend.dog.restPose", (int)DogRestPose.Standing), dog.Backpack != null && dog.Backpack.IsReadable && dog.Backpack.IsFull, home, follow != null && follow.GetComponent<ItemDrop>() != null);
+            bool arrived = zdo != null && Vector3.Distance(wolf.transform.position, zdo.GetVec3(key, wolf.transform.position)) <= HatiPointWaiting.ArrivalDistance;
+            string activity = HatiActivityText.Describe(mode, (int)dog.LifeState, ai != null && ai.HaveTarget(), mount != null && mount.IsRidden, personality != null && personality.Yielding, zdo == null ? 0 : zdo.GetInt("aifriend.dog.restPose", (int)DogRestPose.Standing), dog.Backpack != null && dog.Backpack.IsReadable && dog.Backpack.IsFull, arrived, follow != null && follow.GetComponent<ItemDrop>() != null);
             // The activity shows in smaller text above the name line.
             cached.Text = "<size=70%>" + activity + "</size>\nХати";
             return cached.Text;

@@ -8,13 +8,13 @@ namespace ValheimAICompanion
         /// </summary>
         internal static string Describe(DogMode mode, int life, bool combat, bool ridden, bool yielding, int pose, bool full, bool arrived, bool collecting)
         {
-            if (life == 1) return "При смерти · нужна еда";
-            if (life == 2) return "Ждёт рассвета";
+            if (life == (int)DogLifeState.Downed) return "При смерти · нужна еда";
+            if (life == (int)DogLifeState.WaitingDawn) return "Ждёт рассвета";
             if (ridden) return "Под седлом";
             if (combat) return "В бою";
             if (yielding) return "Уступает дорогу";
-            if (pose == 2) return "Спит";
-            if (pose == 1) return "Отдыхает";
+            if (pose == (int)DogRestPose.Sleeping) return "Спит";
+            if (pose == (int)DogRestPose.Sitting) return "Отдыхает";
             // A full pocket is reported only in Gather, Hunt and Fish.
             if (full && (mode == DogMode.Gather || mode == DogMode.Hunt || mode == DogMode.Fish)) return "Карман полон";
             if (collecting) return "Собирает добычу";

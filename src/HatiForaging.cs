@@ -26,7 +26,7 @@ namespace ValheimAICompanion
             activeOwner = owner;
             lastTick = Time.time;
             HatiMount mount = dog.GetComponent<HatiMount>();
-            bool mission = owner != null && !owner.IsDead() && !owner.IsTeleporting() && !owner.InCutscene()
+            bool canForage = owner != null && !owner.IsDead() && !owner.IsTeleporting() && !owner.InCutscene()
                 && !owner.InInterior() && view != null && view.IsValid() && view.IsOwner()
                 && dog.LifeState == DogLifeState.Alive && !dog.IsAboard
                 && (mount == null || (!mount.IsRidden && !mount.WaitingOutside))
@@ -34,7 +34,7 @@ namespace ValheimAICompanion
                 && dog.Backpack != null && dog.Backpack.IsReadable && !dog.Backpack.IsFull
                 && CompanionShipPassenger.GetOwnerShip(owner) == null
                 && (dog.Mode == DogMode.Fish || dog.Mode == DogMode.Gather);
-            if (!mission) { Cancel(); return false; }
+            if (!canForage) { Cancel(); return false; }
             return dog.Mode == DogMode.Fish ? FishTick(owner) : PlantTick(owner);
         }
 

@@ -53,7 +53,7 @@ namespace ValheimAICompanion
             bool night=environment!=null&&EnvMan.IsNight();
             bool busy=zdo.GetBool("aifriend.dog.waitOutside",false)||dog.LifeState!=DogLifeState.Alive||wolf.IsDead()||
                 dog.IsAboard||ai.HaveRider()||wolf.IsSwimming()||wolf.InWater()||wolf.InAttack()||
-                ai.HaveTarget()||wolf.GetHealthPercentage()<0.30f||zdo.GetInt("aifriend.dog.restPose",0)==2||
+                ai.HaveTarget()||wolf.GetHealthPercentage()<0.30f||zdo.GetInt("aifriend.dog.restPose",0)==(int)DogRestPose.Sleeping||
                 HatiPreferences.Value(zdo,"aifriend.dog.speech",0)!=0||wolf.GetMoveDir().sqrMagnitude>0.01f||
                 wolf.GetVelocity().sqrMagnitude>0.12f;
 
@@ -119,8 +119,7 @@ namespace ValheimAICompanion
 
         void ObserveLine(ZDO zdo)
         {
-            const string Key=LineStampKey;
-            long stamp=zdo.GetLong(Key,0L);
+            long stamp=zdo.GetLong(LineStampKey,0L);
             // The first read only records a baseline, so a stored line is not replayed when the
             // dog loads.
             if(!observedLines)

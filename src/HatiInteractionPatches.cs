@@ -134,13 +134,13 @@ namespace ValheimAICompanion
             // 1.44 is 1.2 squared, so nothing is probed within 1.2 m horizontally of the target.
             if (toward.sqrMagnitude < 1.44f) return;     // already close to the follow target
             toward.Normalize();
-            Vector3 chest = transform.position;
+            Vector3 feet = transform.position;
             // Try progressively higher probes toward the follow target.
             RaycastHit blocked;
-            bool blockedNow = Probe(chest + Vector3.up * 0.3f, toward, 1.8f, out blocked);
+            bool blockedNow = Probe(feet + Vector3.up * 0.3f, toward, 1.8f, out blocked);
             // An overflowing probe aborts the whole check.
-            if (!blockedNow && !_probeOverflow) blockedNow = Probe(chest + Vector3.up * 0.7f, toward, 1.8f, out blocked);
-            if (!blockedNow && !_probeOverflow) blockedNow = Probe(chest + Vector3.up * 1.05f, toward, 1.8f, out blocked);
+            if (!blockedNow && !_probeOverflow) blockedNow = Probe(feet + Vector3.up * 0.7f, toward, 1.8f, out blocked);
+            if (!blockedNow && !_probeOverflow) blockedNow = Probe(feet + Vector3.up * 1.05f, toward, 1.8f, out blocked);
             // Only the lowest probe that hits sets `blocked`. An overflow anywhere cancels the
             // check.
             if (!blockedNow || _probeOverflow) return;
@@ -161,18 +161,18 @@ namespace ValheimAICompanion
             if (blocked.normal.y > 0.6f || blocked.collider.GetComponentInParent<Character>() != null || blocked.collider.GetComponentInParent<Ship>() != null) return;
             // Low obstacle: blocked below, free at head height, solid landing ahead.
             RaycastHit head;
-            if (Probe(chest + Vector3.up * 1.65f, toward, 3f, out head)) return;
+            if (Probe(feet + Vector3.up * 1.65f, toward, 3f, out head)) return;
             if (_probeOverflow) return;
             RaycastHit landing;
             // The ray starts 2 m up and 2.8 m ahead and reaches 3.2 m down. The landing must be
             // fairly flat (normal.y at least 0.7), at most 0.8 m above or 1 m below the dog, and
             // not under water level.
-            if (!Probe(chest + toward * 2.8f + Vector3.up * 2f, Vector3.down, 3.2f, out landing) || landing.normal.y < 0.7f ||
-                landing.point.y - chest.y > 0.8f || chest.y - landing.point.y > 1f ||
+            if (!Probe(feet + toward * 2.8f + Vector3.up * 2f, Vector3.down, 3.2f, out landing) || landing.normal.y < 0.7f ||
+                landing.point.y - feet.y > 0.8f || feet.y - landing.point.y > 1f ||
                 landing.collider.GetComponentInParent<Character>() != null || landing.collider.GetComponentInParent<Ship>() != null ||
                 (ZoneSystem.instance != null && landing.point.y < ZoneSystem.instance.m_waterLevel)) return;
             // Clearance at the takeoff spot and at the landing point.
-            if (!ClearCapsule(chest + Vector3.up * 1.1f) || !ClearCapsule(landing.point + Vector3.up * 0.15f)) return;
+            if (!ClearCapsule(feet + Vector3.up * 1.1f) || !ClearCapsule(landing.point + Vector3.up * 0.15f)) return;
             _nextJump = Time.time + 1.5f;
             // The horizontal push is fixed at 4.5. The upward push is the dog's jump force, capped
             // at 7.

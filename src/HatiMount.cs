@@ -21,7 +21,7 @@ namespace ValheimAICompanion
         private const string JumpKey = "aifriend.dog.moveJump";
         private const string SwimKey = "aifriend.dog.moveSwim";
         private static CustomItem saddleItem;
-        private static readonly System.Action<MonsterAI> Wake = AccessTools.MethodDelegate<Action<MonsterAI>>(AccessTools.Method(typeof(MonsterAI), "Wakeup"));
+        private static readonly Action<MonsterAI> Wake = AccessTools.MethodDelegate<Action<MonsterAI>>(AccessTools.Method(typeof(MonsterAI), "Wakeup"));
         private static readonly System.Reflection.MethodInfo JogFactor = AccessTools.Method(typeof(Player), "GetJogSpeedFactor");
         private static readonly System.Reflection.MethodInfo RunFactor = AccessTools.Method(typeof(Player), "GetRunSpeedFactor");
         private static readonly System.Reflection.MethodInfo UseStamina = AccessTools.Method(typeof(Sadle), "UseStamina");
@@ -95,21 +95,21 @@ namespace ValheimAICompanion
             visual.transform.localPosition = new Vector3(0f, 0.85f, 0.55f);
             visual.transform.localRotation = Quaternion.identity;
             visual.transform.localScale = Vector3.one * 0.35f;
-            Sadle rider = visual.GetComponent<Sadle>();
+            Sadle saddle = visual.GetComponent<Sadle>();
             GameObject rideAnchor = new GameObject("HatiRidePoint");
             Transform attach = rideAnchor.transform;
             attach.SetParent(prefab.transform, false);
             attach.localPosition = new Vector3(0f, 1.05f, 0.55f);
-            rider.m_attachPoint = attach;
-            if (WolfIcon() != null) rider.m_mountIcon = wolfIcon;
-            rider.m_detachOffset = new Vector3(1.2f, 0.1f, 0f);
-            rider.m_maxUseRange = 4f;
-            rider.m_maxStamina = 100f;
-            rider.m_runStaminaDrain = 10f;
-            rider.m_swimStaminaDrain = 0f;
-            rider.m_staminaRegen = 10f;
-            rider.m_staminaRegenHungry = 10f;
-            target.m_saddle = rider;
+            saddle.m_attachPoint = attach;
+            if (WolfIcon() != null) saddle.m_mountIcon = wolfIcon;
+            saddle.m_detachOffset = new Vector3(1.2f, 0.1f, 0f);
+            saddle.m_maxUseRange = 4f;
+            saddle.m_maxStamina = 100f;
+            saddle.m_runStaminaDrain = 10f;
+            saddle.m_swimStaminaDrain = 0f;
+            saddle.m_staminaRegen = 10f;
+            saddle.m_staminaRegenHungry = 10f;
+            target.m_saddle = saddle;
             // This can be null when the prefab is configured before the item is registered.
             // Refresh fills it in later.
             target.m_saddleItem = saddleItem == null ? null : saddleItem.ItemDrop;
@@ -372,7 +372,7 @@ namespace ValheimAICompanion
             ReleaseLocalRider();
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
+    [HarmonyPatch(typeof(Player), nameof(Player.SetControls))]
     internal static class HatiRideControlsPatch
     {
         /// <summary>
@@ -381,14 +381,14 @@ namespace ValheimAICompanion
         /// </summary>
         private static void Prefix(Player __instance, ref bool jump, ref bool crouch)
         {
-            Sadle rider = __instance.GetDoodadController() as Sadle;
-            HatiMount mount = rider == null ? null : rider.GetComponentInParent<HatiMount>();
+            Sadle saddle = __instance.GetDoodadController() as Sadle;
+            HatiMount mount = saddle == null ? null : saddle.GetComponentInParent<HatiMount>();
             if (mount == null) return;
             if (crouch) { mount.ReleaseLocalRider(); crouch = false; jump = false; }
             else if (jump) { jump = false; mount.TryJump(__instance); }
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
+    [HarmonyPatch(typeof(MonsterAI), "UpdateAI")]
     internal static class HatiRiddenAIPatch
     {
         private static readonly Func<BaseAI, float, bool> UpdateBase = AccessTools.MethodDelegate<Func<BaseAI, float, bool>>(AccessTools.Method(typeof(BaseAI), "UpdateAI"), null, false, new[] { typeof(BaseAI), typeof(float) });
@@ -415,7 +415,7 @@ namespace ValheimAICompanion
             return false;
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Sadle), "RPC_RequestControl")]
+    [HarmonyPatch(typeof(Sadle), "RPC_RequestControl")]
     internal static class HatiRideOwnershipPatch
     {
         private static bool Prefix(Sadle __instance, long sender, long playerID)
@@ -426,17 +426,17 @@ namespace ValheimAICompanion
                 || (HatiMount.Authenticated(__instance, sender) && playerID == __instance.GetComponentInParent<CompanionDog>().OwnerId);
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Sadle), "RPC_Controls")]
+    [HarmonyPatch(typeof(Sadle), "RPC_Controls")]
     internal static class HatiRideMovementOwnershipPatch
     {
         private static bool Prefix(Sadle __instance, long sender) { return HatiMount.Authenticated(__instance, sender); }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Sadle), "RPC_RemoveSaddle")]
+    [HarmonyPatch(typeof(Sadle), "RPC_RemoveSaddle")]
     internal static class HatiSaddleRemovalOwnershipPatch
     {
         private static bool Prefix(Sadle __instance, long sender) { return HatiMount.Authenticated(__instance, sender); }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Tameable), "UseItem")]
+    [HarmonyPatch(typeof(Tameable), "UseItem")]
     internal static class HatiSaddleItemPatch
     {
         private static bool Prefix(Tameable __instance, Humanoid user, ItemDrop.ItemData item, ref bool __result)
@@ -451,14 +451,14 @@ namespace ValheimAICompanion
                 && dog.LifeState == DogLifeState.Alive && !mount.IsRidden
                 && Vector3.Distance(owner.transform.position, dog.transform.position) <= 4f
                 && CompanionDogOrders.CanControl(dog.GetZdo(), owner)) return true;
-            if (user != null) HatiFeedback.Show(user as Player, "Седло можно надеть на своего здорового Хати рядом, снаружи подземелья.");
+            if (user != null) HatiFeedback.Show(owner, "Седло можно надеть на своего здорового Хати рядом, снаружи подземелья.");
             // A refused saddle use is reported as handled with a message, and the saddle is not
             // applied.
             __result = true;
             return false;
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(Character), "GetRunSpeedFactor")]
+    [HarmonyPatch(typeof(Character), "GetRunSpeedFactor")]
     internal static class HatiRiddenRunFactorPatch
     {
         /// <summary>
@@ -499,7 +499,7 @@ namespace ValheimAICompanion
             for (int i = active.Count - 1; i >= 0; i--) if (active[i] != null && Reject(character, active[i].NameHash())) effects.RemoveStatusEffect(active[i], true);
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(SEMan), "Internal_AddStatusEffect")]
+    [HarmonyPatch(typeof(SEMan), "Internal_AddStatusEffect")]
     internal static class HatiStatusHashImmunityPatch
     {
         private static bool Prefix(int nameHash, Character ___m_character, ref StatusEffect __result)
@@ -511,7 +511,7 @@ namespace ValheimAICompanion
             return false;
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(SEMan), nameof(SEMan.AddStatusEffect), new[] { typeof(StatusEffect), typeof(bool), typeof(int), typeof(float), typeof(short) })]
+    [HarmonyPatch(typeof(SEMan), nameof(SEMan.AddStatusEffect), new[] { typeof(StatusEffect), typeof(bool), typeof(int), typeof(float), typeof(short) })]
     internal static class HatiStatusObjectImmunityPatch
     {
         private static bool Prefix(StatusEffect statusEffect, Character ___m_character, ref StatusEffect __result)
@@ -521,7 +521,7 @@ namespace ValheimAICompanion
             return false;
         }
     }
-    [HarmonyLib.HarmonyPatch(typeof(SEMan), nameof(SEMan.Update))]
+    [HarmonyPatch(typeof(SEMan), nameof(SEMan.Update))]
     internal static class HatiExistingDebuffPatch
     {
         private static void Prefix(SEMan __instance, Character ___m_character, ZNetView ___m_nview)

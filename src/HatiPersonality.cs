@@ -84,32 +84,32 @@ namespace ValheimAICompanion
             bool safe = enemy == null && !ai.HaveTarget() && !wolf.InAttack() && wolf.GetHealthPercentage() >= .3f &&
                 wolf.GetTimeSinceLastAttack() > 15f && !BaseAI.HaveEnemyInRange(wolf, transform.position, 20f) && !BaseAI.HaveEnemyInRange(wolf, owner.transform.position, 20f);
             HatiMount mount = GetComponent<HatiMount>();
-            bool terrain = wolf.IsOnGround() && !wolf.InWater() && owner.IsOnGround() && !owner.InWater() && !owner.IsTeleporting() && !owner.InCutscene() && !owner.InInterior() && !Character.InInterior(transform.position) && !dog.IsAboard && CompanionShipPassenger.GetOwnerShip(owner) == null && (mount == null || !mount.IsRidden && !mount.WaitingOutside);
+            bool onLand = wolf.IsOnGround() && !wolf.InWater() && owner.IsOnGround() && !owner.InWater() && !owner.IsTeleporting() && !owner.InCutscene() && !owner.InInterior() && !Character.InInterior(transform.position) && !dog.IsAboard && CompanionShipPassenger.GetOwnerShip(owner) == null && (mount == null || !mount.IsRidden && !mount.WaitingOutside);
             // Yielding is tried before the wander rules because it is also allowed in point modes.
-            if (TryYield(owner, safe && terrain && !busy)) return true;
-            if (!DogPersonalityRules.MayWander(dog.Mode, safe, terrain, busy) || owner.IsCrouching() || Vector3.Distance(transform.position, owner.transform.position) > 20f) { Cancel(); return false; }
+            if (TryYield(owner, safe && onLand && !busy)) return true;
+            if (!DogPersonalityRules.MayWander(dog.Mode, safe, onLand, busy) || owner.IsCrouching() || Vector3.Distance(transform.position, owner.transform.position) > 20f) { Cancel(); return false; }
 
             ItemDrop.ItemData weapon = owner.GetCurrentWeapon();
-            bool building = weapon?.m_shared?.m_buildPieces != null;
+            bool ownerBuilding = weapon?.m_shared?.m_buildPieces != null;
             // 0.12 is a speed of about 0.35 m/s.
             bool standing = owner.GetVelocity().sqrMagnitude < .12f && owner.GetMoveDir().sqrMagnitude < .01f;
             bool stationary = rules.Stationary(Time.time, standing);
-            if (building)
+            if (ownerBuilding)
             {
                 // Keep the current build spot while the owner stays within 2 m (4 = 2²) of the
                 // anchor and faces within about 45° of the stored forward (dot 0.7). Otherwise a
                 // new spot would be picked on every turn.
-                if (this.building && (owner.transform.position - builderAnchor).sqrMagnitude <= 4f && Vector3.Dot(owner.transform.forward, builderForward) >= .7f) return Approach(false);
+                if (building && (owner.transform.position - builderAnchor).sqrMagnitude <= 4f && Vector3.Dot(owner.transform.forward, builderForward) >= .7f) return Approach(false);
                 CancelActivity();
                 // 5 m behind the owner and 4 m to the right, else to the left. If neither is
                 // reachable, no build spot is used.
                 if (!TrySafePoint(owner.transform.position - owner.transform.forward * 5f + owner.transform.right * 4f, out Vector3 buildPoint) &&
                     !TrySafePoint(owner.transform.position - owner.transform.forward * 5f - owner.transform.right * 4f, out buildPoint)) return false;
-                SetMarker(buildPoint); this.building = true; builderAnchor = owner.transform.position; builderForward = owner.transform.forward;
+                SetMarker(buildPoint); building = true; builderAnchor = owner.transform.position; builderForward = owner.transform.forward;
                 Explain("Строй спокойно. Я постою в стороне.", false);
                 return Approach(false);
             }
-            if (this.building) CancelActivity();
+            if (building) CancelActivity();
             // A moving owner pushes the next fire search at least 10 s away.
             if (!standing) { CancelActivity(); nextFireSearch = Mathf.Max(nextFireSearch, Time.time + 10f); return false; }
 
@@ -172,8 +172,8 @@ namespace ValheimAICompanion
             // Yielding fires when the owner walks at the wolf. The owner must be within 3 m
             // horizontally (9 = 3²), within 1.5 m in height, and heading within about 57° of it
             // (dot 0.55).
-            bool mode = dog.Mode == DogMode.Follow || HatiPointWaiting.IsPointMode(dog.Mode);
-            if (!allowed || !mode || dog.LifeState != DogLifeState.Alive) { if (yielding) CancelActivity(); return false; }
+            bool modeAllows = dog.Mode == DogMode.Follow || HatiPointWaiting.IsPointMode(dog.Mode);
+            if (!allowed || !modeAllows || dog.LifeState != DogLifeState.Alive) { if (yielding) CancelActivity(); return false; }
             // A yield lasts at most 4 s and ends early once the owner is more than 6 m away.
             if (yielding) { if (Time.time >= yieldUntil || Vector3.Distance(owner.transform.position, transform.position) > 6f) { CancelActivity(); return false; } return Approach(false); }
             if (Time.time < nextYield) return false;
@@ -236,13 +236,13 @@ namespace ValheimAICompanion
         internal void Cancel() { CancelActivity(); rules.ResetMotion(); gazeUntil = 0f; nextFireSearch = Mathf.Max(nextFireSearch, Time.time + 30f); }
         private void CancelActivity()
         {
-            bool was = building || byFire || greeting || yielding || Holding;
+            bool wasActive = building || byFire || greeting || yielding || Holding;
             // The follow target is cleared only if it is still this marker, so another follow
             // order is left alone.
             if (ai != null && marker != null && ai.GetFollowTarget() == marker) ai.SetFollowTarget(null);
             Holding = byFire = greeting = yielding = building = false;
             // Reset the pose only if something was active and this client owns the wolf.
-            fire = null; arrivedAt = -1f; if (was && Authority()) SetPose(DogRestPose.Standing);
+            fire = null; arrivedAt = -1f; if (wasActive && Authority()) SetPose(DogRestPose.Standing);
         }
         internal void Explain(string line, bool important = true) { if (speech != null && rules.Explain(Time.time)) speech.Say(line, important); }
 
@@ -251,8 +251,8 @@ namespace ValheimAICompanion
             if (!Authority() || dog.LifeState != DogLifeState.Alive || !HatiPointWaiting.IsPointMode(dog.Mode) ||
                 dog.IsAboard || wolf.InWater() || ai.HaveTarget()) { rules.Stuck(Time.time, 0f, false); return; }
             // Stuck time only counts while following a navigation-goal marker.
-            GameObject target = ai.GetFollowTarget(); bool named = target != null && target.GetComponent<HatiNavigationGoal>() != null;
-            if (rules.Stuck(Time.time, named ? Vector3.Distance(transform.position, target.transform.position) : 0f, named) && speech != null)
+            GameObject target = ai.GetFollowTarget(); bool toGoal = target != null && target.GetComponent<HatiNavigationGoal>() != null;
+            if (rules.Stuck(Time.time, toGoal ? Vector3.Distance(transform.position, target.transform.position) : 0f, toGoal) && speech != null)
                 speech.Say("Путь закрыт. Покажи другое место или позови меня.", true);
         }
 
@@ -270,10 +270,10 @@ namespace ValheimAICompanion
                 {
                     if (c == null || c == wolf || c.IsPlayer() || c.IsDead() || c.GetHealth() <= 0f || c.IsTamed() || c.GetComponent<MonsterAI>() == null || !BaseAI.IsEnemy(c, owner)) continue;
                     float d = (c.transform.position - owner.transform.position).sqrMagnitude;
-                    Vector3 before = c.transform.position - owner.transform.position; before.y = 0f;
+                    Vector3 toEnemy = c.transform.position - owner.transform.position; toEnemy.y = 0f;
                     // Skips enemies within 5 m (25 = 5²). The wolf must see the enemy, and the
                     // enemy must be more than about 75° off the owner's look direction (dot 0.25).
-                    if (d < nearest && d > 25f && ai.CanSeeTarget(c) && Vector3.Dot(owner.GetLookDir(), before.normalized) < .25f) { danger = c; nearest = d; }
+                    if (d < nearest && d > 25f && ai.CanSeeTarget(c) && Vector3.Dot(owner.GetLookDir(), toEnemy.normalized) < .25f) { danger = c; nearest = d; }
                 }
                 if (danger != null && Vector3.Distance(transform.position, owner.transform.position) <= 20f && rules.Warning(Time.time))
                 {

@@ -336,8 +336,7 @@ namespace ValheimAICompanion
             {
                 if (existing[i] != null && existing[i].GetLong("aifriend.dog.owner", 0L) == player.GetPlayerID()) { report("Хати уже существует. Зову его к тебе."); _dogSpawnPending = false; GiveDogOrder(player, 2, null, report); yield break; }
             }
-            string message;
-            TrySpawnDog(player, out message);
+            TrySpawnDog(player, out string message);
             report(message); _dogSpawnPending = false;
         }
     }
