@@ -25,11 +25,11 @@ namespace ValheimAICompanion
             if (sub == "status")
             {
                 CompanionDog dog = Plugin.Instance.FindOwnedDog(player);
-                CompanionDogLifecycle life = Plugin.Instance.GetComponent<CompanionDogLifecycle>();
+                CompanionDogLifecycle lifecycle = Plugin.Instance.GetComponent<CompanionDogLifecycle>();
                 // Uses the loaded dog's ZDO if there is one, otherwise the ZDO the lifecycle
                 // component tracks; null if neither is available.
-                ZDO zdo = dog != null ? dog.GetZdo() : life == null ? null : life.TrackedDog(player);
-                context.AddString("Хати 0.7.37: " + (zdo == null ? "пока не найден" : ((DogMode)zdo.GetInt("aifriend.dog.mode", 0)).ToString()));
+                ZDO zdo = dog != null ? dog.GetZdo() : lifecycle == null ? null : lifecycle.TrackedDog(player);
+                context.AddString("Хати " + Plugin.ModVersion + ": " + (zdo == null ? "пока не найден" : ((DogMode)zdo.GetInt("aifriend.dog.mode", 0)).ToString()));
                 context.AddString(HatiStatus.Describe(zdo));
                 if (zdo != null)
                     context.AddString("Выносливость Хати: максимум " + (zdo.GetFloat("aifriend.dog.ownerPeakStamina", 50f) * 2f).ToString("0.#") + ".");

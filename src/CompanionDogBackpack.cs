@@ -61,10 +61,10 @@ public sealed class CompanionDogBackpack
     float _nextFindNotice;
     readonly Collider[] _nearby = new Collider[64];
     /// <summary>
-    /// A larger buffer for the 14 m and 35 m sea searches. OverlapSphereNonAlloc silently drops
+    /// A larger buffer for the 14 m hunt-loot and 35 m serpent-loot searches. OverlapSphereNonAlloc silently drops
     /// hits beyond the buffer length.
     /// </summary>
-    readonly Collider[] _seaNearby = new Collider[256];
+    readonly Collider[] _wideNearby = new Collider[256];
     bool _loaded, _loadError;
     byte[] _snapshot;
 
@@ -230,19 +230,18 @@ public sealed class CompanionDogBackpack
     {
         EnsureLoaded();
         if (!CanWrite) return null;
-        var count = Physics.OverlapSphereNonAlloc(center, 14f, _seaNearby);
+        var count = Physics.OverlapSphereNonAlloc(center, 14f, _wideNearby);
         ItemDrop best = null;
-        var bestDistance = float.MaxValue;
+        var bestDistanceSquared = float.MaxValue;
         for (var i = 0; i < count; i++)
         {
-            var collider = _seaNearby[i];
+            var collider = _wideNearby[i];
             var drop = collider == null ? null : collider.GetComponentInParent<ItemDrop>();
             if (!CanCollect(drop)) continue;
-            var item = drop.m_itemData;
-            if (FitAmount(item) == 0) continue;
-            var distance = (drop.transform.position - dogPosition).sqrMagnitude;
-            if (distance >= bestDistance) continue;
-            bestDistance = distance;
+            if (FitAmount(drop.m_itemData) == 0) continue;
+            var distanceSquared = (drop.transform.position - dogPosition).sqrMagnitude;
+            if (distanceSquared >= bestDistanceSquared) continue;
+            bestDistanceSquared = distanceSquared;
             best = drop;
         }
         return best;
@@ -254,16 +253,15 @@ public sealed class CompanionDogBackpack
     {
         EnsureLoaded();
         if (_view == null || !CanWrite || _items.GetTotalWeight() >= MaxWeight) return null;
-        var count = Physics.OverlapSphereNonAlloc(center, 35f, _seaNearby);
+        var count = Physics.OverlapSphereNonAlloc(center, 35f, _wideNearby);
         ItemDrop best = null;
         var bestDistance = float.MaxValue;
         for (var i = 0; i < count; i++)
         {
-            var collider = _seaNearby[i];
+            var collider = _wideNearby[i];
             var drop = collider == null ? null : collider.GetComponentInParent<ItemDrop>();
             if (!CanCollect(drop) || !IsSerpentLoot(drop)) continue;
-            var item = drop.m_itemData;
-            if (FitAmount(item) == 0) continue;
+            if (FitAmount(drop.m_itemData) == 0) continue;
             var distance = Vector3.Distance(dogPosition, drop.transform.position);
             if (distance >= bestDistance) continue;
             bestDistance = distance;

@@ -92,11 +92,10 @@ namespace ValheimAICompanion
             }
             if (_open && Input.GetKeyDown(KeyCode.Escape)) { Close(); return; }
             if (Input.GetKeyDown(HatiControls.Panel)) { if (_open) Close(); else Open(); }
-            Player player = Player.m_localPlayer;
             if (_open && (Menu.instance != null && Menu.IsVisible() || InventoryGui.instance != null && InventoryGui.IsVisible())) Close();
             // The pocket view closes beyond 4 m, the same limit OpenBackpack uses to open it, so
             // it can't stay open once the player walks off.
-            if (_open && (player == null || player.IsDead() || _backpackOpen && (_dog == null || Vector3.Distance(player.transform.position, _dog.transform.position) > 4f))) Close();
+            if (_open && (localPlayer == null || localPlayer.IsDead() || _backpackOpen && (_dog == null || Vector3.Distance(localPlayer.transform.position, _dog.transform.position) > 4f))) Close();
         }
 
         private void MaybeSpeak()

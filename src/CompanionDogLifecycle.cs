@@ -10,7 +10,7 @@ namespace ValheimAICompanion
         /// Clears bit 2, Unity's built-in Ignore Raycast layer, so landing rays and capsule checks
         /// see every other layer.
         /// </summary>
-        private const int LandingMask = ~(1 << 2);
+        internal const int LandingMask = ~(1 << 2);
 
         private ZDOMan _world;
         private long _ownerId;

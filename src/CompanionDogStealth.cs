@@ -20,13 +20,13 @@ namespace ValheimAICompanion
             if (zdo == null || owner == null) return;
             List<StatusEffect> effects = ObjectDB.instance == null
                 ? null : ObjectDB.instance.m_StatusEffects;
-            // Counts as exact only if the effect found by this name is an SE_Stats for Sneak. Its
+            // Counts only if the effect found by this name is an SE_Stats for Sneak. Its
             // modifier then becomes the base level, with a minimum of 15.
-            SE_Stats attunement = effects == null ? null : effects.Find(effect =>
+            SE_Stats trollSetEffect = effects == null ? null : effects.Find(effect =>
                 effect.name == "SetEffect_TrollArmor") as SE_Stats;
-            bool exact = attunement != null
-                && attunement.m_skillLevel == Skills.SkillType.Sneak;
-            float baseLevel = exact ? Mathf.Max(15f, attunement.m_skillLevelModifier) : 15f;
+            bool raisesSneak = trollSetEffect != null
+                && trollSetEffect.m_skillLevel == Skills.SkillType.Sneak;
+            float baseLevel = raisesSneak ? Mathf.Max(15f, trollSetEffect.m_skillLevelModifier) : 15f;
             // With a skill factor of 0.30 and a base of 15, this gives 0.45. The result is clamped
             // to 0..1.
             float skill = Mathf.Clamp01(owner.GetSkillFactor(Skills.SkillType.Sneak)

@@ -7,7 +7,7 @@ namespace ValheimAICompanion
         /// <summary>
         /// Doubles the human walk, run and swim speeds.
         /// </summary>
-        internal const float Size = 2f;
+        internal const float SpeedMultiplier = 2f;
 
         internal static float Peak(float previous, float observed)
         {
@@ -18,9 +18,9 @@ namespace ValheimAICompanion
             return Math.Max(previous, observed);
         }
 
-        internal static float Run(float humanRun, float factor) => Peak(0f, humanRun * factor * Size);
-        internal static float Walk(float humanWalk) => Peak(0f, humanWalk * Size);
-        internal static float Swim(float humanSwim) => Peak(0f, humanSwim * Size);
+        internal static float Run(float humanRun, float factor) => Peak(0f, humanRun * factor * SpeedMultiplier);
+        internal static float Walk(float humanWalk) => Peak(0f, humanWalk * SpeedMultiplier);
+        internal static float Swim(float humanSwim) => Peak(0f, humanSwim * SpeedMultiplier);
         /// <summary>
         /// Skill is clamped to 0–1 and adds up to 40%. For example, force 10 at skill 0.5 gives 12.
         /// </summary>

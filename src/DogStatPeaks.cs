@@ -22,7 +22,7 @@ namespace ValheimAICompanion
         /// <summary>
         /// Dog health is twice the owner's peak health, never below 1.
         /// </summary>
-        internal float Health => Math.Max(1f, OwnerHealth * OwnerRatio);
+        internal float Health => Math.Max(1f, OwnerHealth * HealthRatio);
         internal float Damage => DogAttackScaling.Damage(OwnerDamage, 0f, false, false);
         internal float Armor => OwnerArmor * OwnerRatio;
 

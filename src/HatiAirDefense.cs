@@ -52,7 +52,7 @@ namespace ValheimAICompanion
             // Only the network owner steers. Evasion also stops when the owner is gone or busy, or
             // the wolf is riding, swimming, airborne or attacking. The flyer must be higher than
             // both radii plus 1 m. Clearing the point makes the next flyer probe from scratch.
-            if (view == null || !view.IsValid() || !view.IsOwner() || owner == null || owner.IsDead() || owner.IsTeleporting() || owner.InCutscene() || wolf == null || wolf.IsDead() || dog.LifeState != 0 || dog.IsAboard || wolf.InAttack() || wolf.IsSwimming() || !wolf.IsOnGround() || (mount != null && (mount.IsRidden || mount.WaitingOutside)) || enemy == null || !enemy.IsFlying() || combat == null || !combat.CanAttack(enemy) || enemy.transform.position.y - transform.position.y <= wolf.GetRadius() + enemy.GetRadius() + 1f)
+            if (view == null || !view.IsValid() || !view.IsOwner() || owner == null || owner.IsDead() || owner.IsTeleporting() || owner.InCutscene() || wolf == null || wolf.IsDead() || dog.LifeState != DogLifeState.Alive || dog.IsAboard || wolf.InAttack() || wolf.IsSwimming() || !wolf.IsOnGround() || (mount != null && (mount.IsRidden || mount.WaitingOutside)) || enemy == null || !enemy.IsFlying() || combat == null || !combat.CanAttack(enemy) || enemy.transform.position.y - transform.position.y <= wolf.GetRadius() + enemy.GetRadius() + 1f)
             {
                 target = null;
                 hasPoint = false;

@@ -8,11 +8,11 @@ namespace ValheimAICompanion
         internal const string ActiveKey = "aifriend.dog.ownerBedActive";
         internal const string PointKey = "aifriend.dog.ownerBedPoint";
 
-        internal static void Observe(ZDO dog, Player owner)
+        internal static void Observe(ZDO zdo, Player owner)
         {
             // Only the ZDO owner writes, and only for the local player who owns this dog, since
             // the spawn point comes from the local profile.
-            if (dog == null || !dog.IsOwner() || owner == null || owner != Player.m_localPlayer || dog.GetLong("aifriend.dog.owner", 0L) != owner.GetPlayerID() || Game.instance == null || ZNet.instance == null) return;
+            if (zdo == null || !zdo.IsOwner() || owner == null || owner != Player.m_localPlayer || zdo.GetLong("aifriend.dog.owner", 0L) != owner.GetPlayerID() || Game.instance == null || ZNet.instance == null) return;
             PlayerProfile profile = Game.instance.GetPlayerProfile();
             // The loaded profile must belong to the same player.
             if (profile == null || profile.GetPlayerID() != owner.GetPlayerID()) return;
@@ -21,16 +21,16 @@ namespace ValheimAICompanion
             // A non-finite spawn point is treated as no custom spawn.
             custom = custom && Finite(point);
             // Writes only when the value differs.
-            if (dog.GetBool(ActiveKey, false) != custom) dog.Set(ActiveKey, custom);
+            if (zdo.GetBool(ActiveKey, false) != custom) zdo.Set(ActiveKey, custom);
             // When inactive the old point is left in place. Contains checks ActiveKey before
             // reading it.
-            if (custom && dog.GetVec3(PointKey, Vector3.zero) != point) dog.Set(PointKey, point);
+            if (custom && zdo.GetVec3(PointKey, Vector3.zero) != point) zdo.Set(PointKey, point);
         }
 
-        internal static bool Contains(ZDO dog, Vector3 position)
+        internal static bool Contains(ZDO zdo, Vector3 position)
         {
-            if (dog == null || !dog.GetBool(ActiveKey, false) || !Finite(position)) return false;
-            Vector3 point = dog.GetVec3(PointKey, Vector3.zero);
+            if (zdo == null || !zdo.GetBool(ActiveKey, false) || !Finite(position)) return false;
+            Vector3 point = zdo.GetVec3(PointKey, Vector3.zero);
             // The base area is a 20 m sphere around the spawn point.
             return Finite(point) && Vector3.Distance(position, point) <= Radius;
         }

@@ -20,12 +20,12 @@ namespace ValheimAICompanion
             // The bottom of the capsule along its axis. It is held fixed while the capsule
             // shrinks.
             float lower = Vector3.Dot(capsule.center, axis) - capsule.height * .5f;
-            float upper = Vector3.Dot(capsule.center, axis);
+            float middle = Vector3.Dot(capsule.center, axis);
             capsule.radius = .3f;
             capsule.height = .95f;
             // Moves the centre so the bottom stays put. For example, centre 0.8 and height 1.6
             // give bottom 0, and the new centre is 0.475.
-            capsule.center += axis * (lower + capsule.height * .5f - upper);
+            capsule.center += axis * (lower + capsule.height * .5f - middle);
         }
 
         internal static void Capture(GameObject prefab)

@@ -107,9 +107,9 @@ namespace ValheimAICompanion
                 left = Mathf.Min(left, point.x);
                 right = Mathf.Max(right, point.x);
                 // Screen-space y grows upward; IMGUI needs the point flipped once.
-                float tekstY = Screen.height - point.y;
-                top = Mathf.Min(top, tekstY);
-                bottom = Mathf.Max(bottom, tekstY);
+                float guiY = Screen.height - point.y;
+                top = Mathf.Min(top, guiY);
+                bottom = Mathf.Max(bottom, guiY);
             }
             // A map under 80 × 20 px counts as not found, so the hint falls back to the screen
             // corner.

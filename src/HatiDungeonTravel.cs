@@ -9,7 +9,7 @@ namespace ValheimAICompanion
     internal static class HatiDungeonTravel
     {
         internal const string PreferenceKey = "aifriend.dog.dungeons";
-        internal const float Size = 1f;
+        internal const float InteriorBodyScale = 1f;
         /// <summary>
         /// A preference value of 0, including unset, allows dungeon travel; any other value opts
         /// out, and a null ZDO counts as opted out.
@@ -20,7 +20,7 @@ namespace ValheimAICompanion
         /// Outside, the landing capsule is tested at twice the interior size, so open ground needs
         /// more clearance.
         /// </summary>
-        internal static float BodyScale(bool inside) { return inside ? Size : 2f; }
+        internal static float BodyScale(bool inside) { return inside ? InteriorBodyScale : 2f; }
 
         /// <summary>
         /// Returns true whenever a doorway crossing is detected, even if the dog is not moved;
@@ -35,7 +35,7 @@ namespace ValheimAICompanion
             bool doorway = inside != Character.InInterior(zdo.GetPosition()) || inside && Vector3.Distance(zdo.GetPosition(), owner.transform.position) > 150f;
             if (!doorway) return false;
             // The opt-out only blocks going inside; leaving always follows the owner.
-            if (!Follows((DogMode)zdo.GetInt("aifriend.dog.mode", 0)) || inside && !Enabled(zdo) || zdo.GetInt("aifriend.dog.life", 0) != 0) return true;
+            if (!Follows((DogMode)zdo.GetInt("aifriend.dog.mode", 0)) || inside && !Enabled(zdo) || zdo.GetInt("aifriend.dog.life", 0) != (int)DogLifeState.Alive) return true;
             // With no landing spot the crossing is still reported, and the dog stays where it is
             // this time.
             if (!TryLanding(owner, out Vector3 point)) return true;
@@ -58,18 +58,18 @@ namespace ValheimAICompanion
                 for (int i = 0; i < 8; i++)
                 {
                     Vector3 direction = Quaternion.Euler(0f, i * 45f, 0f) * -owner.transform.forward;
-                    Vector3 chosen = center + direction * (1.8f + ring * .8f);
-                    // Finds ground from 1.2 m above to 1.3 m below the candidate; mask -5 is every
+                    Vector3 candidate = center + direction * (1.8f + ring * .8f);
+                    // Finds ground from 1.2 m above to 1.3 m below the candidate; CompanionDogLifecycle.LandingMask is every
                     // layer except layer 2.
-                    if (!Physics.Raycast(chosen + Vector3.up * 1.2f, Vector3.down, out RaycastHit hit, 2.5f, -5, QueryTriggerInteraction.Ignore)) continue;
+                    if (!Physics.Raycast(candidate + Vector3.up * 1.2f, Vector3.down, out RaycastHit hit, 2.5f, CompanionDogLifecycle.LandingMask, QueryTriggerInteraction.Ignore)) continue;
                     // Rejects slopes steeper than about 49°, creatures, ships, the wrong side of
                     // the interior boundary and points under water.
                     if (hit.normal.y < .65f || hit.collider.GetComponentInParent<Character>() || hit.collider.GetComponentInParent<Ship>() || Character.InInterior(hit.point) != owner.InInterior() || ZoneSystem.instance != null && hit.point.y < ZoneSystem.instance.m_waterLevel) continue;
                     Vector3 target = hit.point + Vector3.up * .2f;
                     // A clear line at 0.6 m height keeps the dog from landing behind a wall.
-                    if (Physics.Linecast(center + Vector3.up * .6f, target + Vector3.up * .6f, -5, QueryTriggerInteraction.Ignore)) continue;
+                    if (Physics.Linecast(center + Vector3.up * .6f, target + Vector3.up * .6f, CompanionDogLifecycle.LandingMask, QueryTriggerInteraction.Ignore)) continue;
                     HatiBody.CapsuleAt(target, owner.transform.rotation, scale, out Vector3 bottom, out Vector3 top, out float radius);
-                    if (Physics.CheckCapsule(bottom, top, radius, -5, QueryTriggerInteraction.Ignore)) continue;
+                    if (Physics.CheckCapsule(bottom, top, radius, CompanionDogLifecycle.LandingMask, QueryTriggerInteraction.Ignore)) continue;
                     point = target;
                     return true;
                 }

@@ -17,7 +17,7 @@ namespace ValheimAICompanion
                 (BaseAI.IsEnemy(creature, owner) || TargetsOwner(creature, owner));
         }
 
-        /// <summary>Search's explicit owner target create a threat even when Valheim's faction table is not enemies.</summary>
+        /// <summary>A creature that targets the owner is a threat even when Valheim's faction table does not make them enemies.</summary>
         internal static bool TargetsOwner(Character creature, Player owner)
         {
             MonsterAI ai = creature == null ? null : creature.GetComponent<MonsterAI>();

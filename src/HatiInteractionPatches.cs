@@ -181,7 +181,7 @@ namespace ValheimAICompanion
         // Nearest non-self hit; false when nothing was hit or the hit buffer overflowed.
         private bool Probe(Vector3 origin, Vector3 direction, float length, out RaycastHit nearest)
         {
-            int count = Physics.RaycastNonAlloc(origin, direction, _hits, length, -5, QueryTriggerInteraction.Ignore);
+            int count = Physics.RaycastNonAlloc(origin, direction, _hits, length, CompanionDogLifecycle.LandingMask, QueryTriggerInteraction.Ignore);
             // A full hit buffer counts as overflow because some hits may have been dropped. The
             // flag is shared across probes, so callers check it after each call.
             nearest = default(RaycastHit); _probeOverflow = count == _hits.Length;
@@ -197,7 +197,7 @@ namespace ValheimAICompanion
         {
             Vector3 p0, p1; float radius;
             HatiBody.CapsuleAt(bottom, transform.rotation, out p0, out p1, out radius);
-            int count = Physics.OverlapCapsuleNonAlloc(p0, p1, radius, _overlaps, -5, QueryTriggerInteraction.Ignore);
+            int count = Physics.OverlapCapsuleNonAlloc(p0, p1, radius, _overlaps, CompanionDogLifecycle.LandingMask, QueryTriggerInteraction.Ignore);
             // A full buffer may hide colliders that were dropped, so it is treated as not clear.
             if (count == _overlaps.Length) return false;
             for (int i = 0; i < count; i++) if (_overlaps[i] != null && !_overlaps[i].transform.IsChildOf(transform)) return false;

@@ -26,17 +26,17 @@ namespace ValheimAICompanion
             }
             if (!player || !map || world == null || !Plugin.Instance) return;
             CompanionDog dog = Plugin.Instance.FindOwnedDog(player);
-            CompanionDogLifecycle life = GetComponent<CompanionDogLifecycle>();
+            CompanionDogLifecycle lifecycle = GetComponent<CompanionDogLifecycle>();
             // When the dog is not loaded, the tracked ZDO from the lifecycle is used, so the pin
             // stays at the stored position.
-            ZDO zdo = dog ? dog.GetZdo() : life ? life.TrackedDog(player) : null;
+            ZDO zdo = dog ? dog.GetZdo() : lifecycle ? lifecycle.TrackedDog(player) : null;
             // The pin is removed when there is no ZDO, the owner does not match, or the map
             // preference is 0. The default of 1 shows it.
             if (zdo == null || zdo.GetLong("aifriend.dog.owner", 0L) != ownerId ||
                 HatiPreferences.Value(zdo, "aifriend.dog.map", 1) == 0) { Clear(); return; }
-            DogLifeState life_state = (DogLifeState)zdo.GetInt("aifriend.dog.life", 0);
-            string label = life_state == DogLifeState.Downed ? "Хати · ранен" :
-                life_state == DogLifeState.WaitingDawn ? "Хати · до рассвета" : "Хати";
+            DogLifeState lifeState = (DogLifeState)zdo.GetInt("aifriend.dog.life", 0);
+            string label = lifeState == DogLifeState.Downed ? "Хати · ранен" :
+                lifeState == DogLifeState.WaitingDawn ? "Хати · до рассвета" : "Хати";
             Vector3 current = dog ? dog.transform.position : zdo.GetPosition();
             // A changed label recreates the pin rather than renaming it in place.
             if (pin != null && pin.m_name != label) { map.RemovePin(pin); pin = null; }

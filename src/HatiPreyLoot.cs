@@ -48,7 +48,7 @@ namespace ValheimAICompanion
             // Rejects non-finite points, interiors, and kills more than 200 m from the owner.
             if (owner == null || owner.IsDead() || float.IsNaN(point.sqrMagnitude) || float.IsInfinity(point.sqrMagnitude) ||
                 owner.InInterior() || Character.InInterior(point) ||
-                Vector3.Distance(owner.transform.position, point) > 200f) return;
+                Vector3.Distance(owner.transform.position, point) > CompanionDog.HuntAimDistance) return;
             // The last 16 victims are remembered, so repeated reports of one kill are ignored.
             received.Enqueue(victim);
             while (received.Count > 16) received.Dequeue();

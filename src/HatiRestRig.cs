@@ -53,12 +53,12 @@ namespace ValheimAICompanion
         {
             // Pose 0 stands the dog back up, 1 sits and 2 lies. Any other value eases both weights
             // toward zero.
-            if (pose == 0) { Reset(); return false; }
+            if (pose == (int)DogRestPose.Standing) { Reset(); return false; }
             if (animator == null || cg == null || idle == null) return false;
             // Weights ease between 0 and 1 over 0.7 s. For example, a dt of 0.07 moves them by
             // 0.1. A negative dt is treated as 0.
-            sitting = Mathf.MoveTowards(sitting, pose == 1 ? 1f : 0f, Mathf.Max(0, dt) / 0.7f);
-            lying = Mathf.MoveTowards(lying, pose == 2 ? 1f : 0f, Mathf.Max(0, dt) / 0.7f);
+            sitting = Mathf.MoveTowards(sitting, pose == (int)DogRestPose.Sitting ? 1f : 0f, Mathf.Max(0, dt) / 0.7f);
+            lying = Mathf.MoveTowards(lying, pose == (int)DogRestPose.Sleeping ? 1f : 0f, Mathf.Max(0, dt) / 0.7f);
             // Sampling can move the animator's own transform, so its local pose is saved here and
             // put back afterwards.
             Vector3 position = animator.transform.localPosition;

@@ -24,11 +24,11 @@ namespace ValheimAICompanion
                 || (Console.instance != null && Console.IsVisible()) || (TextInput.instance != null && TextInput.IsVisible())
                 || (Minimap.instance != null && Minimap.IsOpen()) || (Plugin.Instance != null && Plugin.Instance.IsDogDialogueOpen)
                 || (radial != null && radial.IsOpen)) return;
-            Sadle sadle = player.GetDoodadController() as Sadle;
-            HatiMount mount = sadle == null ? null : sadle.GetComponentInParent<HatiMount>();
+            Sadle saddle = player.GetDoodadController() as Sadle;
+            HatiMount mount = saddle == null ? null : saddle.GetComponentInParent<HatiMount>();
             CompanionDog dog = mount == null ? null : mount.GetComponent<CompanionDog>();
             if (mount == null || dog == null || dog.LifeState != DogLifeState.Alive
-                || dog.OwnerId != player.GetPlayerID() || !sadle.isActiveAndEnabled) return;
+                || dog.OwnerId != player.GetPlayerID() || !saddle.isActiveAndEnabled) return;
             // The style is built lazily because GUI.skin is only usable inside OnGUI.
             if (textStyle == null)
             {

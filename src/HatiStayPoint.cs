@@ -13,7 +13,7 @@ namespace ValheimAICompanion
         {
             if (owner == null) return null;
             Vector3 eye = owner.GetEyePoint();
-            RaycastHit[] all = Physics.RaycastAll(eye, owner.GetAimDir(eye), 200f, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
+            RaycastHit[] all = Physics.RaycastAll(eye, owner.GetAimDir(eye), CompanionDog.HuntAimDistance, Physics.DefaultRaycastLayers, QueryTriggerInteraction.Ignore);
             Array.Sort(all, delegate(RaycastHit a, RaycastHit b) { return a.distance.CompareTo(b.distance); });
             foreach (RaycastHit hit in all)
             {

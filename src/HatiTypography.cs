@@ -13,10 +13,10 @@ namespace ValheimAICompanion
         {
             GUIManager manager = GUIManager.Instance;
             if (manager == null || style == null) return;
-            Font slab = bold ? manager.AveriaSerifBold : manager.AveriaSerif;
-            if (slab == null) slab = manager.AveriaSerifBold;
+            Font font = bold ? manager.AveriaSerifBold : manager.AveriaSerif;
+            if (font == null) font = manager.AveriaSerifBold;
             // The weight comes from the font itself, so the style's own bold is cleared.
-            if (slab != null) { style.font = slab; style.fontStyle = FontStyle.Normal; }
+            if (font != null) { style.font = font; style.fontStyle = FontStyle.Normal; }
         }
     }
 }

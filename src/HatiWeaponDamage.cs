@@ -10,7 +10,7 @@ namespace ValheimAICompanion
         /// Each damage type counts as 0 when it is NaN, infinite or negative. The sum is done in
         /// double and capped at float.MaxValue, so the result stays finite.
         /// </summary>
-        internal static float Combat(HitData.DamageTypes damage)
+        internal static float Total(HitData.DamageTypes damage)
         {
             double total = (double)Valid(damage.m_damage) + Valid(damage.m_blunt) + Valid(damage.m_slash)
                 + Valid(damage.m_pierce) + Valid(damage.m_fire) + Valid(damage.m_frost)
@@ -32,7 +32,7 @@ namespace ValheimAICompanion
             // An unusable skill range yields 0 rather than a bogus damage value.
             if (float.IsNaN(min) || float.IsInfinity(min) || float.IsNaN(max) || float.IsInfinity(max)
                 || min < 0f || max < min) return 0f;
-            float damage = item == null ? 12f : Combat(item.GetDamage());
+            float damage = item == null ? 12f : Total(item.GetDamage());
             return (float)Math.Min(float.MaxValue, damage * ((double)min + max) * .5);
         }
         private static float Valid(float value) { return float.IsNaN(value) || float.IsInfinity(value) ? 0f : Math.Max(0f, value); }
